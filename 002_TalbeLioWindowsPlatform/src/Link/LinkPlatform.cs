@@ -1,0 +1,65 @@
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using TalbeLio.Engine.Link;
+
+namespace TalbeLio.Windows.Platform.Link;
+
+/// <summary>
+/// Windows side of the link: asking for the helper's inbound firewall rule through
+/// the system's own elevation prompt, and opening the network settings page.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public static class LinkPlatform
+{
+    private const int ErrorCancelled = 1223;
+    private static readonly Guid NetworkListManagerClsid = new("DCB00C01-570F-4A9B-8D69-199FDBA5723B");
+
+    /// <summary>
+    /// Asks Windows to add the helper's own inbound rule. Windows shows its standard
+    /// User Account Control prompt. Declining returns false rather than throwing, so callers
+    /// can show the same "still waiting" state they would for any transient failure.
+    /// </summary>
+    public static async Task<bool> RequestPrivateFirewallRuleAsync(string exePath, int port)
+    {
+        var psi = new ProcessStartInfo(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe"),
+            LinkFirewall.AddRuleArguments(exePath, port))
+        {
+            UseShellExecute = true,
+            Verb = "runas",
+            WindowStyle = ProcessWindowStyle.Hidden,
+        };
+
+        try
+        {
+            using var process = Process.Start(psi);
+            if (process is null)
+            {
+                return false;
+            }
+            await process.WaitForExitAsync().ConfigureAwait(false);
+            return process.ExitCode == 0;
+        }
+        catch (System.ComponentModel.Win32Exception exn) when (exn.NativeErrorCode == ErrorCancelled)
+        {
+            return false; // User Account Control was declined.
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Opens the Windows network status settings page.</summary>
+    public static void OpenNetworkSettings()
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo("ms-settings:network-status") { UseShellExecute = true })?.Dispose();
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            // No settings handler registered, or the handler refused. Nothing to recover here.
+        }
+    }
+}

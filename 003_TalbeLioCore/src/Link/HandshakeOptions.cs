@@ -1,0 +1,34 @@
+using System.Collections.Immutable;
+
+namespace TalbeLio.Core.Link;
+
+/// <summary>Options for <see cref="LinkHandshake.HandshakeAsync"/>.</summary>
+public sealed class HandshakeOptions
+{
+    /// <summary>Pinned-fingerprint store (Trust On First Use). REQUIRED.</summary>
+    public required IPinStore Pins { get; init; }
+    /// <summary>When true, a differing pin is replaced (explicit user re-pair after a revoke) instead of failing closed.</summary>
+    public bool AllowRepin { get; init; }
+    /// <summary>A fixed ephemeral so retries keep an older QR retryable.</summary>
+    public RawKeyPair? Ephemeral { get; init; }
+    /// <summary>Fresh nonce, generated once per pairing session.</summary>
+    public byte[]? Nonce { get; init; }
+    /// <summary>Called <b>before</b> MSG3 confirmation with the PIN and transcript hash.</summary>
+    public Action<char, byte[]>? OnPlaintext { get; init; }
+    /// <summary>
+    /// Bounds the whole handshake, separately from the idle limit used after it completes.
+    /// </summary>
+    public TimeSpan HandshakeTimeout { get; init; } = LinkHandshake.DefaultHandshakeTimeout;
+    /// <summary>
+    /// The default is taken from SecureChannel, so the session keeps the channel's own idle limit
+    /// unless overridden.
+    /// </summary>
+    public TimeSpan IdleTimeout { get; init; } = SecureChannel.DefaultIdleTimeout;
+    /// <summary>
+    /// Versions offered during negotiation; by default the handshake's own supported list.
+    /// </summary>
+    public IReadOnlyList<int> SupportedVersions { get; init; } = LinkHandshake.SupportedVersions;
+}
+
+/// <summary>Peer identity established at handshake; callers persist it per-deployment (there is no default peer file).</summary>
+public sealed record PeerInfo(string Name, byte[] IdentityPublicKey, byte[] Fingerprint, bool FirstPairing);

@@ -1,0 +1,17 @@
+using TalbeLio.Core.Model;
+using TalbeLio.Engine.IO;
+
+namespace TalbeLio.Engine.Cleanup;
+
+public enum RestoreOutcome
+{
+    Restored,
+    /// <summary>
+    /// The file was put back under a different name because its original path was taken.
+    /// </summary>
+    RestoredRenamed,
+    SkippedMissing,
+    SkippedChanged,
+    SkippedGuard,
+    Failed,
+}
