@@ -3,6 +3,7 @@ using System.Collections.Immutable;
 namespace TalbeLio.Core.Elevation;
 
 /// Operation names for the helper: the closed set of operations the GUI requests.
+/// The vocabulary is fixed and small; any other op is rejected.
 public static class HelperOps
 {
     public const string Ping = "ping";

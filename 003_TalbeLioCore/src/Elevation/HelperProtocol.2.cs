@@ -1,49 +1,5 @@
 namespace TalbeLio.Core.Elevation;
 
-/// <summary>
-/// The helper's typed operation set. The vocabulary is fixed and small; any other op is rejected.
-/// </summary>
-public static class HelperOps
-{
-    public const string Ping = "ping";
-    public const string Shutdown = "shutdown";
-    public const string CreateRestorePoint = "create-restore-point";
-    public const string SetMachineStartupApproved = "set-machine-startup-approved";
-    public const string QuarantineRulePaths = "quarantine-rule-paths";
-    public const string ListOperations = "list-operations";
-    public const string EnumerateVolumeSizes = "enumerate-volume-sizes";
-    public const string RollbackOperation = "rollback-operation";
-
-    /// <summary>
-    /// Ordinal comparison makes op names case-sensitive: "Ping" or "PING" is not in the set and is
-    /// rejected as op-not-allowed.
-    /// </summary>
-    public static readonly IReadOnlySet<string> Allowed = new HashSet<string>(StringComparer.Ordinal)
-    {
-        Ping, Shutdown, CreateRestorePoint, SetMachineStartupApproved, QuarantineRulePaths, ListOperations,
-        EnumerateVolumeSizes, RollbackOperation,
-    };
-}
-
-/// <summary>
-/// A request that survived validation against the fixed operation set and the helper's own
-/// live rule pack.
-/// </summary>
-public abstract record ValidatedHelperRequest(long Seq);
-
-public sealed record ValidatedPing(long Seq) : ValidatedHelperRequest(Seq);
-
-public sealed record ValidatedShutdown(long Seq) : ValidatedHelperRequest(Seq);
-
-public sealed record ValidatedRestorePoint(long Seq) : ValidatedHelperRequest(Seq);
-
-/// <summary>Bound to an entry that exists in the helper's live startup inventory.</summary>
-public sealed record ValidatedStartupChange(
-    long Seq,
-    MachineStartupLocation Location,
-    string Name,
-    bool Enabled) : ValidatedHelperRequest(Seq);
-
 /// <summary>Bound to the helper's own rule: the rule id is resolved against the helper's live
 /// matcher, and every item matched a target of that rule.</summary>
 public sealed record ValidatedCleanup : ValidatedHelperRequest

@@ -42,16 +42,17 @@ public static class HelperProtocol
     /// <summary>Unpadded base64url of <see cref="NonceBytes"/> random bytes (43 chars).</summary>
     public static string NewNonce() => Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(NonceBytes));
 
+    private const string PipePrefix = "TalbeLio.Helper.";
+
     /// <summary>
-    /// 16 random bytes give 32 lowercase hex chars, and the 18-char prefix brings the total to 50,
-    /// the length IsValidPipeName expects.
+    /// 16 random bytes give 32 lowercase hex chars after the prefix, the length IsValidPipeName expects.
     /// </summary>
     public static string NewPipeName() =>
-        "TalbeLio.Helper." + Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        PipePrefix + Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
     public static bool IsValidPipeName(string? name) =>
-        name != null && name.Length == 50 && name.StartsWith("TalbeLio.Helper.", StringComparison.Ordinal)
-        && !name.AsSpan(18).ContainsAnyExcept("0123456789abcdef".AsSpan());
+        name != null && name.Length == PipePrefix.Length + 32 && name.StartsWith(PipePrefix, StringComparison.Ordinal)
+        && !name.AsSpan(PipePrefix.Length).ContainsAnyExcept("0123456789abcdef".AsSpan());
 
     /// <summary>Exact nonce shape (no sloppy character filter).</summary>
     public static bool IsValidNonce(string? nonce)

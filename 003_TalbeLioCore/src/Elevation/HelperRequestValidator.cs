@@ -29,7 +29,7 @@ public sealed class HelperRequestValidator
         _volumes = volumes;
         // This check runs after _volumes is assigned but before the matcher and inventory are
         // stored, so a rejected pack throws out of the constructor and no validator exists.
-        if (pack.Signature != RuleSignatureState.ValidOfficial && !allowUnsignedForDevelopment)
+        if (pack.Signature != SignatureStatus.Valid && !allowUnsignedForDevelopment)
         {
             // The elevated helper only acts on a validly signed pack.
             throw new RulePackException(

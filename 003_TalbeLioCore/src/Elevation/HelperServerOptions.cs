@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using TalbeLio.Core.Paths;
-using TalbeLio.Core.Quarantine;
-using TalbeLio.Core.Reports;
 using TalbeLio.Core.Rules;
 
 namespace TalbeLio.Core.Elevation;

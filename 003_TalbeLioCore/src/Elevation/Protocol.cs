@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TalbeLio.Core.Multimedia;
 using TalbeLio.Core.Paths;
 using TalbeLio.Core.Rules;
 using TalbeLio.Core.Space;
@@ -124,6 +123,10 @@ public static class HelperCodec
     }
 }
 
+/// <summary>
+/// A request that survived validation against the fixed operation set and the helper's own
+/// live rule pack.
+/// </summary>
 public abstract record ValidatedHelperRequest
 {
     /// <summary>
@@ -146,6 +149,7 @@ public sealed record ValidatedRestorePoint : ValidatedHelperRequest
     internal ValidatedRestorePoint(long seq) : base(seq) { }
     public string Description => "SafeCleanup";
 }
+/// <summary>Bound to an entry that exists in the helper's live startup inventory.</summary>
 public sealed record ValidatedStartupChange : ValidatedHelperRequest
 {
     internal ValidatedStartupChange(long seq, MachineStartupLocation location, string name, bool enabled) : base(seq)

@@ -15,7 +15,8 @@ public static class LinkHandshake
         byte[]? secret = null,
         RawKeyPair? ephemeral = null,
         int maxAttempts = DefaultMaxPairingAttempts,
-        DateTimeOffset? now = null)
+        DateTimeOffset? now = null,
+        TimeSpan? lifetime = null)
     {
         // When no ephemeral key pair is supplied, a fresh one is generated for each offer. Its
         // fingerprint goes into the QR code.
@@ -28,7 +29,7 @@ public static class LinkHandshake
             LinkCrypto.Fingerprint(e.PublicKey),
             LinkCrypto.Fingerprint(identity.Keys.PublicKey));
         var text = LinkQr.Encode(qr);
-        return new PairingOffer(text, qr, e, identity, maxAttempts, now ?? DateTimeOffset.UtcNow);
+        return new PairingOffer(text, qr, e, identity, maxAttempts, now ?? DateTimeOffset.UtcNow) { Lifetime = lifetime };
     }
 
     /// <summary>Hello payload E5.2: `{t, p:"scl", v:[ints], e, r}` — keys always present,
@@ -109,7 +110,7 @@ public static class LinkHandshake
     public static async Task<LinkSession> InitiateAsync(Stream stream, string qrText, DeviceIdentity identity,
         HandshakeOptions? opts = null, CancellationToken ct = default)
     {
-        opts ??= new HandshakeOptions();
+        opts ??= new HandshakeOptions { Pins = new MemoryPinStore() };
         var qr = LinkQr.Decode(qrText);
         var conn = new FramedConnection(stream);
         try
@@ -162,6 +163,13 @@ public static class LinkHandshake
             if (name != qr.N)
                 throw new LinkException("identity-mismatch", "PC name does not match the QR code");
             var isNew = PinCheck(opts.Pins, name, pcFp, opts.AllowRepin);
+            // Only the authenticated PC gets the proof of the scanned QR secret; it answers ok.
+            await ch.SendAsync(LinkEncoding.Msg("proof", ("p", LinkEncoding.B64u(qr.S))), ct).ConfigureAwait(false);
+            using (var ok = await ch.RecvAsync("auth-failed", ct).ConfigureAwait(false))
+            {
+                if (ok.Type != "ok") throw new LinkException("unexpected-message", "expected ok, got " + ok.Type);
+                ok.OnlyKeys("t");
+            }
             // The fingerprint is stored after every successful check, so an allowed re-pin
             // replaces the old value.
             opts.Pins?.Set(name, pcFp);
@@ -170,11 +178,12 @@ public static class LinkHandshake
         catch (LinkException e) { throw conn.Fail(e); }
     }
 
-    /// <summary>Server side (PC): handshake + auth + QR secret.</summary>
+    /// <summary>Server side (PC): handshake + auth + QR secret. Sequence: hello → hello-ack, auth('I') →
+    /// auth('R'), proof {p: QR secret} → ok; the last three travel inside the secure channel.</summary>
     public static async Task<LinkSession> RespondAsync(Stream stream, PairingOffer offer,
         HandshakeOptions? opts = null, CancellationToken ct = default)
     {
-        opts ??= new HandshakeOptions();
+        opts ??= new HandshakeOptions { Pins = new MemoryPinStore() };
         var conn = new FramedConnection(stream);
         try
         {
@@ -197,8 +206,9 @@ public static class LinkHandshake
                 opts.Nonce ?? LinkCrypto.RandomBytes(16)));
             await conn.SendBodyAsync(hack);
             var th = LinkCrypto.TranscriptHash(hb, hack);
-            var keys = LinkCrypto.DeriveSessionKeys(LinkCrypto.X25519(eph.PrivateKey, h.E), offer.Qr.S, th);
-            if (opts.Ephemeral != null) opts.Ephemeral.Wipe();
+            var keys = LinkCrypto.DeriveSessionKeys(LinkCrypto.X25519(eph.PrivateKey, h.E), offer.Payload.S, th);
+            // Neither a fixed ephemeral nor the offer's is wiped here: both keep the QR retryable,
+            // and PairingOffer.Revoke wipes the offer's.
             var ch = new SecureChannel(conn, keys.KR2I, keys.KI2R, opts.IdleTimeout)
             { OnPlaintext = opts.OnPlaintext };
 
@@ -207,6 +217,9 @@ public static class LinkHandshake
             using (var first = await ch.RecvAsync("auth-failed", ct))
                 (plain, name) = CheckAuth(first, 'I', th);
             var fp = LinkCrypto.Fingerprint(plain);
+            // The phone is not named in the QR: it is trusted on first use through the pin store.
+            var isNew = PinCheck(opts.Pins, name, fp, opts.AllowRepin);
+            await ch.SendAsync(AuthMsg(offer.Identity, 'R', th), ct);
 
             if (opts.Rendezvous != null)
             {
@@ -232,8 +245,6 @@ public static class LinkHandshake
                 // An attempt is counted before the identity and proof checks. Every failed proof
                 // therefore uses up one of maxAttempts, which defaults to 3.
                 if (!offer.TryAttempt()) throw new LinkException("auth-failed", "too many failed pairing attempts");
-                if (!LinkCrypto.CtEqual(fp, offer.Qr.I))
-                    throw new LinkException("identity-mismatch", "phone identity does not match the QR code");
                 byte[] proof;
                 using (var m = await ch.RecvAsync("auth-failed", ct))
                 {
@@ -243,11 +254,10 @@ public static class LinkHandshake
                 }
                 // An empty proof is rejected on its own, separately from the comparison with the
                 // QR secret.
-                if (proof.Length == 0 || !LinkCrypto.CtEqual(proof, offer.Qr.S))
+                if (proof.Length == 0 || !LinkCrypto.CtEqual(proof, offer.Payload.S))
                     throw new LinkException("auth-failed", "bad pairing proof");
                 await ch.SendAsync(LinkEncoding.Msg("ok"), ct);
             }
-            var isNew = PinCheck(opts.Pins, name, fp, opts.AllowRepin);
             opts.Pins?.Set(name, fp);
             return new LinkSession("responder", version, th, keys, ch, new PeerInfo(name, plain, fp, isNew));
         }

@@ -28,7 +28,28 @@ public sealed class HandshakeOptions
     /// Versions offered during negotiation; by default the handshake's own supported list.
     /// </summary>
     public IReadOnlyList<int> SupportedVersions { get; init; } = LinkHandshake.SupportedVersions;
+    /// <summary>When set, a relay's claim is the only way a pairing is accepted (E9.3).</summary>
+    public LinkRendezvous? Rendezvous { get; init; }
+    /// <summary>How long the responder waits for the relay's claim.</summary>
+    public TimeSpan WaitTimeout { get; init; } = LinkHandshake.DefaultHandshakeTimeout;
 }
+
+/// <summary>A relay that routes pairings; its tracker answers whether a peer's claim was accepted.</summary>
+public sealed record LinkRendezvous(IPairingClaimTracker Tracker);
+
+public interface IPairingClaimTracker
+{
+    Task<AcceptEvent> AcceptClaimAsync(byte[] fingerprint, TimeSpan timeout, CancellationToken ct);
+}
+
+/// <summary>The outcome of waiting for a relay claim.</summary>
+public class AcceptEvent
+{
+    public static readonly AcceptEvent Accepted = new(), TimedOut = new();
+    public sealed class Aborted(AbortReason reason) : AcceptEvent { public AbortReason Reason { get; } = reason; }
+}
+
+public enum AbortReason { Sweep, Stop, Attempts, Failures }
 
 /// <summary>Peer identity established at handshake; callers persist it per-deployment (there is no default peer file).</summary>
 public sealed record PeerInfo(string Name, byte[] IdentityPublicKey, byte[] Fingerprint, bool FirstPairing);

@@ -7,7 +7,8 @@ namespace TalbeLio.Core.Link;
 /// </summary>
 public interface IPinStore
 {
-    /// <summary>The pinned fingerprint for <paramref name="peerName"/>, or <c>null</c> if unpinned.</summary>
+    /// <summary>The pinned fingerprint for <paramref name="peerName"/>, or <c>null</c> if unpinned.
+    /// Returns null when no pin exists for the peer.</summary>
     byte[]? Get(string peerName);
 
     /// <summary>Pin <paramref name="fingerprint"/> for <paramref name="peerName"/> (copies defensively).</summary>

@@ -30,6 +30,8 @@ public static class LinkErrorCodes
     public const string BlobTooLarge = "blob-too-large";
     public const string BadBloom = "bad-bloom";
     public const string PeerError = "peer-error";
+    public const string PairingClosed = "pairing-closed";
+    public const string Expired = "expired";
 
     /// <summary>
     /// Ordinal comparison means a token only matches with exact case; a new code must be added here
@@ -40,6 +42,6 @@ public static class LinkErrorCodes
         BadQr, NonLanAddress, UnsupportedVersion, NonCanonical, Malformed, UnexpectedMessage,
         FrameTooLarge, Truncated, Closed, Timeout, Replay, Reorder, DecryptFailed, AuthFailed,
         EphemeralMismatch, IdentityMismatch, PinMismatch, BadSignature, WeakKey, OfferConsumed,
-        BlobTooLarge, BadBloom, PeerError,
+        BlobTooLarge, BadBloom, PeerError, PairingClosed, Expired,
     };
 }

@@ -34,9 +34,10 @@ public static class LinkFolderPolicy
             // still apply.
             if (!TryCanonical(root, out var r)) continue;
             if (string.Equals(mine, r, cmp)) return true;
-            // strict-inside on a separator boundary: "<root>/x" valid, "<root>2"/"<root>evil/x" not
+            // strict-inside on a separator boundary: "<root>/x" valid, "<root>2"/"<root>evil/x" not; a root
+            // that keeps its separator ("C:\\", "/") is its own boundary
             if (mine.Length > r.Length && mine.StartsWith(r, cmp)
-                && mine[r.Length] is '/' or '\\') return true;
+                && (mine[r.Length] is '/' or '\\' || r[^1] is '/' or '\\')) return true;
         }
         return false;
     }

@@ -12,7 +12,7 @@ public static class LinkEncoding
     public static string B64u(ReadOnlySpan<byte> bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    public static byte[] FromB64u(string s, int? length = null)
+    public static byte[] FromB64u(string? s, int? length = null)
     {
         // A length of 1 mod 4 cannot come from any byte count, and the alphabet check refuses '='
         // padding and the standard '+' and '/'.

@@ -30,6 +30,15 @@ public sealed class PairingOffer
     public DateTimeOffset CreatedAt { get; }
     public int Attempts { get { lock (_gate) return _attempts; } }
     public bool Consumed { get { lock (_gate) return _consumed; } }
+    /// <summary>How long the offer is accepted after <see cref="CreatedAt"/>; null never expires.</summary>
+    public TimeSpan? Lifetime { get; init; }
+    public bool Expired => Lifetime is { } l && DateTimeOffset.UtcNow - CreatedAt >= l;
+
+    /// <summary>Count one pairing attempt; false once the offer is consumed or its attempts are spent.</summary>
+    internal bool TryAttempt()
+    {
+        lock (_gate) { if (_consumed || _attempts >= MaxAttempts) return false; _attempts++; return true; }
+    }
 
     internal void RecordFailure()
     {

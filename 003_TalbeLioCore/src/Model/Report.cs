@@ -11,7 +11,7 @@ namespace TalbeLio.Core.Model;
 /// TalbeLio Report — the v1 contract, serialized as JSON
 /// (risk values as strings, RFC 3339 UTC timestamps).
 /// </summary>
-public sealed class Report
+public sealed record Report
 {
     /// <summary>
     /// Defaults to 1 and can still be overridden through an initializer, so readers should check it
@@ -81,9 +81,9 @@ public sealed class ReportOperation
     [JsonPropertyName("startedAt")] public required string StartedAt { get; init; }
     [JsonPropertyName("finishedAt")] public string? FinishedAt { get; init; }
     [JsonPropertyName("status")] public required string Status { get; init; }
-    [JsonPropertyName("itemCount")] public long ItemCount { get; init; }
-    [JsonPropertyName("bytes")] public long Bytes { get; init; }
-    [JsonPropertyName("skipped")] public long? Skipped { get; init; }
+    [JsonPropertyName("itemCount")] public long ItemCount { get; set; }
+    [JsonPropertyName("bytes")] public long Bytes { get; set; }
+    [JsonPropertyName("skipped")] public long? Skipped { get; set; }
     // No item identifiers — privacy-safe by construction.
 }
 

@@ -15,8 +15,7 @@ public static class MetricNames
     public const string BootMs = "boot-ms";
     public const string LoginSettleMs = "login-settle-ms";
     /// <summary>
-    /// The one higher-is-better metric. LowerIsBetter still returns true for it, so callers must
-    /// set PerfVerdictOptions.HigherIsBetter themselves.
+    /// The one higher-is-better metric; LowerIsBetter returns false for it.
     /// </summary>
     public const string CpuIdlePct = "cpu-idle-pct";
     public const string RamUsedBytes = "ram-used-bytes";
@@ -44,13 +43,12 @@ public static class MetricNames
     };
 
     /// <summary>
-    /// Whether a metric improves as it goes down. Always true here; the
-    /// higher-is-better case is set per call through
-    /// <see cref="PerfVerdictOptions.HigherIsBetter"/>. Kept as a per-metric
-    /// predicate, not a constant, so a change is one line here without
+    /// Whether a metric improves as it goes down: every metric but <see cref="CpuIdlePct"/>.
+    /// <see cref="PerfVerdictOptions.HigherIsBetter"/> can also set the higher-is-better case per call.
+    /// Kept as a per-metric predicate, not a constant, so a change is one line here without
     /// rewriting callers.
     /// </summary>
-    public static bool LowerIsBetter(string metric) => true;
+    public static bool LowerIsBetter(string metric) => metric != CpuIdlePct;
 }
 
     /// <summary>

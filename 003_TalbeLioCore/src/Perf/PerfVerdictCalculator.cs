@@ -39,7 +39,7 @@ public static class PerfVerdictCalculator
         double? rel = mb == 0 ? (ma == 0 ? 0 : double.PositiveInfinity * Math.Sign(ma)) : (ma - mb) / Math.Abs(mb);
         double p = MannWhitney(b, a);
 
-        bool higherBetter = opt.HigherIsBetter;
+        bool higherBetter = opt.HigherIsBetter || !MetricNames.LowerIsBetter(metric);
         // Determine whether the change is better given direction.
         bool bIsBetterDir = higherBetter ? (rel.GetValueOrDefault() > 0) : (rel.GetValueOrDefault() < 0);
 

@@ -8,6 +8,7 @@ namespace TalbeLio.Core.Receipt;
 /// <summary>Semantic rejection with a stable code (SPEC §9 buildCleanupReceipt).</summary>
 public sealed class ReceiptException : Exception
 {
+    public ReceiptException(string code, string message) : base(message) { Code = code; }
     public string Code { get; }
 }
 
@@ -26,7 +27,7 @@ public sealed class ReceiptInput
     /// <summary>"android" or "windows" (SPEC §8.4).</summary>
     public required string Platform { get; init; }
 
-    /// <summary>"dry-run" | "partial" | "completed" (SPEC §12).</summary>
+    /// <summary>"completed" | "partial" | "failed" | "rolled-back" (SPEC §12).</summary>
     public required string Status { get; init; }
     public required string StartedAt { get; init; }
     public required string FinishedAt { get; init; }

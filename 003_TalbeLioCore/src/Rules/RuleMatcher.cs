@@ -24,7 +24,7 @@ public sealed class RuleMatcher
         Platform = platform;
         // Any platform string other than "windows" falls back to Linux path rules, including
         // "android".
-        PathPlatform = pathPlatform ?? (platform == "windows" ? PathPlatform.Windows : PathPlatform.Linux);
+        PathPlatform = pathPlatform ?? (platform == "windows" ? PathPlatform.Windows : PathPlatform.Posix);
         var resolver = new TemplateResolver(PathPlatform, env);
 
         var protectedResolved = new List<string>();

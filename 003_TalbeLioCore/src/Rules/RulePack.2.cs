@@ -9,7 +9,7 @@ public sealed record RulePack(
     string PackId,
     string Version,
     DateTimeOffset PublishedAt,
-    string MinEngineVersion,
+    string? MinEngineVersion,
     IReadOnlyList<Rule> Rules,
     IReadOnlyList<PathTemplate> ProtectedPaths)
 {
@@ -26,13 +26,13 @@ public sealed record RulePack(
 /// Percentage 0 reaches no device; 100 or more reaches every device, since a bucket is always 0 to
 /// 99.
 /// </summary>
-public sealed record PackRollout(int Percentage, string Salt, string Channel)
+public sealed record PackRollout(int Percentage, string? Salt, string? Channel)
 {
     /// <summary>Мягкая доставка: устройство в <see cref="Channel"/> получает pack только если
     /// его стабильная корзина меньше <see cref="Percentage"/>%. Корзина = SHA-256(Salt:installId)
     /// mod 100 — стабильно (одно устройство всегда в одной корзине), независимо по pack'у (разная
     /// соль → независимые корзины), без координации устройств. Чем выше процент — тем шире.</summary>
-    public static int Bucket(string salt, string installId)
+    public static int Bucket(string? salt, string installId)
         => (int)(System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(
             System.Security.Cryptography.SHA256.HashData(
                 System.Text.Encoding.UTF8.GetBytes((salt ?? string.Empty) + ":" + installId))) % 100u);

@@ -66,9 +66,9 @@ public sealed record Rule(
     bool Recoverable,
     IReadOnlyList<string> Requires,
     IReadOnlyList<string> ProcessNames,
-    string RegenerationCost,
+    string? RegenerationCost,
     string I18nKey,
-    string Evidence)
+    string? Evidence)
 {
     /// <summary>실행기로 넘길 수 있는 규칙인지: 파괴적 action + 액션 가능 risk.</summary>
     public bool IsActionable => Risk.IsActionable() && RuleActions.IsFileDestructive(Action);

@@ -18,7 +18,8 @@ public sealed class VolumeAggregationOptions
     /// <summary>Privacy collapse («license-disk-usage-map-wire-contract»): when this returns <see langword="true"/> for an
     /// effective relative path, that directory's files and subtree are folded INTO that exact directory's row — so only its
     /// FULL byte total crosses the wire, never a child path NOR a child size (a child row could otherwise leak, e.g. a
-    /// username-bearing folder under C:\Users). Null = never collapse (the server-app admin view).
+    /// username-bearing folder under C:\Users). A collapsed directory below the top level is itself reported in its
+    /// parent's row. Null = never collapse (the server-app admin view).
     /// </summary>
     public Func<string, bool>? CollapseChildren { get; init; }
 
@@ -135,7 +136,10 @@ public static class VolumeSizeAggregator
         {
             string d = kv.Key;
             (long b, long f) = kv.Value;
-            string anc = d;
+            // A collapsed directory below the top level (a profile under Users) is reported in its
+            // parent's row, so its own name never becomes a row either.
+            int own = d.LastIndexOf('\\');
+            string anc = own > 0 && (o.CollapseChildren?.Invoke(d) ?? false) ? d[..own] : d;
             while (true)
             {
                 (long cb, long cf) = reported.GetValueOrDefault(anc);

@@ -5,6 +5,7 @@ namespace TalbeLio.Core.Transparency;
 
 public sealed class TransparencyException : Exception
 {
+    public TransparencyException(string code, string message) : base(message) { Code = code; }
     public string Code { get; }
 }
 

@@ -1,6 +1,8 @@
 namespace TalbeLio.Engine.Browsers;
 
 using TalbeLio.Core.Model;
+using TalbeLio.Core.Rules;
+using TalbeLio.Engine.Cleanup;
 using TalbeLio.Engine.IO;
 
 /// <summary>
@@ -253,6 +255,26 @@ public static class BrowserPrivacy
             });
         }
         return output;
+    }
+
+    /// <summary>Turns one measured item into quarantine requests, one per booked file, rooted at
+    /// the profile folder that holds it (the cache root for Cache, the profile root otherwise).
+    /// Each finding requires browser-closed with the browser's process, so QuarantineManager
+    /// refuses it while the browser runs; ticking the item and confirming is the user's
+    /// confirmation. Undo is the operation's Rollback.</summary>
+    public static IReadOnlyList<QuarantineRequest> ClearRequests(PrivacyItem item)
+    {
+        BrowserProfile p = item.Profile;
+        string root = item.Kind == PrivacyItemKind.Cache ? p.CachePath ?? p.Path : p.Path;
+        string kind = item.Kind.ToString().ToLowerInvariant();
+        return item.Files.Select(f => new QuarantineRequest(root,
+            new Finding($"browser.{p.Browser.Id}.{kind}", "browser", item.Risk, RuleActions.Quarantine,
+                Recoverable: true, $"winapp.browsers.{kind}", string.Empty,
+                item.Kind == PrivacyItemKind.Cache ? "low" : "high", ["browser-closed"], f)
+            {
+                ProcessNames = [p.Browser.ProcessName],
+            },
+            UserConfirmed: true)).ToList();
     }
 
     private static void Collect(

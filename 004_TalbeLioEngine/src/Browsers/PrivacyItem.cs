@@ -6,11 +6,11 @@ public sealed record PrivacyItem(BrowserProfile Profile, PrivacyItemKind Kind, I
 {
     public long Bytes => Files.Sum(f => f.ReclaimableBytes);
     /// <summary>
-    /// Only the default kind counts as Low risk; every other kind is High, and an empty list sums
+    /// Only the default kind (Cache) counts as Safe; every other kind is Caution, and an empty list sums
     /// to zero bytes.
     /// </summary>
     public Risk Risk => Kind != default(PrivacyItemKind)
-        ? Risk.High
-        : Risk.Low;
+        ? Risk.Caution
+        : Risk.Safe;
     public bool SharedWithBookmarks { get; init; }
 }

@@ -17,7 +17,7 @@ public static class CleanupSelection
         var seenPaths = new HashSet<string>(StringComparer.Ordinal);
 
         // An ordinary item listed first claims its path, so the same path later in the user-media
-        // list is skipped and is never sent with ConfirmedUserMedia.
+        // list is skipped and is never sent with UserMediaItemConfirmed.
         foreach (var item in ruleSelected)   // machine-cleanable tier first, always
         {
             // User-media findings are never taken from the rule-selected list; they enter only
@@ -25,13 +25,13 @@ public static class CleanupSelection
             if (item.UserMedia || !seenPaths.Add(item.File.Path)) continue;
             // A null root drops the item silently.
             if (rootOf(item) is { } root)
-                requests.Add(new QuarantineRequest(root, item, Approved: true, ConfirmedUserMedia: false));
+                requests.Add(new QuarantineRequest(root, item, UserConfirmed: true, UserMediaItemConfirmed: false));
         }
         foreach (var item in confirmedUserMediaItems)
         {
             if (!item.UserMedia || !seenPaths.Add(item.File.Path)) continue;
             if (rootOf(item) is { } root)
-                requests.Add(new QuarantineRequest(root, item, Approved: true, ConfirmedUserMedia: true));
+                requests.Add(new QuarantineRequest(root, item, UserConfirmed: true, UserMediaItemConfirmed: true));
         }
         return requests;
     }

@@ -39,6 +39,8 @@ public static class JournalTypes
     public const string Moved = "moved";
     public const string Skipped = "skipped";
     public const string OpEnd = "op-end";
+    /// <summary>Changes a closed operation's status without closing it again.</summary>
+    public const string OpStatus = "op-status";
     public const string RestoreIntent = "restore-intent";
     public const string Restored = "restored";
     public const string RestoreSkipped = "restore-skipped";

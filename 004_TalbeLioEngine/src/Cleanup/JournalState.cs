@@ -43,9 +43,9 @@ public sealed class OperationState
             Status = Status ?? "failed",
         };
         // Restore-intended items still count as cleaned, since the restore has not been confirmed
-        // yet.
-        r.ItemCount = Items.Values.Count(i => i.State is ItemState.Moved or ItemState.Restored or ItemState.RestoreIntended);
-        r.Bytes = Items.Values.Where(i => i.State is ItemState.Moved or ItemState.Restored or ItemState.RestoreIntended)
+        // yet; restored items are back in place and no longer count.
+        r.ItemCount = Items.Values.Count(i => i.State is ItemState.Moved or ItemState.RestoreIntended);
+        r.Bytes = Items.Values.Where(i => i.State is ItemState.Moved or ItemState.RestoreIntended)
             .Sum(i => i.Intent.Size ?? 0);
         // Only Skipped is counted here; RestoreSkipped and Purged appear in neither the item count
         // nor the skipped count.
@@ -112,6 +112,10 @@ public static class JournalState
                     // Without op-end, FinishedAt stays null, so the operation is open and ToReport
                     // shows it as "failed".
                     op.FinishedAt = Parse(r.Timestamp);
+                    op.Status = r.Status;
+                    break;
+                case "op-status":
+                    // A later status (an undo's "rolled-back") leaves FinishedAt, the purge clock, alone.
                     op.Status = r.Status;
                     break;
             }

@@ -26,16 +26,16 @@ public static class ManualReview
     /// shows the confirmation.
     /// </summary>
     public static Finding ToFinding(FileSnapshot file, string ruleId) => new(
-        ruleId: ruleId,
-        category: Category,
-        risk: Risk.Moderate,
-        verdict: "quarantine",
-        recoverable: true,
-        explanationId: "winapp.manual." + (ruleId == LeftoverRuleId ? "leftover" : "diskmap"),
-        appId: null,
-        detailId: null,
-        caveats: ["explicit-confirm"],
-        file: file);
+        RuleId: ruleId,
+        Category: Category,
+        Risk: Risk.Review,
+        Action: "quarantine",
+        Recoverable: true,
+        I18nKey: "winapp.manual." + (ruleId == LeftoverRuleId ? "leftover" : "diskmap"),
+        Evidence: string.Empty,
+        RegenerationCost: string.Empty,
+        Requires: ["explicit-confirm"],
+        File: file);
 
     /// <summary>
     /// Checks <paramref name="path"/> against the guard for <paramref name="root"/>.

@@ -50,6 +50,12 @@ public sealed partial class QuarantineManager : IDisposable
   /// </summary>
   public OperationResult Quarantine(IReadOnlyList<QuarantineRequest> requests, CancellationToken ct = default)
   {
+    // nothing to move: no operation is journalled
+    if (requests.Count == 0)
+    {
+      var at = _o.Time.GetUtcNow();
+      return new OperationResult(string.Empty, "completed", [], 0) { StartedAt = at, FinishedAt = at };
+    }
     lock (_gate)
     {
       // The clock is read once here so the operation id and StartedAt agree; the id is a UTC
@@ -152,14 +158,14 @@ public sealed partial class QuarantineManager : IDisposable
     // the UI must not be able to loosen the manager's own checks
     if (!f.Risk.IsActionable() || !RuleActions.IsFileDestructive(f.Action))
       return (ItemOutcome.SkippedNotActionable, f.Action, false);
-    // a non-managed request must carry its own confirmation — the engine refuses otherwise
-    if (f.Risk != Risk.Managed && !req.UserConfirmed)
+    // only Safe runs unattended; any other request must carry its own confirmation — the engine refuses otherwise
+    if (f.Risk != Risk.Safe && !req.UserConfirmed)
       return (ItemOutcome.SkippedNotActionable, "needs-user-confirmation", false);
     // UserMedia is confirmed per item; batching it into one confirmation is refused here
     if (f.UserMedia && (!req.UserConfirmed || !req.UserMediaItemConfirmed))
       return (ItemOutcome.SkippedNotActionable, "user-media-needs-item-confirmation", false);
-    // Redundant with the confirmation check above for non-managed items, but this one also applies
-    // to Managed findings and reports a requirement instead.
+    // Redundant with the confirmation check above for non-Safe items, but this one also applies
+    // to Safe findings and reports a requirement instead.
     if (f.Requires.Contains("explicit-confirm") && !req.UserConfirmed)
       return (ItemOutcome.SkippedRequirement, "explicit-confirm", false);
     if (f.Requires.Contains("admin") && !_o.IsElevated)
@@ -452,6 +458,111 @@ public sealed partial class QuarantineManager : IDisposable
     }
   }
 
+  /// <summary>
+  /// Puts every quarantined item of <paramref name="op"/> back at its original path, or under a
+  /// restored name when that path is taken again; each move is preceded by a restore-intent record.
+  /// A complete rollback marks the operation rolled-back; a recovered open operation is closed.
+  /// </summary>
+  private RollbackResult RollbackCore(OperationState op, bool recovered)
+  {
+    var results = new List<RestoreItemResult>();
+    bool? flag = recovered ? true : null;
+    foreach (var (seq, info) in op.Items)
+    {
+      var src = info.Intent.Source ?? string.Empty;
+      if (info.State == ItemState.Restored)
+      {
+        results.Add(new RestoreItemResult(seq, src, info.RestoredTo, RestoreOutcome.AlreadyRestored));
+        continue;
+      }
+      if (info.State is not (ItemState.Moved or ItemState.RestoreIntended)) continue;
+
+      var (outcome, to, reason) = RestoreItem(op.OperationId, seq, info, flag);
+      var type = outcome is RestoreOutcome.Restored or RestoreOutcome.RestoredRenamed or RestoreOutcome.AlreadyRestored
+          ? JournalTypes.Restored : JournalTypes.RestoreSkipped;
+      _journal.Append(new JournalRecord { Type = type, OperationId = op.OperationId, Timestamp = Now(), Seq = seq,
+        RestoredTo = to, Reason = reason, Recovered = flag });
+      info.State = type == JournalTypes.Restored ? ItemState.Restored : ItemState.RestoreSkipped;
+      results.Add(new RestoreItemResult(seq, src, to, outcome, reason));
+    }
+
+    var result = new RollbackResult(op.OperationId, results);
+    // An open (recovered) operation is closed here; a closed one only changes its status, so the
+    // purge clock keeps running from its original end.
+    if (op.IsOpen)
+      _journal.Append(new JournalRecord { Type = JournalTypes.OpEnd, OperationId = op.OperationId, Timestamp = Now(),
+        Status = result.Complete ? OperationStatus.RolledBack : OperationStatus.Partial });
+    else if (result.Complete && results.Count > 0)
+      _journal.Append(new JournalRecord { Type = JournalTypes.OpStatus, OperationId = op.OperationId, Timestamp = Now(),
+        Status = OperationStatus.RolledBack });
+    return result;
+  }
+
+  private (RestoreOutcome outcome, string? to, string? reason) RestoreItem(string opId, int seq, ItemStateInfo info, bool? recovered)
+  {
+    var src = info.Intent.Source;
+    var dst = info.Intent.Destination;
+    var root = info.Intent.Root;
+    if (src is null || dst is null || root is null || !IsQuarantinePath(dst, opId))
+      return (RestoreOutcome.SkippedGuard, null, JournalPathOutsideQuarantine);
+    if (!IsRestoreTarget(src, root)) return (RestoreOutcome.SkippedGuard, null, "restore-target");
+
+    var payload = _fs.GetEntry(dst);
+    if (payload is null)
+    {
+      // an interrupted restore that did move the payload: only the record was missing
+      if (info.State == ItemState.RestoreIntended && info.RestoredTo is { } done && _fs.GetEntry(done) is not null)
+        return (RestoreOutcome.AlreadyRestored, done, null);
+      return (RestoreOutcome.SkippedMissing, null, null);
+    }
+    if (payload.IsLink || payload.IsDirectory) return (RestoreOutcome.SkippedChanged, null, "type");
+    if (info.Intent.Size is { } size && payload.Length != size) return (RestoreOutcome.SkippedChanged, null, "size");
+
+    var check = _o.Guard.Check(root, src);
+    if (!check.Allowed) return (RestoreOutcome.SkippedGuard, null, check.Reason);
+    if (!EnsureParent(root, check.Normalized!, out var why)) return (RestoreOutcome.SkippedGuard, null, "link:" + why);
+
+    // the original path, else "name (restored).ext", "name (restored 2).ext", … in the same folder
+    var target = src;
+    for (var n = 1; _fs.GetEntry(target) is not null; n++)
+      target = Path.Combine(Path.GetDirectoryName(src)!, RestoredName(Path.GetFileName(src), n));
+
+    _journal.Append(new JournalRecord { Type = JournalTypes.RestoreIntent, OperationId = opId, Timestamp = Now(), Seq = seq,
+      RestoredTo = target, Recovered = recovered });
+    info.State = ItemState.RestoreIntended;
+
+    var moved = _fs.MoveFileNoReplace(dst, target, null);
+    if (moved == MoveOutcome.CrossVolume) moved = CopyBack(dst, target);
+    return moved switch
+    {
+      MoveOutcome.Moved => (target == src ? RestoreOutcome.Restored : RestoreOutcome.RestoredRenamed, target, null),
+      MoveOutcome.NotFound => (RestoreOutcome.SkippedMissing, null, null),
+      MoveOutcome.SourceChanged => (RestoreOutcome.SkippedChanged, null, "type"),
+      _ => (RestoreOutcome.Failed, null, moved.ToString()),
+    };
+  }
+
+  /// <summary>A payload on another volume is streamed back through a held handle, verified, then removed.</summary>
+  private MoveOutcome CopyBack(string payload, string target)
+  {
+    using var lease = _fs.OpenSourceLease(payload, out var failure);
+    if (lease is null) return failure;
+    try
+    {
+      if (lease.CopyTo(target) != HashOf(target))
+      {
+        TryDelete(target);
+        return MoveOutcome.Failed;
+      }
+      lease.DeleteSource();
+      return MoveOutcome.Moved;
+    }
+    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+    {
+      return MoveOutcome.Failed;
+    }
+  }
+
   /// <summary>The name of the n-th restored copy: <c>name (restored).ext</c>, <c>name (restored n).ext</c>.</summary>
   internal static string RestoredName(string fileName, int n)
   {
@@ -504,7 +615,7 @@ public sealed partial class QuarantineManager : IDisposable
 
         foreach (var (seq, info) in op.Items)
         {
-          if (info.State != ItemState.Intent) continue;     // terminal items stay terminal
+          if (info.State != ItemState.Intended) continue;     // terminal items stay terminal
           // Journal destinations are checked before use, so a path recorded outside the quarantine
           // is never opened or deleted.
           if (!IsQuarantinePath(info.Intent.Destination, op.OperationId))

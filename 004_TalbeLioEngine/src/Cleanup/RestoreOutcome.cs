@@ -10,6 +10,8 @@ public enum RestoreOutcome
     /// The file was put back under a different name because its original path was taken.
     /// </summary>
     RestoredRenamed,
+    /// <summary>An earlier restore already put the file back.</summary>
+    AlreadyRestored,
     SkippedMissing,
     SkippedChanged,
     SkippedGuard,

@@ -12,7 +12,7 @@ public interface IFileSystem
     IEnumerable<FsEntry> EnumerateDirectory(string directory);
 
     /// <summary>Single-entry lookup.</summary>
-    FsEntry GetEntry(string path);
+    FsEntry? GetEntry(string path);
 
     /// <summary>
     /// Returns the identity for the path, or null on failure, along with its link count.
@@ -40,7 +40,7 @@ public interface IFileSystem
     /// Exclusive lease on a source for cross-volume moves. Delete the source only through
     /// <see cref="ISourceLease.DeleteSource"/>.
     /// </summary>
-    ISourceLease OpenSourceLease(string path, out MoveOutcome failure);
+    ISourceLease? OpenSourceLease(string path, out MoveOutcome failure);
 
     void CreateDirectory(string path);
     void DeleteFile(string path);

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using TalbeLio.Core.Abstractions;
 using TalbeLio.Core.Model;
 using Microsoft.Win32.SafeHandles;
 

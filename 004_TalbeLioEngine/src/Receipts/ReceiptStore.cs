@@ -105,7 +105,7 @@ public sealed class ReceiptStore
         }
     }
 
-    /// <summary>Map a post-cleanup operation result to receipt input. Only deleted items with a matching
+    /// <summary>Map a post-cleanup operation result to receipt input. Only quarantined items with a matching
     /// finding are included; returns null when none remain.</summary>
     public static ReceiptInput? InputFor(
         OperationResult result,
@@ -125,9 +125,9 @@ public sealed class ReceiptStore
         var items = new List<ReceiptItemInput>();
         foreach (var item in result.Items)
         {
-            // Only deleted items with a matching finding are recorded; everything else counts as
+            // Only quarantined items with a matching finding are recorded; everything else counts as
             // skipped.
-            if (item.Outcome != ItemOutcome.Deleted || !byPath.TryGetValue(item.Path, out var finding))
+            if (item.Outcome != ItemOutcome.Quarantined || !byPath.TryGetValue(item.Path, out var finding))
             {
                 continue;
             }

@@ -17,4 +17,4 @@ public sealed class ScannerOptions
 }
 
 /// <summary>Progress snapshot.</summary>
-public sealed record ScanProgress(string CurrentRuleId, long FilesExamined, long Findings, long Bytes);
+public sealed record ScanProgress(string? CurrentRuleId, long FilesExamined, long Findings, long Bytes);

@@ -1,0 +1,17 @@
+namespace TalbeLio.Engine.IO;
+
+/// <summary>One directory entry as the filesystem reported it; links are never resolved.</summary>
+public sealed record FsEntry(
+    string FullPath,
+    string Name,
+    bool IsDirectory,
+    long Length,
+    DateTimeOffset LastWriteUtc,
+    FileAttributes Attributes,
+    bool IsLink)
+{
+    /// <summary>
+    /// Offline or Cloud Files placeholder (OFFLINE|RECALL_ON_OPEN|PINNED|UNPINNED|RECALL_ON_DATA_ACCESS).
+    /// </summary>
+    public bool IsCloudPlaceholder => ((uint)Attributes & 0x005C1000u) != 0;
+}
