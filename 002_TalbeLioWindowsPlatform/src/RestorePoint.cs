@@ -2,6 +2,8 @@ using TalbeLio.Windows.Platform.Native;
 
 namespace TalbeLio.Windows.Platform;
 
+public enum RestorePointOutcome { Created, Throttled, Disabled, NotElevated, Failed }
+
 public sealed record RestorePointResult(RestorePointOutcome Outcome, long SequenceNumber, uint Status, string Explanation);
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]

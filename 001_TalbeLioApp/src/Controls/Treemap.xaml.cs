@@ -73,7 +73,7 @@ public sealed partial class Treemap : UserControl
             children = children.Take(MaxTiles - 1).ToList();
             // The aggregate is a new node that is not in node.Children, so Select cannot find it
             // by reference, and double-tap never opens it.
-            children.Add(new SpaceNode(string.Empty, SpaceNodeKind.Other, node)
+            children.Add(new SpaceNode(string.Empty, SpaceNodeKind.OtherFiles, node)
             {
                 Bytes = overflow.Sum(r => r.Bytes),
                 FileCount = overflow.Sum(r => r.FileCount),
@@ -149,7 +149,7 @@ public sealed partial class Treemap : UserControl
     private Brush Fill(SpaceNode n)
     {
         if (n.IsDirectory) return Swatch(FolderSwatch);
-        if (n.Kind == SpaceNodeKind.Other) return Swatch(OtherSwatch);
+        if (n.Kind == SpaceNodeKind.OtherFiles) return Swatch(OtherSwatch);
         return FileTypes.CategoryOf(n.Extension) switch
         {
             "video" => Swatch(VideoSwatch),
@@ -166,7 +166,7 @@ public sealed partial class Treemap : UserControl
     }
 
     private static string TitleOf(SpaceNode n)
-        => n.Kind == SpaceNodeKind.Other ? L.Format("winapp.diskmap.otherFiles", ("count", n.FileCount)) : n.Name;
+        => n.Kind == SpaceNodeKind.OtherFiles ? L.Format("winapp.diskmap.otherFiles", ("count", n.FileCount)) : n.Name;
 
     /// <summary>tooltip/AutomationProperties: name, kind, size,
     /// share of parent.</summary>
@@ -174,7 +174,7 @@ public sealed partial class Treemap : UserControl
     {
         var kind = n.IsDirectory
             ? L.Get("winapp.diskmap.kindFolder")
-            : n.Kind == SpaceNodeKind.Other ? L.Get("winapp.diskmap.kindOther")
+            : n.Kind == SpaceNodeKind.OtherFiles ? L.Get("winapp.diskmap.kindOther")
             : L.Get("winapp.diskmap.type." + FileTypes.CategoryOf(n.Extension));
         return L.Format("winapp.diskmap.tileName",
             ("name", TitleOf(n)), ("kind", kind), ("size", L.Bytes(n.Bytes)), ("percent", n.ShareOfParent.ToString("P1", System.Globalization.CultureInfo.CurrentUICulture)));

@@ -49,7 +49,7 @@ public static class ScheduleService
         services.Initialize();
         // Exit code 3 signals that quarantine is unavailable, and nothing is scanned.
         if (services.Quarantine is null) return 3;
-        var findings = await services.ScanAsync();
+        var findings = await services.ScanAsync(null, CancellationToken.None);
         // Only findings that allow unattended cleanup and require neither explicit confirmation
         // nor admin are moved without a user present.
         var eligible = findings.Where(f => f.AllowsUnattended && !f.Requires.Contains("explicit-confirm") && !f.Requires.Contains("admin")).ToList();
@@ -63,13 +63,14 @@ public static class ScheduleService
         {
             // Counts come from the operation result: that includes the bytes the move measured
             // (a file that vanished between scan and move no longer counts as a move).
-            var moved = op.Items.Count(i => i.Outcome == ItemOutcome.Moved);
+            var moved = op.Items.Count(i => i.Outcome == ItemOutcome.Quarantined);
             // Paths compare case-insensitively, matching Windows file system semantics, so a moved
             // file is never counted again as left over.
-            var movedPaths = op.Items.Where(i => i.Outcome == ItemOutcome.Moved).Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var movedPaths = op.Items.Where(i => i.Outcome == ItemOutcome.Quarantined).Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // The first figure is the reclaimable bytes of findings that were not moved, including
             // ineligible ones; e.g. findings of 10, 20 and 30 bytes with the 10-byte one moved
-            // report 50.
+            // report 50. An unpackaged process must register before it can show a notification.
+            Notifications.Register(null);
             await Notifications.ShowScheduledResultAsync(findings.Where(f => !movedPaths.Contains(f.File.Path)).Sum(f => f.File.ReclaimableBytes), moved, op.Bytes);
         }
         return 0;

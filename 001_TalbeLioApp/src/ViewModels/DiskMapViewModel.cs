@@ -13,15 +13,9 @@ using TalbeLio.Windows.Platform.Space;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml.Controls;
-using Option = TalbeLio.App.Services.Option;
+using Option = TalbeLio.App.ViewModels.Option;
 
 namespace TalbeLio.App.ViewModels;
-
-/// <summary>
-/// Строки разбивки "Объём по типам" и "Крупные файлы" — готовые, без
-/// конвертеров в XAML.
-/// </summary>
-public sealed record SpaceRow(string Name, string Info, string Size, double Percent, string? Path, SpaceNode? Node);
 
 public sealed partial class DiskMapViewModel : ObservableObject
 {

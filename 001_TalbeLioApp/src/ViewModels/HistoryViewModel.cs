@@ -70,7 +70,7 @@ public sealed partial class HistoryViewModel : ObservableObject
                 var report = op.ToReport();
                 // Any item still quarantined keeps the run undoable, so a partly restored run
                 // still offers Undo.
-                bool undoable = op.Items.Values.Any(i => i.State == ItemState.Quarantined);
+                bool undoable = op.Items.Values.Any(i => i.State == ItemState.Moved);
                 string detail = L.Format("app.history.freed", ("size", L.Bytes(report.Bytes)))
                     + " · " + L.Format("winapp.history.items", ("count", report.ItemCount));
                 // The expiry date is shown only for undoable runs; for example, a run started on

@@ -173,7 +173,7 @@ public sealed partial class HomeViewModel : ObservableObject
         }
     }
 
-    /// <summary>Rows before the current rule are done, the current one is scanning, the rest pending.</summary>
+    /// <summary>Rows before the current rule are done, the current one is checking, the rest waiting.</summary>
     private void OnProgress(Engine.Scanning.ScanProgress p)
     {
         ProgressText = L.Format("winapp.scan.checkedFiles", ("count", p.FilesExamined));
@@ -183,7 +183,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             for (int i = 0; i < ScanRows.Count; i++)
                 ScanRows[i].State = i < idx ? ScanRowState.Done
-                    : i == idx ? ScanRowState.Scanning : ScanRowState.Pending;
+                    : i == idx ? ScanRowState.Checking : ScanRowState.Waiting;
             // The bar counts finished rules only: with 4 rules and the third one current, it shows
             // 2 * 100 / 4 = 50.
             ProgressValue = ScanRows.Count == 0 ? 0 : idx * 100.0 / ScanRows.Count;

@@ -253,7 +253,7 @@ public sealed partial class LinkViewModel : ObservableObject
             case LinkHostState.Listening:
                 StatusText = L.Get("winapp.link.status.listening");
                 break;
-            case LinkHostState.PairingInProgress:
+            case LinkHostState.Pairing:
                 StatusText = L.Get("winapp.link.status.pairing");
                 break;
             case LinkHostState.Exchanging:
@@ -359,11 +359,12 @@ public sealed partial class LinkViewModel : ObservableObject
     private void OpenNetworkSettings() => LinkPlatform.OpenNetworkSettings();
 
     /// <summary>
-    /// StartAsync runs again after the reset so a new identity is loaded or created; it does not
-    /// stop a host that is already running.
+    /// The running host is stopped first, so nothing keeps listening with the old identity;
+    /// StartAsync then runs again and a new identity is loaded or created.
     /// </summary>
     public async Task ResetIdentityAsync()
     {
+        await StopAsync();
         _services.LinkIdentity.Reset();
         await StartAsync();
     }

@@ -35,8 +35,8 @@ public sealed partial class StartupViewModel : ObservableObject
     /// Returns true if the change was applied.
     public async Task<bool> ApplyAsync(StartupItemViewModel item, bool enable)
     {
-        // Only the HKLM Run key, the all-users Startup folder and the HKLM RunOnce key map to a
-        // location; every other source is written in-process without elevation.
+        // Only the HKLM Run key (both views) and the all-users Startup folder map to a location;
+        // every other source is written in-process without elevation.
         if (MachineLocation(item.Entry.Source) is { } location)
         {
             // Machine-wide entry: broker it through the elevated helper.
@@ -64,9 +64,9 @@ public sealed partial class StartupViewModel : ObservableObject
 
     private static MachineStartupLocation? MachineLocation(StartupSource source) => source switch
     {
-        StartupSource.HKLM => MachineStartupLocation.RunHklm,
-        StartupSource.StartupFolderAllUsers => MachineStartupLocation.StartupFolderAllUsers,
-        StartupSource.RunOnceHklm => MachineStartupLocation.RunOnceKey,
+        StartupSource.RunMachine => MachineStartupLocation.Run,
+        StartupSource.RunMachine32 => MachineStartupLocation.Run32,
+        StartupSource.FolderCommon => MachineStartupLocation.StartupFolder,
         _ => null,
     };
 

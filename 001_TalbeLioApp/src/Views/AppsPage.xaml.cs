@@ -19,7 +19,7 @@ namespace TalbeLio.App.Views
             var panel = new global::Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12 };
             panel.Children.Add(new global::Microsoft.UI.Xaml.Controls.TextBlock
             {
-                Text = app.App.Source == TalbeLio.Engine.Apps.InstalledAppSource.Packaged
+                Text = app.App.Source == TalbeLio.Engine.Apps.InstalledAppSource.Msix
                     ? Services.L.Get("winapp.apps.confirmMsix")
                     : Services.L.Format("winapp.apps.confirmBody", ("name", app.Name)),
                 TextWrapping = global::Microsoft.UI.Xaml.TextWrapping.Wrap,

@@ -30,7 +30,7 @@ public sealed partial class LinkPage : Page
     /// <summary>Carpeta propia con FolderPicker (ventana con su HWND).</summary>
     private async void OnAddFolderClick(object sender, RoutedEventArgs e)
     {
-        var picker = new Windows.Storage.Pickers.FolderPicker();
+        var picker = new global::Windows.Storage.Pickers.FolderPicker();
         // FolderPicker throws when FileTypeFilter is empty, even though only folders are picked.
         picker.FileTypeFilter.Add("*");
         // Desktop WinUI pickers must be tied to a window handle. If no main window exists, the

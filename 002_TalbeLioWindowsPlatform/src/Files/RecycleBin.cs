@@ -4,6 +4,9 @@ using TalbeLio.Windows.Platform.Native;
 
 namespace TalbeLio.Windows.Platform.Files;
 
+/// <summary>What became of one recycle request.</summary>
+public enum RecycleOutcome { Recycled, Refused, WouldDeletePermanently, Failed }
+
 /// <summary>
 /// The Recycle Bin: size queries and moving single files into it.
 /// Nothing is overwritten or erased — the item can still be inspected and put back.

@@ -4,6 +4,9 @@ using TalbeLio.Engine.Link;
 
 namespace TalbeLio.Windows.Platform.Link;
 
+/// <summary>The category Windows gives the connected network (NLM_NETWORK_CATEGORY).</summary>
+public enum LinkNetworkProfile { Unknown, Public, Private, Domain }
+
 /// <summary>
 /// Windows side of the link: asking for the helper's inbound firewall rule through
 /// the system's own elevation prompt, and opening the network settings page.
@@ -13,6 +16,34 @@ public static class LinkPlatform
 {
     private const int ErrorCancelled = 1223;
     private static readonly Guid NetworkListManagerClsid = new("DCB00C01-570F-4A9B-8D69-199FDBA5723B");
+    private const int NLM_ENUM_NETWORK_CONNECTED = 1;
+
+    /// <summary>
+    /// The profile of the connected networks through the Network List Manager. Public as soon as
+    /// one connected network is public, since a listener would be reachable there; Unknown when
+    /// nothing is connected or the manager cannot be asked.
+    /// </summary>
+    public static LinkNetworkProfile CurrentProfile()
+    {
+        var categories = new List<int>();
+        try
+        {
+            dynamic manager = Activator.CreateInstance(Type.GetTypeFromCLSID(NetworkListManagerClsid, throwOnError: true)!)!;
+            foreach (dynamic network in manager.GetNetworks(NLM_ENUM_NETWORK_CONNECTED))
+            {
+                categories.Add((int)network.GetCategory());
+            }
+        }
+        catch (System.Runtime.InteropServices.COMException)
+        {
+            return LinkNetworkProfile.Unknown;
+        }
+        // NLM_NETWORK_CATEGORY: 0 public, 1 private, 2 domain authenticated.
+        return categories.Contains(0) ? LinkNetworkProfile.Public
+            : categories.Contains(1) ? LinkNetworkProfile.Private
+            : categories.Contains(2) ? LinkNetworkProfile.Domain
+            : LinkNetworkProfile.Unknown;
+    }
 
     /// <summary>
     /// Asks Windows to add the helper's own inbound rule. Windows shows its standard

@@ -79,3 +79,73 @@ internal sealed class RecycleOnlySink : IFileOperationProgressSink
     public int PauseTimer() => ShellFileOperation.S_OK;
     public int ResumeTimer() => ShellFileOperation.S_OK;
 }
+
+/// <summary>IShellItem (ShObjIdl_core.h), methods in vtable order.</summary>
+[ComImport]
+[Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IShellItem
+{
+    [return: MarshalAs(UnmanagedType.Interface)]
+    object BindToHandler(nint pbc, in Guid bhid, in Guid riid);
+    IShellItem GetParent();
+    [return: MarshalAs(UnmanagedType.LPWStr)]
+    string GetDisplayName(uint sigdnName);
+    uint GetAttributes(uint sfgaoMask);
+    int Compare(IShellItem psi, uint hint);
+}
+
+/// <summary>IFileOperation (ShObjIdl_core.h), methods in vtable order.</summary>
+[ComImport]
+[Guid("947aab5f-0a5c-4c13-b4d6-4bf7836fc9f8")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IFileOperation
+{
+    uint Advise(IFileOperationProgressSink pfops);
+    void Unadvise(uint dwCookie);
+    void SetOperationFlags(uint dwOperationFlags);
+    void SetProgressMessage([MarshalAs(UnmanagedType.LPWStr)] string pszMessage);
+    void SetProgressDialog([MarshalAs(UnmanagedType.IUnknown)] object popd);
+    void SetProperties([MarshalAs(UnmanagedType.IUnknown)] object pproparray);
+    void SetOwnerWindow(nint hwndOwner);
+    void ApplyPropertiesToItem(IShellItem psiItem);
+    void ApplyPropertiesToItems([MarshalAs(UnmanagedType.IUnknown)] object punkItems);
+    void RenameItem(IShellItem psiItem, [MarshalAs(UnmanagedType.LPWStr)] string pszNewName, IFileOperationProgressSink? pfopsItem);
+    void RenameItems([MarshalAs(UnmanagedType.IUnknown)] object pUnkItems, [MarshalAs(UnmanagedType.LPWStr)] string pszNewName);
+    void MoveItem(IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName, IFileOperationProgressSink? pfopsItem);
+    void MoveItems([MarshalAs(UnmanagedType.IUnknown)] object punkItems, IShellItem psiDestinationFolder);
+    void CopyItem(IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszCopyName, IFileOperationProgressSink? pfopsItem);
+    void CopyItems([MarshalAs(UnmanagedType.IUnknown)] object punkItems, IShellItem psiDestinationFolder);
+    void DeleteItem(IShellItem psiItem, IFileOperationProgressSink? pfopsItem);
+    void DeleteItems([MarshalAs(UnmanagedType.IUnknown)] object punkItems);
+    void NewItem(IShellItem psiDestinationFolder, uint dwFileAttributes, [MarshalAs(UnmanagedType.LPWStr)] string pszName,
+        [MarshalAs(UnmanagedType.LPWStr)] string? pszTemplateName, IFileOperationProgressSink? pfopsItem);
+    void PerformOperations();
+    [return: MarshalAs(UnmanagedType.Bool)]
+    bool GetAnyOperationsAborted();
+}
+
+/// <summary>IFileOperationProgressSink (ShObjIdl_core.h), methods in vtable order; each returns its HRESULT.</summary>
+[ComImport]
+[Guid("04b0f1a7-9490-44bc-96e1-4296a31252e2")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IFileOperationProgressSink
+{
+    [PreserveSig] int StartOperations();
+    [PreserveSig] int FinishOperations(int hrResult);
+    [PreserveSig] int PreRenameItem(uint dwFlags, IShellItem psiItem, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName);
+    [PreserveSig] int PostRenameItem(uint dwFlags, IShellItem psiItem, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName, int hrRename, IShellItem? psiNewlyCreated);
+    [PreserveSig] int PreMoveItem(uint dwFlags, IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName);
+    [PreserveSig] int PostMoveItem(uint dwFlags, IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName, int hrMove, IShellItem? psiNewlyCreated);
+    [PreserveSig] int PreCopyItem(uint dwFlags, IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName);
+    [PreserveSig] int PostCopyItem(uint dwFlags, IShellItem psiItem, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName, int hrCopy, IShellItem? psiNewlyCreated);
+    [PreserveSig] int PreDeleteItem(uint dwFlags, IShellItem psiItem);
+    [PreserveSig] int PostDeleteItem(uint dwFlags, IShellItem psiItem, int hrDelete, IShellItem? psiNewlyCreated);
+    [PreserveSig] int PreNewItem(uint dwFlags, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName);
+    [PreserveSig] int PostNewItem(uint dwFlags, IShellItem psiDestinationFolder, [MarshalAs(UnmanagedType.LPWStr)] string? pszNewName,
+        [MarshalAs(UnmanagedType.LPWStr)] string? pszTemplateName, uint dwFileAttributes, int hrNew, IShellItem? psiNewItem);
+    [PreserveSig] int UpdateProgress(uint iWorkTotal, uint iWorkSoFar);
+    [PreserveSig] int ResetTimer();
+    [PreserveSig] int PauseTimer();
+    [PreserveSig] int ResumeTimer();
+}

@@ -5,7 +5,7 @@ using TalbeLio.Windows.Platform.Native;
 namespace TalbeLio.Windows.Platform.Performance;
 
 /// <summary>
-/// System counters (total CPU, disk latency) via PDH plus physical RAM in use.
+/// System counters (total CPU idle time, disk latency) via PDH plus physical RAM in use.
 /// Sampled on demand only.
 /// </summary>
 [SupportedOSPlatform("windows")]
@@ -18,7 +18,7 @@ public sealed class PerformanceSampler : IDisposable
     public PerformanceSampler()
     {
         Check(NativeMethods.PdhOpenQuery(null, nint.Zero, out _query), "PdhOpenQuery");
-        Check(NativeMethods.PdhAddEnglishCounter(_query, @"\Processor(_Total)\% Processor Time", nint.Zero, out _cpu), "cpu counter");
+        Check(NativeMethods.PdhAddEnglishCounter(_query, @"\Processor(_Total)\% Idle Time", nint.Zero, out _cpu), "cpu counter");
         Check(NativeMethods.PdhAddEnglishCounter(_query, @"\PhysicalDisk(_Total)\Avg. Disk sec/Transfer", nint.Zero, out _disk), "disk counter");
         // rate counters need a first collect before values are valid
         NativeMethods.PdhCollectQueryData(_query);

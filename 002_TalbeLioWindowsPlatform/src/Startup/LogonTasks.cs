@@ -1,5 +1,3 @@
-using TalbeLio.Core.Models.Startup;
-
 namespace TalbeLio.Windows.Platform.Startup;
 
 /// <summary>

@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 
 namespace TalbeLio.Core.Link;
 
-/// <summary>Options for <see cref="LinkHandshake.HandshakeAsync"/>.</summary>
+/// <summary>Options for <see cref="LinkHandshake.InitiateAsync"/> and <see cref="LinkHandshake.RespondAsync"/>.</summary>
 public sealed class HandshakeOptions
 {
     /// <summary>Pinned-fingerprint store (Trust On First Use). REQUIRED.</summary>

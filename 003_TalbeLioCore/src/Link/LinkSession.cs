@@ -7,7 +7,7 @@ namespace TalbeLio.Core.Link;
 /// </summary>
 public sealed class LinkSession : IDisposable
 {
-    /// <summary>"sender" or "receiver"</summary>
+    /// <summary>"initiator" (phone) or "responder" (PC)</summary>
     public string Role { get; }
     /// <summary>negotiated version</summary>
     public int Version { get; }
@@ -18,7 +18,7 @@ public sealed class LinkSession : IDisposable
     /// </summary>
     public SessionKeys Keys { get; }
     public SecureChannel Channel { get; }
-    /// <summary>authenticated (QR-checked for Sender; verified signature for Receiver)</summary>
+    /// <summary>authenticated (QR-checked by the initiator; signature and pin checked by the responder)</summary>
     public PeerInfo Peer { get; }
 
     /// <summary>

@@ -161,8 +161,8 @@ public static class IcuMessage
             return;
         }
         i += 1;
-        // A missing or null value counts as 0 for plural selection.
-        var number = args.TryGetValue(name, out var numberValue) && numberValue != null
+        // A missing or null value counts as 0 for plural selection; a select's value is never a number.
+        var number = kind is "plural" or "selectordinal" && args.TryGetValue(name, out var numberValue) && numberValue != null
             ? Convert.ToDouble(numberValue, CultureInfo.InvariantCulture)
             : 0;
         var exact = args.TryGetValue(name, out var selectValue)

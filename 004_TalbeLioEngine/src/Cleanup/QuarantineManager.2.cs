@@ -478,25 +478,28 @@ public sealed partial class QuarantineManager : IDisposable
       if (info.State is not (ItemState.Moved or ItemState.RestoreIntended)) continue;
 
       var (outcome, to, reason) = RestoreItem(op.OperationId, seq, info, flag);
-      var type = outcome is RestoreOutcome.Restored or RestoreOutcome.RestoredRenamed or RestoreOutcome.AlreadyRestored
-          ? JournalTypes.Restored : JournalTypes.RestoreSkipped;
+      var type = IsBack(outcome) ? JournalTypes.Restored : JournalTypes.RestoreSkipped;
       _journal.Append(new JournalRecord { Type = type, OperationId = op.OperationId, Timestamp = Now(), Seq = seq,
         RestoredTo = to, Reason = reason, Recovered = flag });
       info.State = type == JournalTypes.Restored ? ItemState.Restored : ItemState.RestoreSkipped;
       results.Add(new RestoreItemResult(seq, src, to, outcome, reason));
     }
 
-    var result = new RollbackResult(op.OperationId, results);
-    // An open (recovered) operation is closed here; a closed one only changes its status, so the
-    // purge clock keeps running from its original end.
+    // Rolled back once nothing is left in quarantine, a renamed restore included. An open
+    // (recovered) operation is closed here; a closed one only changes its status, so the purge
+    // clock keeps running from its original end.
+    var allBack = results.All(r => IsBack(r.Outcome));
     if (op.IsOpen)
       _journal.Append(new JournalRecord { Type = JournalTypes.OpEnd, OperationId = op.OperationId, Timestamp = Now(),
-        Status = result.Complete ? OperationStatus.RolledBack : OperationStatus.Partial });
-    else if (result.Complete && results.Count > 0)
+        Status = allBack ? OperationStatus.RolledBack : OperationStatus.Partial });
+    else if (allBack && results.Count > 0)
       _journal.Append(new JournalRecord { Type = JournalTypes.OpStatus, OperationId = op.OperationId, Timestamp = Now(),
         Status = OperationStatus.RolledBack });
-    return result;
+    return new RollbackResult(op.OperationId, results);
   }
+
+  private static bool IsBack(RestoreOutcome outcome)
+      => outcome is RestoreOutcome.Restored or RestoreOutcome.RestoredRenamed or RestoreOutcome.AlreadyRestored;
 
   private (RestoreOutcome outcome, string? to, string? reason) RestoreItem(string opId, int seq, ItemStateInfo info, bool? recovered)
   {
