@@ -35,8 +35,8 @@ public partial class App : Application
 
     protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {
-        // The scheduled scan runs headless: no services, notifications or window are set up, and
-        // the process exits with the scan's result code.
+        // The scheduled scan runs headless: no services, notifications or window are set up here,
+        // and the process exits with the scan's result code.
         if (Environment.GetCommandLineArgs().Contains("--scheduled-safe-scan"))
         {
             Environment.Exit(await ScheduleService.RunScheduledAsync());

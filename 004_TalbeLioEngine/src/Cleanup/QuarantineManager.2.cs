@@ -125,8 +125,8 @@ public sealed partial class QuarantineManager : IDisposable
       }
 
       // Status rules: no successes among attempted items is failed, all succeeded without
-      // cancellation is completed, anything else partial; an empty batch is completed, or partial
-      // if cancelled before the first item.
+      // cancellation is completed, anything else partial; a batch cancelled before its first item
+      // is partial.
       var succeeded = items.Count(i => i.Outcome == ItemOutcome.Quarantined);
       var status = succeeded == 0 && items.Count > 0 ? "failed"
                  : succeeded == items.Count && !cancelled ? "completed" : "partial";

@@ -2,8 +2,11 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using TalbeLio.Core.Localization;
+using TalbeLio.Core.Model;
 using TalbeLio.Core.Paths;
+using TalbeLio.Core.Perf;
 using TalbeLio.Core.Rules;
+using TalbeLio.Core.Space;
 
 namespace TalbeLio.Tests.App;
 
@@ -51,6 +54,12 @@ public class AppResourcesTests
                     problems.Add($"{Path.GetFileName(file)}: {call.Groups[1].Value} does not fit ({string.Join(", ", names)})");
             }
         }
+
+        // Families the App builds from Core's values (RiskBadge, Treemap, PerformanceViewModel).
+        var families = Enum.GetValues<Risk>().SelectMany(r => new[] { $"app.risk.{r.ToWire()}.label", $"app.risk.{r.ToWire()}.description" })
+            .Concat(FileTypes.All.Select(t => "winapp.diskmap.type." + t))
+            .Concat(MetricNames.All.Select(m => "app.performance.metric." + string.Concat(m.Split('-').Select((p, i) => i == 0 ? p : char.ToUpperInvariant(p[0]) + p[1..]))));
+        problems.AddRange(families.Where(k => Message(k) is null).Select(k => $"{k} missing"));
 
         Assert.Empty(problems);
     }
