@@ -173,7 +173,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
             _offer?.Revoke();
             // The offer is built under the lock so QrText, the timer callback and StopAsync never
             // see a revoked offer as current.
-            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, 3, _o.Time.GetUtcNow());
+            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, 3, _o.Time.GetUtcNow(), _o.OfferLifetime);
             qr = _offer.Qr;
             _expiry?.Dispose();
             // Pin this closure to ITS offer, not to `_offer`: the timer fires off-thread
