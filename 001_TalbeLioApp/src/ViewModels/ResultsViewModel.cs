@@ -1,10 +1,10 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using TalbeLio.App.Services;
 using TalbeLio.Core.Elevation;
 using TalbeLio.Core.Model;
 using TalbeLio.Engine.Cleanup;
+using TalbeLio.Windows.Platform.Shell;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml.Controls;
@@ -241,17 +241,7 @@ public sealed partial class ResultsViewModel : ObservableObject
 
     /// <summary>Reveals the receipt chain file in Explorer.</summary>
     [RelayCommand]
-    private void OpenReceipt()
-    {
-        try
-        {
-            // ArgumentList passes the path as one argument, so spaces need no quoting.
-            var psi = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
-            psi.ArgumentList.Add("/select," + _services.Receipts.ChainPath);
-            Process.Start(psi)?.Dispose();
-        }
-        catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception) { }
-    }
+    private void OpenReceipt() => ShellActions.ShowInExplorer(_services.Receipts.ChainPath);
 
     private bool CanUndo() => CanUndoLast && !IsCleaning;
 
