@@ -242,7 +242,7 @@ public static class LinkHandshake
             {
                 // Expiry is checked first, so a late attempt does not use up an allowed try.
                 if (offer.Expired) throw new LinkException("expired", "QR offer expired");
-                // An attempt is counted before the identity and proof checks. Every failed proof
+                // An attempt is counted before the proof is read and checked. Every failed proof
                 // therefore uses up one of maxAttempts, which defaults to 3.
                 if (!offer.TryAttempt()) throw new LinkException("auth-failed", "too many failed pairing attempts");
                 byte[] proof;

@@ -16,10 +16,10 @@ public sealed class VolumeAggregationOptions
     public int MaxEntries { get; init; } = 500;
 
     /// <summary>Privacy collapse («license-disk-usage-map-wire-contract»): when this returns <see langword="true"/> for an
-    /// effective relative path, that directory's files and subtree are folded INTO that exact directory's row — so only its
-    /// FULL byte total crosses the wire, never a child path NOR a child size (a child row could otherwise leak, e.g. a
-    /// username-bearing folder under C:\Users). A collapsed directory below the top level is itself reported in its
-    /// parent's row. Null = never collapse (the server-app admin view).
+    /// effective relative path, that directory's files and subtree are folded INTO one row — that exact directory's row at
+    /// the top level, its parent's row below it — so only a FULL byte total crosses the wire, never a child path NOR a
+    /// child size (a child row could otherwise leak, e.g. a username-bearing folder under C:\Users). Null = never
+    /// collapse (the server-app admin view).
     /// </summary>
     public Func<string, bool>? CollapseChildren { get; init; }
 

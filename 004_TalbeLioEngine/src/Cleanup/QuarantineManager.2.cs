@@ -50,12 +50,6 @@ public sealed partial class QuarantineManager : IDisposable
   /// </summary>
   public OperationResult Quarantine(IReadOnlyList<QuarantineRequest> requests, CancellationToken ct = default)
   {
-    // nothing to move: no operation is journalled
-    if (requests.Count == 0)
-    {
-      var at = _o.Time.GetUtcNow();
-      return new OperationResult(string.Empty, "completed", [], 0) { StartedAt = at, FinishedAt = at };
-    }
     lock (_gate)
     {
       // The clock is read once here so the operation id and StartedAt agree; the id is a UTC
@@ -125,8 +119,8 @@ public sealed partial class QuarantineManager : IDisposable
       }
 
       // Status rules: no successes among attempted items is failed, all succeeded without
-      // cancellation is completed, anything else partial; a batch cancelled before its first item
-      // is partial.
+      // cancellation is completed, anything else partial; an empty batch is completed, or partial
+      // if cancelled before the first item.
       var succeeded = items.Count(i => i.Outcome == ItemOutcome.Quarantined);
       var status = succeeded == 0 && items.Count > 0 ? "failed"
                  : succeeded == items.Count && !cancelled ? "completed" : "partial";

@@ -89,9 +89,6 @@ public sealed class ElevatedCleanupExecutor
             staged.Add(new QuarantineRequest(match.Target.Root.Value, finding, UserConfirmed: true, UserMediaItemConfirmed: false));
         }
 
-        // Nothing passed: no operation is started, every item is already answered.
-        if (staged.Count == 0)
-            return HelperResponse.Success(request.Seq) with { Status = "failed", Items = results };
         var op = _quarantine.Quarantine(staged, ct);
         // Skipped items come first, followed by the quarantine outcomes for the staged items.
         var all = results

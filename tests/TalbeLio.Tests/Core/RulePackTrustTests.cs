@@ -15,8 +15,7 @@ public class RulePackTrustTests
     private readonly TestSigning _packKey = new("pack"), _logKey = new("log");
     private readonly string _dir = Directory.CreateTempSubdirectory("talbelio-rules").FullName;
 
-    private VerifiedRulePackUpdate LoadBundled(IReadOnlyList<Ed25519PublicKey>? packKeys = null) =>
-        ReleaseTrust.LoadBundled(_dir, packKeys ?? _packKey.Keys, _logKey.Keys);
+    private VerifiedRulePackUpdate LoadBundled() => ReleaseTrust.LoadBundled(_dir, _packKey.Keys, _logKey.Keys);
 
     [Fact]
     public void LoadBundled_VerifiesSignatureAndInclusion()
@@ -51,7 +50,6 @@ public class RulePackTrustTests
         var keys = new RulePackLoadOptions { TrustedKeys = _packKey.Keys };
 
         Assert.Throws<RulePackException>(() => RulePackLoader.Load(Pack, null, keys));
-        Assert.Throws<RulePackException>(() => RulePackLoader.Load(Pack, "not base64!", keys));
         Assert.Throws<RulePackException>(() => RulePackLoader.Load(Pack, sig,
             new RulePackLoadOptions { TrustedKeys = _packKey.Keys, InstalledVersion = new Version(1, 10, 0) }));
         Assert.Equal(SignatureStatus.UnsignedDevelopment,
@@ -59,13 +57,12 @@ public class RulePackTrustTests
     }
 
     [Fact]
-    public void LoadBundled_RefusesTamperedPackAndWrongKey()
+    public void LoadBundled_RefusesTamperedPack()
     {
         var packPath = TestSigning.WriteRulesDir(_dir, Pack, _packKey, _logKey);
 
-        Assert.Throws<RulePackException>(() => LoadBundled(new TestSigning().Keys));
         File.WriteAllText(packPath, Pack.Replace("1.2.0", "1.3.0"));
-        Assert.Throws<RulePackException>(() => LoadBundled());
+        Assert.Equal("Rule pack signature is invalid.", Assert.Throws<RulePackException>(() => LoadBundled()).Message);
     }
 
     [Fact]

@@ -113,11 +113,10 @@ public sealed class QuarantineTests : EngineTemp
     }
 
     [Fact]
-    public void ProcessRefusesWhatTheRequestDoesNotAllowAndAnEmptyBatchLeavesNoOperation()
+    public void ProcessRefusesWhatTheRequestDoesNotAllow()
     {
         string P(string name) => Write("cache/" + name);
         using var q = Manager();
-        Assert.Equal(string.Empty, q.Quarantine([]).OperationId);
 
         var op = q.Quarantine(
         [
