@@ -53,8 +53,10 @@ public sealed partial class ResultsViewModel : ObservableObject
 
     private IEnumerable<RuleItemViewModel> Rules => Groups.SelectMany(g => g);
 
-    /// <summary>One group per risk in Safe, Review, Caution, Info order; empty groups are left out.</summary>
-    private void Rebuild()
+    /// <summary>One group per risk in Safe, Review, Caution, Info order; empty groups are left out.
+    /// After a clean the page is not emptied, so its result, receipt and undo stay in view even when
+    /// the clean took the last group.</summary>
+    private void Rebuild(bool afterClean = false)
     {
         Groups.Clear();
         var rules = _services.LastFindings
@@ -72,7 +74,7 @@ public sealed partial class ResultsViewModel : ObservableObject
             }
             Groups.Add(new RiskGroup(risk, items));
         }
-        IsEmpty = Groups.Count == 0;
+        IsEmpty = Groups.Count == 0 && !afterClean;
         UpdateSelection();
     }
 
@@ -186,7 +188,7 @@ public sealed partial class ResultsViewModel : ObservableObject
             }
 
             _services.Forget(moved);
-            Rebuild();
+            Rebuild(afterClean: true);
             ShowReceipt();
             CanUndoLast = _lastOperationId is not null;
             SetResult(string.Join(" ", notes), warning ? InfoBarSeverity.Warning : InfoBarSeverity.Success);

@@ -18,11 +18,16 @@ public sealed class WingetClient
 
     public static bool IsAvailable => File.Exists(ExePath);
 
-    /// <summary>The upgrades winget offers, pinned packages marked.</summary>
+    /// <summary>The upgrades winget offers, pinned packages marked; throws <see cref="InvalidOperationException"/> when the list run fails.</summary>
     public async Task<IReadOnlyList<WingetUpgrade>> ListUpgradesAsync(CancellationToken ct)
     {
         var pins = await RunAsync(WingetCommands.ListPins(), null, ct).ConfigureAwait(false);
         var upgrades = await RunAsync(WingetCommands.ListUpgrades(), null, ct).ConfigureAwait(false);
+        // A failed run prints no table; it must not read as "no updates".
+        if (upgrades.Explanation == "failed")
+        {
+            throw new InvalidOperationException($"winget upgrade list failed with exit code 0x{upgrades.ExitCode:X8}.");
+        }
         return WingetOutputParser.ParseUpgrades(upgrades.Output, pinnedIds: WingetOutputParser.ParsePinnedIds(pins.Output));
     }
 

@@ -25,9 +25,10 @@ public static class PerfVerdictCalculator
         double[] a = after.Where(double.IsFinite).ToArray();
         int n = Math.Min(b.Length, a.Length);
 
+        // A side with samples still reports its median, so a baseline shows before any after run.
         if (b.Length == 0 || a.Length == 0)
-            return new PerfEvaluation(metric, "not-measured", null, null, n,
-                "missing samples", null, null);
+            return new PerfEvaluation(metric, "not-measured", b.Length == 0 ? null : Median(b),
+                a.Length == 0 ? null : Median(a), n, "missing samples", null, null);
 
         double mb = Median(b), ma = Median(a);
         if (b.Length < minSamples || a.Length < minSamples)

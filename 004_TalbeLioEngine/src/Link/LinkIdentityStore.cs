@@ -23,6 +23,9 @@ public sealed class LinkIdentityStore
         return DeviceIdentity.Create(Environment.MachineName, seed);
     }
 
-    /// <summary>Drops the seed; the next <see cref="LoadOrCreate"/> makes a new identity.</summary>
-    public void Reset() => File.Delete(_seedPath);
+    /// <summary>Drops the seed where there is one; the next <see cref="LoadOrCreate"/> makes a new identity.</summary>
+    public void Reset()
+    {
+        if (File.Exists(_seedPath)) File.Delete(_seedPath);
+    }
 }

@@ -118,6 +118,13 @@ public class PerfVerdictTests
         Assert.Equal(Verdicts.Regressed, PerfVerdictCalculator.Evaluate(MetricNames.BootMs, low, high).Verdict);
         Assert.Equal(Verdicts.Inconclusive, PerfVerdictCalculator.Evaluate(MetricNames.BootMs, low[..2], high[..2]).Verdict);
     }
+
+    [Fact]
+    public void A_baseline_without_an_after_side_keeps_its_median()
+    {
+        var e = PerfVerdictCalculator.Evaluate(MetricNames.BootMs, [50, 52, 51], []);
+        Assert.Equal((Verdicts.NotMeasured, (double?)51.0, (double?)null), (e.Verdict, e.BeforeMedian, e.AfterMedian));
+    }
 }
 
 public class IcuMessageTests

@@ -36,10 +36,19 @@ public class LinkPairingTests : EngineTemp
 
         var pins = new LinkPinStore(At("state"));
         var finals = Channel.CreateUnbounded<LinkHostStatus>();
+        var offers = Channel.CreateUnbounded<string>();
+        string? qrWhileExchanging = null;
+        // The inventory is ready well after the phone's idle limit: the host's keepalives hold the link.
+        var idle = new HandshakeOptions { Pins = new MemoryPinStore(), IdleTimeout = TimeSpan.FromSeconds(1) };
         await using var host = new LinkResponderHost(new LinkIdentityStore(At("state")).LoadOrCreate(), pins,
-            _ => Task.FromResult(pcInv), new LinkHostOptions { Port = 0 });
-        host.StatusChanged += (_, s) => { if (s.State is LinkHostState.Completed or LinkHostState.Failed) finals.Writer.TryWrite(s); };
+            async _ => { await Task.Delay(2500); return pcInv; }, new LinkHostOptions { Port = 0, Handshake = idle });
+        host.StatusChanged += (_, s) =>
+        {
+            if (s.State == LinkHostState.Exchanging) qrWhileExchanging = host.QrText;
+            if (s.State is LinkHostState.Completed or LinkHostState.Failed) finals.Writer.TryWrite(s);
+        };
         var qr = await host.StartAsync([IPAddress.Loopback]);
+        host.OfferChanged += (_, q) => offers.Writer.TryWrite(q);
 
         async Task<Stream> Dial()
         {
@@ -49,7 +58,7 @@ public class LinkPairingTests : EngineTemp
         }
 
         var phone = DeviceIdentity.Create("Phone");
-        var session = await LinkHandshake.InitiateAsync(await Dial(), qr, phone).WaitAsync(Wait);
+        var session = await LinkHandshake.InitiateAsync(await Dial(), qr, phone, idle).WaitAsync(Wait);
         var result = await LinkDedupe.RunAsync(session, phoneInv, "phone").WaitAsync(Wait);
         Assert.Equal(new[] { x, y }, result.MatchedLocalIds);
         var done = await finals.Reader.ReadAsync().AsTask().WaitAsync(Wait);
@@ -58,8 +67,9 @@ public class LinkPairingTests : EngineTemp
         Assert.Equal((2, 4, photo.Length + video.Length), (done.Summary.VerifiedMatches, done.Summary.InventoryFiles, (int)done.Summary.MatchedBytes));
         Assert.Equal("Phone", Assert.Single(pins.Devices).Name);
 
-        // The used QR was rotated away: replaying it meets another ephemeral key.
-        Assert.NotEqual(qr, host.QrText);
+        // The used QR was rotated away once its exchange ended: replaying it meets another ephemeral key.
+        Assert.Equal(qr, qrWhileExchanging);
+        Assert.NotEqual(qr, await offers.Reader.ReadAsync().AsTask().WaitAsync(Wait));
         Assert.Equal("ephemeral-mismatch", (await Refused(LinkHandshake.InitiateAsync(await Dial(), qr, phone))).Code);
         Assert.Equal("closed", (await finals.Reader.ReadAsync().AsTask().WaitAsync(Wait)).ErrorCode);
 
