@@ -87,13 +87,14 @@ public static class CanonicalJson
         switch (e.ValueKind)
         {
             case JsonValueKind.Object:
-                var members = new List<JsonProperty>();
+                var members = new List<(string Name, JsonElement Value)>();
                 var seen = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var p in e.EnumerateObject())
                 {
                     // JsonDocument keeps every duplicate member, so they are caught here.
-                    if (!seen.Add(ReadName(p))) throw new CanonicalJsonException("duplicate-key", $"duplicate key \"{p.Name}\"");
-                    members.Add(p);
+                    var name = ReadName(p);
+                    if (!seen.Add(name)) throw new CanonicalJsonException("duplicate-key", $"duplicate key \"{name}\"");
+                    members.Add((name, p.Value));
                 }
                 members.Sort((x, y) => string.CompareOrdinal(x.Name, y.Name));
                 sb.Append('{');

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
+using TalbeLio.Core.Link;
 
 namespace TalbeLio.Core.Json;
 
@@ -10,9 +10,9 @@ namespace TalbeLio.Core.Json;
 /// </summary>
 public sealed class Ed25519PublicKey
 {
-    private readonly Ed25519PublicKeyParameters _key;
+    private readonly byte[] _key;
 
-    private Ed25519PublicKey(Ed25519PublicKeyParameters key, string keyId) { _key = key; KeyId = keyId; }
+    private Ed25519PublicKey(byte[] key, string keyId) { _key = key; KeyId = keyId; }
 
     public string KeyId { get; }
 
@@ -27,7 +27,7 @@ public sealed class Ed25519PublicKey
             var der = Convert.FromBase64String(spkiPem[fields.Base64Data].ToString());
             if (PublicKeyFactory.CreateKey(der) is not Ed25519PublicKeyParameters key)
                 throw new FormatException("PEM is not an Ed25519 public key");
-            return new Ed25519PublicKey(key, keyId);
+            return new Ed25519PublicKey(key.GetEncoded(), keyId);
         }
         catch (Exception e) when (e is not FormatException and (ArgumentException or IOException or InvalidCastException or InvalidOperationException or SecurityUtilityException))
         {
@@ -36,14 +36,7 @@ public sealed class Ed25519PublicKey
     }
 
     /// <summary>Verify a 64-byte signature over <paramref name="message"/>; any other length is false.</summary>
-    public bool Verify(byte[] message, byte[] signature64)
-    {
-        if (signature64.Length != 64) return false;
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, _key);
-        verifier.BlockUpdate(message, 0, message.Length);
-        return verifier.VerifySignature(signature64);
-    }
+    public bool Verify(byte[] message, byte[] signature64) => LinkCrypto.Ed25519Verify(_key, message, signature64);
 
     /// <summary>As <see cref="Verify"/>, with the signature in base64; bad base64 is false.</summary>
     public bool VerifyBase64(byte[] message, string signatureBase64)
