@@ -486,7 +486,7 @@ public sealed partial class QuarantineManager : IDisposable
     if (op.IsOpen)
       _journal.Append(new JournalRecord { Type = JournalTypes.OpEnd, OperationId = op.OperationId, Timestamp = Now(),
         Status = allBack ? OperationStatus.RolledBack : OperationStatus.Partial });
-    else if (allBack && results.Count > 0)
+    else if (allBack && results.Count > 0 && op.Status != OperationStatus.RolledBack)
       _journal.Append(new JournalRecord { Type = JournalTypes.OpStatus, OperationId = op.OperationId, Timestamp = Now(),
         Status = OperationStatus.RolledBack });
     return new RollbackResult(op.OperationId, results);
@@ -556,6 +556,8 @@ public sealed partial class QuarantineManager : IDisposable
     }
     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
     {
+      // A copy cut short is removed; the payload stays in quarantine.
+      TryDelete(target);
       return MoveOutcome.Failed;
     }
   }
