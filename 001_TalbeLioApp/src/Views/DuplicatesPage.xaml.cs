@@ -1,7 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using TalbeLio.App.ViewModels;
+using TalbeLio.Windows.Platform.Shell;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -45,21 +45,6 @@ public sealed partial class DuplicatesPage : Page
             return;
         }
 
-        try
-        {
-            // The path goes through ArgumentList as one argument, so paths with spaces need no
-            // manual quoting.
-            ProcessStartInfo info = new("explorer.exe")
-            {
-                UseShellExecute = false,
-                ArgumentList = { "/select," + path }
-            };
-            // Explorer is started only to reveal the file; the process handle is disposed at once
-            // and its exit is never awaited.
-            Process.Start(info)?.Dispose();
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
-        {
-        }
+        ShellActions.ShowInExplorer(path);
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
 using TalbeLio.Engine.Link;
+using TalbeLio.Windows.Platform.Shell;
 
 namespace TalbeLio.Windows.Platform.Link;
 
@@ -82,15 +83,5 @@ public static class LinkPlatform
     }
 
     /// <summary>Opens the Windows network status settings page.</summary>
-    public static void OpenNetworkSettings()
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo("ms-settings:network-status") { UseShellExecute = true })?.Dispose();
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
-            // No settings handler registered, or the handler refused. Nothing to recover here.
-        }
-    }
+    public static void OpenNetworkSettings() => ShellActions.Open("ms-settings:network-status");
 }

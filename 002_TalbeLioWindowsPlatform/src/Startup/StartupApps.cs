@@ -58,12 +58,12 @@ public static class StartupApps
         _ => throw new ArgumentOutOfRangeException(nameof(source)),
     };
 
-    private static bool IsApproved(StartupSource source, string name)
+    /// <summary>The source's StartupApproved key, opened once for all its entries; null when absent.</summary>
+    private static RegistryKey? OpenApproved(StartupSource source)
     {
         var (hive, subKey) = Approval(source);
         using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-        using var key = root.OpenSubKey(StartupApproved.KeyPath + "\\" + subKey);
-        return StartupApproved.IsEnabled(key?.GetValue(name) as byte[]);
+        return root.OpenSubKey(StartupApproved.KeyPath + "\\" + subKey);
     }
 
     private static void ReadRun(RegistryKey hive, StartupSource source, List<StartupEntry> into)
@@ -73,13 +73,14 @@ public static class StartupApps
         {
             return;
         }
+        using var approved = OpenApproved(source);
         foreach (var name in run.GetValueNames())
         {
             if (name.Length == 0)
             {
                 continue; // the key's default value is no entry
             }
-            into.Add(new StartupEntry(name, run.GetValue(name)?.ToString(), source, IsApproved(source, name),
+            into.Add(new StartupEntry(name, run.GetValue(name)?.ToString(), source, StartupApproved.IsEnabled(approved?.GetValue(name) as byte[]),
                 isRunningAsAdmin: source != StartupSource.RunUser, subtitle: null));
         }
     }
@@ -91,6 +92,7 @@ public static class StartupApps
         {
             return;
         }
+        using var approved = OpenApproved(source);
         foreach (var file in Directory.EnumerateFiles(path))
         {
             var name = Path.GetFileName(file);
@@ -98,7 +100,7 @@ public static class StartupApps
             {
                 continue; // the folder's own view settings
             }
-            into.Add(new StartupEntry(name, file, source, IsApproved(source, name),
+            into.Add(new StartupEntry(name, file, source, StartupApproved.IsEnabled(approved?.GetValue(name) as byte[]),
                 isRunningAsAdmin: source == StartupSource.FolderCommon, subtitle: null));
         }
     }
