@@ -39,7 +39,7 @@ public sealed partial class PrivacyItemViewModel : ObservableObject
     public string Size { get; }
     public string RiskWire => Item.Risk.ToWire();
     public bool IsActionable { get; }
-    public string AutomationName => $"{Title}, {L.Get("app.risk." + RiskWire + ".label")}, {Size}";
+    public string AutomationName => $"{Title}, {HomeViewModel.RiskLabel(Item.Risk)}, {Size}";
     [ObservableProperty] private bool _isSelected;
 }
 
@@ -98,9 +98,12 @@ public sealed partial class BrowserPrivacyViewModel : ObservableObject
             {
                 var fs = new PhysicalFileSystem();
                 var probe = new DefaultProcessProbe();
-                return BrowserPrivacy.DetectProfiles(fs, tokens)
-                    .Select(p => (Profile: p, Items: BrowserPrivacy.Measure(fs, p),
-                        Running: probe.AnyRunning([p.Browser.ProcessName])))
+                var profiles = BrowserPrivacy.DetectProfiles(fs, tokens);
+                // One process check per browser, shared by all of its profiles.
+                var running = profiles.Select(p => p.Browser.ProcessName).Distinct()
+                    .ToDictionary(name => name, name => probe.AnyRunning([name]));
+                return profiles
+                    .Select(p => (Profile: p, Items: BrowserPrivacy.Measure(fs, p), Running: running[p.Browser.ProcessName]))
                     .ToList();
             });
             Profiles.Clear();
