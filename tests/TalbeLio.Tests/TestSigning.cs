@@ -23,16 +23,13 @@ internal sealed class TestSigning
         _private = new Ed25519PrivateKeyParameters(new SecureRandom());
         var pub = _private.GeneratePublicKey();
         PublicKeyRaw = pub.GetEncoded();
-        PublicKeyPem = PemEncoding.WriteString("PUBLIC KEY",
+        var pem = PemEncoding.WriteString("PUBLIC KEY",
             SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pub).GetEncoded());
-        PublicKey = Ed25519PublicKey.FromPem(PublicKeyPem, keyId);
+        Keys = [Ed25519PublicKey.FromPem(pem, keyId)];
     }
 
-    public byte[] Seed => _private.GetEncoded();
     public byte[] PublicKeyRaw { get; }
-    public string PublicKeyPem { get; }
-    public Ed25519PublicKey PublicKey { get; }
-    public IReadOnlyList<Ed25519PublicKey> Keys => [PublicKey];
+    public IReadOnlyList<Ed25519PublicKey> Keys { get; }
 
     public byte[] Sign(byte[] message)
     {
