@@ -39,9 +39,9 @@ public class LinkPairingTests : EngineTemp
         var offers = Channel.CreateUnbounded<string>();
         string? qrWhileExchanging = null;
         // The inventory is ready well after the phone's idle limit: the host's keepalives hold the link.
-        var idle = new HandshakeOptions { Pins = new MemoryPinStore(), IdleTimeout = TimeSpan.FromSeconds(1) };
+        var idle = new HandshakeOptions { Pins = new MemoryPinStore(), IdleTimeout = TimeSpan.FromSeconds(3) };
         await using var host = new LinkResponderHost(new LinkIdentityStore(At("state")).LoadOrCreate(), pins,
-            async _ => { await Task.Delay(2500); return pcInv; }, new LinkHostOptions { Port = 0, Handshake = idle });
+            async _ => { await Task.Delay(4000); return pcInv; }, new LinkHostOptions { Port = 0, Handshake = idle });
         host.StatusChanged += (_, s) =>
         {
             if (s.State == LinkHostState.Exchanging) qrWhileExchanging = host.QrText;
