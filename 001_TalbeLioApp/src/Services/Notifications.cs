@@ -20,12 +20,13 @@ public static class Notifications
         // Registration happens once per process; a failed attempt leaves the flag clear so a later
         // call retries.
         if (_registered) return;
+        global::Windows.Foundation.TypedEventHandler<AppNotificationManager, AppNotificationActivatedEventArgs>? handler = null;
         try
         {
             // The handler is attached before Register so an invocation arriving right after
             // registration is not missed.
             if (onInvoked != null)
-                AppNotificationManager.Default.NotificationInvoked += (_, e) =>
+                AppNotificationManager.Default.NotificationInvoked += handler = (_, e) =>
                 {
                     // Notifications without the action argument are ignored.
                     if (e.Arguments.TryGetValue(ActionKey, out var action)) onInvoked(action);
@@ -37,6 +38,8 @@ public static class Notifications
                                      or InvalidOperationException
                                      or UnauthorizedAccessException)
         {
+            // The retry attaches its own handler, so this attempt's one is removed.
+            if (handler != null) AppNotificationManager.Default.NotificationInvoked -= handler;
             TestHooks.Event("notification-register-failed", e.Message);
         }
     }

@@ -120,6 +120,14 @@ public sealed partial class LinkViewModel : ObservableObject
 
         RestartInventory();
 
+        // A host still listening from an earlier start is disposed first, so its listener and
+        // handlers do not outlive it.
+        if (_host is { } previous)
+        {
+            _host = null;
+            await previous.DisposeAsync();
+        }
+
         // The host awaits the inventory field, not this task, so after RestartInventory replaces
         // the field the host waits for the newest build.
         _host = new(_identity, _services.LinkPins,
