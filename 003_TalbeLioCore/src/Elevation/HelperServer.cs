@@ -138,8 +138,11 @@ public sealed class HelperServer
             var (response, exit) = await HandleFrameAsync(frame, session.Token).ConfigureAwait(false);
             // A reply that cannot be written ends the session even after a successful operation.
             if (!await TryRespond(stream, response).ConfigureAwait(false)) return HelperExitReason.ClientDisconnected;
-            // Shutdown ends the loop only after its success reply has been written.
-            if (exit is { } reason) return reason;
+            // Shutdown ends the loop only after its success reply has been written. An operation cut
+            // short by the lifetime bound rather than by the host ends as LifetimeExceeded.
+            if (exit is { } reason)
+                return reason == HelperExitReason.Cancelled && !ct.IsCancellationRequested && lifetime.IsCancellationRequested
+                    ? HelperExitReason.LifetimeExceeded : reason;
         }
     }
 

@@ -161,8 +161,11 @@ public static partial class PathNormalizer
         result = default!;
 
         // NFC before normalization: NTFS does not normalize, so NFD input can name a file the user's
-        // allow-list spelled NFC. FormC first closes that disagreement.
-        var text = raw.Normalize(NormalizationForm.FormC).Replace('/', '\\');
+        // allow-list spelled NFC. FormC first closes that disagreement. A lone surrogate has no
+        // normal form, so such a path is refused.
+        string text;
+        try { text = raw.Normalize(NormalizationForm.FormC).Replace('/', '\\'); }
+        catch (ArgumentException) { reason = "invalid-unicode"; return false; }
 
         // Device namespaces.
         if (text.StartsWith(@"\\?\", StringComparison.Ordinal) ||
@@ -240,7 +243,9 @@ public static partial class PathNormalizer
     {
         result = default!;
 
-        var text = raw.Normalize(NormalizationForm.FormC);
+        string text;
+        try { text = raw.Normalize(NormalizationForm.FormC); }
+        catch (ArgumentException) { reason = "invalid-unicode"; return false; } // a lone surrogate has no normal form
         // The POSIX grammar takes no options: UNC and wildcard settings do not apply.
         if (!text.StartsWith('/')) { reason = "not-absolute"; return false; }
 

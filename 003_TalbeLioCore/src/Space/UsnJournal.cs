@@ -17,9 +17,10 @@ public readonly record struct UsnEntry(ulong FileReference, ulong ParentReferenc
     /// </summary>
     public const uint AttributeReparsePoint = 0x0400;
     /// <summary>
-    /// Placeholders are detected by any bit of this mask being set.
+    /// Placeholders are detected by any bit of this mask being set. PINNED (0x0008_0000) is not in
+    /// it: a file kept on the device is fully downloaded.
     /// </summary>
-    public const uint CloudMask = 0x005C_1000;
+    public const uint CloudMask = 0x0054_1000;
 
     public bool IsDirectory => (Attributes & AttributeDirectory) != 0;
     public bool IsCloudPlaceholder => (Attributes & CloudMask) != 0;

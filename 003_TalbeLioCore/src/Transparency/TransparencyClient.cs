@@ -313,9 +313,9 @@ public static partial class TransparencyClient
         IReadOnlyList<Ed25519PublicKey> trustedLogKeys, DateTimeOffset? now = null,
         TimeSpan? maxSthAge = null)
     {
-        JsonDocument pack, bundle;
+        JsonDocument? pack = null, bundle;
         try { pack = JsonDocument.Parse(packJson); bundle = JsonDocument.Parse(bundleJson); }
-        catch (JsonException e) { throw new TransparencyException("schema-invalid", e.Message); }
+        catch (JsonException e) { pack?.Dispose(); throw new TransparencyException("schema-invalid", e.Message); }
         // Both documents must outlive the call, because the JsonElements point into them.
         using (pack)
         using (bundle)

@@ -54,6 +54,8 @@ public class RuleMatchingTests
         Assert.False(g.Check(@"C:\Root", @"C:\Root\a.txt:stream").Allowed);
         Assert.False(g.Check(@"C:\Root", @"\\server\share\a").Allowed);
         Assert.False(PathNormalizer.TryNormalize(@"C:\Root\CON", PathPlatform.Windows, out _, out _));
+        Assert.False(PathNormalizer.TryNormalize("C:\\Root\\a\uD800.tmp", PathPlatform.Windows, out _, out _));
+        Assert.False(PathNormalizer.TryNormalize("/root/a\uDC00.tmp", PathPlatform.Posix, out _, out _));
     }
 }
 
@@ -169,6 +171,10 @@ public class VolumeAggregationTests
         Assert.Equal(110, agg.Directories.Single(d => d.Path == "Users").Bytes);
         Assert.Equal(7, agg.Directories.Single(d => d.Path == @"Users\Public").Bytes);
         Assert.Equal(110, agg.TotalBytes);
+
+        // a synced file kept on the device (pinned) takes real space; only placeholders do not
+        var pinned = VolumeSizeAggregator.Aggregate([Dir(10, 5, "Users"), new(new UsnEntry(30, 10, 0x0008_0000, "kept"), 5)], new());
+        Assert.Equal(5, pinned.TotalBytes);
     }
 }
 
