@@ -60,8 +60,10 @@ public static partial class LeftoverMatcher
     {
         var sb = new StringBuilder(s.Length);
         // FormKC folds full-width and compatibility characters, so "Ｎｏｔｅｐａｄ" compacts to
-        // "notepad".
-        string normalized = s.Normalize(NormalizationForm.FormKC);
+        // "notepad". A name with a lone surrogate has no normal form and is compacted as it is.
+        string normalized;
+        try { normalized = s.Normalize(NormalizationForm.FormKC); }
+        catch (ArgumentException) { normalized = s; }
         for (int i = 0; i < normalized.Length; i++)
         {
             char c = normalized[i];
@@ -156,7 +158,9 @@ public static partial class LeftoverMatcher
                 if (norm.Length < 3 || otherKeys.Contains(norm)) continue;
 
                 string subPath = Join(dir, sub);
-                if (keys.Contains(norm) && !NeverOffered.Contains(norm))
+                // A folder named after the publisher that another installed app shares is a
+                // vendor folder, checked below, even when the removed app bears the same name.
+                if (keys.Contains(norm) && !NeverOffered.Contains(norm) && !(norm == removedPub && otherPubs.Contains(removedPub)))
                 {
                     found.Add(new LeftoverCandidate(subPath, baseName, sub, LeftoverConfidence.High));
                     continue;

@@ -1,5 +1,3 @@
-using TalbeLio.Core.Space;
-
 namespace TalbeLio.Engine.IO;
 
 /// <summary>One directory entry as the filesystem reported it; links are never resolved.</summary>
@@ -15,5 +13,5 @@ public sealed record FsEntry(
     /// <summary>
     /// Offline or Cloud Files placeholder (OFFLINE|RECALL_ON_OPEN|PINNED|UNPINNED|RECALL_ON_DATA_ACCESS).
     /// </summary>
-    public bool IsCloudPlaceholder => ((uint)Attributes & UsnEntry.CloudMask) != 0;
+    public bool IsCloudPlaceholder => ((uint)Attributes & 0x005C_1000) != 0;
 }

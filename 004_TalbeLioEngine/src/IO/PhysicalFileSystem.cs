@@ -262,10 +262,12 @@ public sealed class PhysicalFileSystem : IFileSystem
 
             // Linux: longest-prefix type-blind mount match.
             var full = Path.GetFullPath(path);
-            // The longest mount name that prefixes the path is the most specific mount containing
-            // it. For example, with "/" and "/home/" mounted, "/home/x" picks "/home/".
+            // The longest mount name that prefixes the path up to a separator is the most specific
+            // mount containing it. For example, with "/" and "/home" mounted, "/home/x" picks
+            // "/home" and "/homework" picks "/".
             return DriveInfo.GetDrives()
-                .Where(d => full.StartsWith(d.Name, StringComparison.Ordinal))
+                .Where(d => full.StartsWith(d.Name, StringComparison.Ordinal)
+                    && (full.Length == d.Name.Length || d.Name.EndsWith('/') || full[d.Name.Length] == '/'))
                 .OrderByDescending(d => d.Name.Length)
                 .FirstOrDefault()?.AvailableFreeSpace;
         }
@@ -303,6 +305,14 @@ public sealed class PhysicalFileSystem : IFileSystem
         if (expected is { } before && GetIdentity(source, out _) is { } actual && actual != before)
         {
             return MoveOutcome.SourceChanged;
+        }
+
+        // A copy onto another filesystem gets a new identity, so the check below would always undo
+        // it: as on Windows, that move is left to the caller's copy path.
+        if (expected is not null && GetIdentity(source, out _)?.VolumeId is { } from
+            && GetIdentity(Path.GetDirectoryName(destination)!, out _)?.VolumeId is { } to && from != to)
+        {
+            return MoveOutcome.CrossVolume;
         }
 
         // This pre-check and the move are not atomic. overwrite:false still prevents clobbering if

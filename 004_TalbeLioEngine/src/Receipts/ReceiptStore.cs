@@ -51,8 +51,8 @@ public sealed class ReceiptStore
             {
                 return list;
             }
-            // Blank lines are skipped; the first unparseable line ends the read, so any receipts
-            // after it are not returned.
+            // Blank and unparseable lines are skipped, so receipts written after a damaged line are
+            // still returned.
             foreach (var line in File.ReadLines(ChainPath, System.Text.Encoding.UTF8))
             {
                 if (string.IsNullOrWhiteSpace(line))
@@ -65,7 +65,7 @@ public sealed class ReceiptStore
                 }
                 catch (ReceiptException)
                 {
-                    break; // trailing garbage is ignored on read
+                    continue; // a damaged line is ignored on read
                 }
             }
             return list;
@@ -91,13 +91,17 @@ public sealed class ReceiptStore
                 DeviceSecret = needsItemSecret ? ItemSecret() : null,
                 Now = now,
             });
-            // Directory is created before opening the file, since Append mode needs an existing
+            // Directory is created before opening the file, since opening it needs an existing
             // folder.
             LocalSecretFile.CreatePrivateDirectory(Directory);
-            using FileStream stream = new(ChainPath, FileMode.Append, FileAccess.Write, FileShare.Read);
+            using FileStream stream = new(ChainPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            // The last byte is read, which leaves the stream at the end; a last line cut short by a
+            // crash is ended first, so the receipt starts a line of its own.
+            stream.Seek(Math.Max(0, stream.Length - 1), SeekOrigin.Begin);
+            bool torn = stream.ReadByte() is not (-1 or '\n');
             // One canonical receipt per line with a trailing newline, matching the line-based
             // reader.
-            byte[] line = System.Text.Encoding.UTF8.GetBytes(receipt.Canonical + "\n");
+            byte[] line = System.Text.Encoding.UTF8.GetBytes((torn ? "\n" : "") + receipt.Canonical + "\n");
             stream.Write(line);
             // Flushes to disk before returning so a returned receipt is durable.
             stream.Flush(flushToDisk: true);

@@ -14,13 +14,13 @@ public readonly record struct SpaceEntry(
 {
     // Windows attribute bits that FileAttributes does not name.
     private const FileAttributes RecallOnOpen = (FileAttributes)0x0004_0000;
-    private const FileAttributes Pinned = (FileAttributes)0x0008_0000;
     private const FileAttributes Unpinned = (FileAttributes)0x0010_0000;
     private const FileAttributes RecallOnDataAccess = (FileAttributes)0x0040_0000;
 
     public bool IsReparsePoint => (Attributes & FileAttributes.ReparsePoint) != 0;
+    // A pinned file is kept on the device, so its bytes are on disk and it is no placeholder.
     public bool IsCloudPlaceholder =>
-        (Attributes & (FileAttributes.Offline | RecallOnOpen | Pinned | Unpinned | RecallOnDataAccess)) != 0;
+        (Attributes & (FileAttributes.Offline | RecallOnOpen | Unpinned | RecallOnDataAccess)) != 0;
     public bool IsSpecial => (Attributes & FileAttributes.Device) != 0;
 }
 

@@ -140,4 +140,27 @@ public sealed class QuarantineTests : EngineTemp
         Assert.True(File.Exists(At("cache/review.tmp")));
         Assert.Equal("partial", Assert.Single(q.ListOperations()).Status);
     }
+
+    [Fact]
+    public async Task QuarantineOntoAnotherFilesystemCopiesTheFileAndFreeSpaceComesFromItsOwnMount()
+    {
+        var a = Write("cache/a.tmp");
+        var scanner = new Scanner(Fs, Matcher());
+        var finding = Assert.Single(await scanner.ScanAllAsync());
+        var shm = Path.Combine("/dev/shm", "tl-q-" + Guid.NewGuid().ToString("N")); // tmpfs, not the temp folder's filesystem
+        try
+        {
+            using var q = new QuarantineManager(Fs, new QuarantineOptions { QuarantineRoot = shm, Guard = new PathGuard(PathPlatform.Posix) });
+            var op = q.Quarantine([new QuarantineRequest(scanner.RootFor(finding)!, finding)]);
+            Assert.Equal(("completed", 1), (op.Status, op.Moved));
+            Assert.False(File.Exists(a));
+        }
+        finally
+        {
+            if (Directory.Exists(shm)) Directory.Delete(shm, true);
+        }
+
+        // /procx lies on / although its name begins with the /proc mount's, which has no free space
+        Assert.True(Fs.GetFreeSpace("/procx") > 0);
+    }
 }

@@ -33,6 +33,11 @@ public sealed class RecordsAndAppsTests : EngineTemp
         Assert.Equal(first.Hash, (string)JsonNode.Parse(second.Canonical)!["prevHash"]!);
         Assert.Equal(first.DevicePublicKey, second.DevicePublicKey);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(At("r/device-key.bin")));
+
+        File.AppendAllText(At("r/receipts.jsonl"), "{\"v\":1,\"se"); // a line cut short by a crash
+        new ReceiptStore(At("r")).Append(input);
+        new ReceiptStore(At("r")).Append(input);
+        Assert.Equal([1L, 2L, 3L, 4L], new ReceiptStore(At("r")).All().Select(r => r.Seq));
     }
 
     [Fact]
@@ -93,7 +98,7 @@ public sealed class RecordsAndAppsTests : EngineTemp
         var other = new InstalledApp("Machine:{B}", "Other App", "Other Ltd", "1.0", InstalledAppSource.Machine);
         var folders = new Dictionary<string, string[]>
         {
-            [@"C:\Roaming"] = ["AcmeTool", "OtherApp", "Google"],
+            [@"C:\Roaming"] = ["AcmeTool", "OtherApp", "Google", "Old\uD800"],
             [@"C:\Local"] = ["Acme"],
             [@"C:\Local\Acme"] = ["Tool"],
         };
@@ -103,5 +108,12 @@ public sealed class RecordsAndAppsTests : EngineTemp
 
         Assert.Equal([(@"C:\Roaming\AcmeTool", LeftoverConfidence.High), (@"C:\Local\Acme", LeftoverConfidence.Medium)],
             found.Select(f => (f.Path, f.Confidence)));
+
+        // an app named like its publisher leaves the vendor folder alone while another app of that publisher stays
+        var suite = new InstalledApp("Machine:{C}", "Acme", "Acme Inc.", "1.0", InstalledAppSource.Machine);
+        var studio = new InstalledApp("Machine:{D}", "Acme Studio", "Acme Inc.", "1.0", InstalledAppSource.Machine);
+        Assert.Empty(LeftoverMatcher.Find(suite, [suite, studio],
+            new Dictionary<string, string> { [LeftoverMatcher.LocalAppData] = @"C:\Local" },
+            dir => dir == @"C:\Local" ? ["Acme"] : ["Studio"]));
     }
 }
