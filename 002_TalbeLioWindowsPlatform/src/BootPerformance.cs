@@ -16,13 +16,14 @@ public static class BootPerformance
         try
         {
             // Event 100 is the boot performance event; ReverseDirection reads newest first, so the
-            // first max events are the most recent.
+            // first max events are the most recent. The count is checked before the next read, so
+            // no event is read that is not used and disposed.
             const string query = "*[System[(EventID=100)]]";
             using var reader = new EventLogReader(new EventLogQuery(LogName, PathType.LogName, query)
             {
                 ReverseDirection = true,
             });
-            for (var evt = reader.ReadEvent(); evt is not null && records.Count < max; evt = reader.ReadEvent())
+            for (EventRecord? evt; records.Count < max && (evt = reader.ReadEvent()) is not null;)
             {
                 using (evt)
                 {
