@@ -11,7 +11,10 @@ public sealed record FsEntry(
     bool IsLink)
 {
     /// <summary>
-    /// Offline or Cloud Files placeholder (OFFLINE|RECALL_ON_OPEN|PINNED|UNPINNED|RECALL_ON_DATA_ACCESS).
+    /// Offline or Cloud Files placeholder attributes that cleanup leaves alone
+    /// (OFFLINE|RECALL_ON_OPEN|PINNED|UNPINNED|RECALL_ON_DATA_ACCESS).
     /// </summary>
-    public bool IsCloudPlaceholder => ((uint)Attributes & 0x005C_1000) != 0;
+    public const FileAttributes CloudMask = (FileAttributes)0x005C_1000;
+
+    public bool IsCloudPlaceholder => (Attributes & CloudMask) != 0;
 }

@@ -371,7 +371,7 @@ public sealed class PhysicalFileSystem : IFileSystem
 
         // Offline and cloud-placeholder files (OFFLINE|RECALL_ON_OPEN|PINNED|UNPINNED|RECALL_ON_DATA_ACCESS)
         // are refused at the rename primitive.
-        if ((attributes & (FileAttributes)0x005C1000) != 0)
+        if ((attributes & FsEntry.CloudMask) != 0)
         {
             return MoveOutcome.SourceChanged;
         }
@@ -595,7 +595,7 @@ public sealed class PhysicalFileSystem : IFileSystem
                 var attrs = (FileAttributes)info.FileAttributes;
                 var isRegular = (attrs & (FileAttributes.Directory | FileAttributes.Device | FileAttributes.ReparsePoint)) == 0
                                 // and not offline or a cloud placeholder (same class MoveWindows refuses)
-                                && (attrs & (FileAttributes)0x005C1000) == 0;
+                                && (attrs & FsEntry.CloudMask) == 0;
                 var ticks = ((long)info.LastWriteTime.High << 32) | info.LastWriteTime.Low;
                 return new SourceSnapshot(
                     new FileIdentity(info.VolumeSerialNumber, ((ulong)info.FileIndexHigh << 32) | info.FileIndexLow),
