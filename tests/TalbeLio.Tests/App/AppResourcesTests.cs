@@ -13,7 +13,7 @@ namespace TalbeLio.Tests.App;
 /// <summary>The files the App ships next to its exe: the strings and the bundled rule pack.</summary>
 public class AppResourcesTests
 {
-    private static readonly string AppSrc = Path.Combine(RepoRoot(), "001_TalbeLioApp", "src");
+    private static readonly string AppSrc = Path.Combine(RepoRoot(), "TalbeLio.App", "src");
 
     private static readonly Dictionary<string, string> Strings =
         XDocument.Load(Path.Combine(AppSrc, "Strings", "en-US", "Resources.resw")).Root!.Elements("data")
@@ -22,8 +22,8 @@ public class AppResourcesTests
     private static string RepoRoot()
     {
         var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "001_TalbeLioApp")))
-            dir = Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("001_TalbeLioApp");
+        while (!Directory.Exists(Path.Combine(dir, "TalbeLio.App")))
+            dir = Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("TalbeLio.App");
         return dir;
     }
 
