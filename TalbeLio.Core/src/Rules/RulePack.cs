@@ -1,75 +1,42 @@
-using TalbeLio.Core.Model;
-
 namespace TalbeLio.Core.Rules;
 
-/// <summary>규칙이 적용되는 플랫폼 (규칙 단위).</summary>
-public static class RulePlatforms
+/// <summary>
+/// Signed cleanup rule pack; revocations, rollout and user-media paths are optional and default to
+/// empty lists or no rollout.
+/// </summary>
+public sealed record RulePack(
+    int SchemaVersion,
+    string PackId,
+    string Version,
+    DateTimeOffset PublishedAt,
+    string? MinEngineVersion,
+    IReadOnlyList<Rule> Rules,
+    IReadOnlyList<PathTemplate> ProtectedPaths)
 {
-    public const string Windows = "windows";
-
-    public const string Android = "android";
-
-    public const string Any = "any";
-
-    public static bool AppliesTo(string rulePlatform, string target)
-    {
-        // "any" matches every platform; other values must equal the target exactly, so "Windows"
-        // does not match "windows".
-        return rulePlatform == Any || string.Equals(rulePlatform, target, StringComparison.Ordinal);
-    }
+    /// <summary>
+    /// Rule ids listed here are revoked by this pack.
+    /// </summary>
+    public IReadOnlyList<string> RevokedRuleIds { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> RevokedPackVersions { get; init; } = Array.Empty<string>();
+    public PackRollout? Rollout { get; init; }
+    public IReadOnlyList<PathTemplate> UserMediaPaths { get; init; } = Array.Empty<PathTemplate>();
 }
 
-/// <summary>규칙 action vocabulary.</summary>
-public static class RuleActions
+/// <summary>
+/// Percentage 0 reaches no device; 100 or more reaches every device, since a bucket is always 0 to
+/// 99.
+/// </summary>
+public sealed record PackRollout(int Percentage, string? Salt, string? Channel)
 {
-    public const string Quarantine = "quarantine";
+    /// <summary>Мягкая доставка: устройство в <see cref="Channel"/> получает pack только если
+    /// его стабильная корзина меньше <see cref="Percentage"/>%. Корзина = SHA-256(Salt:installId)
+    /// mod 100 — стабильно (одно устройство всегда в одной корзине), независимо по pack'у (разная
+    /// соль → независимые корзины), без координации устройств. Чем выше процент — тем шире.</summary>
+    public static int Bucket(string? salt, string installId)
+        => (int)(System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(
+            System.Security.Cryptography.SHA256.HashData(
+                System.Text.Encoding.UTF8.GetBytes((salt ?? string.Empty) + ":" + installId))) % 100u);
 
-    public const string Recycle = "recycle";
-
-    public const string DeleteAfterQuarantine = "delete-after-quarantine";
-
-    public const string ReportOnly = "report-only";
-
-    public const string OpenSystemSettings = "open-system-settings";
-
-    public const string DisableStartupEntry = "disable-startup-entry";
-
-    /// <summary>파일/디렉토리를 실제로 옮기거나 지우는 action인지 (report-only류는 아니다).</summary>
-    public static bool IsFileDestructive(string action)
-    {
-        // Only these three actions touch files; report-only, opening settings and disabling a
-        // startup entry all return false, as does any unknown action string.
-        return action == Quarantine || action == Recycle || action == DeleteAfterQuarantine;
-    }
-}
-
-/// <summary>플랫폼별 경로 템플릿 1건.</summary>
-public sealed record PathTemplate(string Platform, string Template);
-
-/// <summary>목표 식별 1건. root는 치환 변수까지 포함한다.</summary>
-public sealed record RuleTarget(
-    string Root,
-    IReadOnlyList<string> Include,
-    IReadOnlyList<string> Exclude,
-    bool Recursive,
-    double? MinAgeHours,
-    long? MinSizeBytes);
-
-/// <summary>컴파일된 규칙 1건.</summary>
-public sealed record Rule(
-    string Id,
-    string Category,
-    Risk Risk,
-    string Platform,
-    IReadOnlyList<RuleTarget> Targets,
-    string Action,
-    bool Recoverable,
-    IReadOnlyList<string> Requires,
-    IReadOnlyList<string> ProcessNames,
-    string? RegenerationCost,
-    string I18nKey,
-    string? Evidence)
-{
-    /// <summary>실행기로 넘길 수 있는 규칙인지: 파괴적 action + 액션 가능 risk.</summary>
-    public bool IsActionable => Risk.IsActionable() && RuleActions.IsFileDestructive(Action);
+    /// <summary>Получает ли это устройство pack (его корзина ниже процента выкатки).</summary>
+    public bool Applies(string installId) => Bucket(Salt, installId) < Percentage;
 }

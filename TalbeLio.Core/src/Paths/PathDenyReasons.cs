@@ -1,11 +1,11 @@
 namespace TalbeLio.Core.Paths;
 
-// Stable denial codes carried in PathDecision.ReasonCode. Each names one checked condition in `PathValidator`; they are
+// Stable denial codes carried in PathGuardResult.Reason. Each names one checked condition in `PathNormalizer` or `PathGuard`; they are
 // part of the API, so they are lower-case dashed and never reworded once shipped.
 public static class PathDenyReasons
 {
     /// <summary>
-    /// Rejection codes produced by PathValidator; each names the first failing check for a
+    /// Rejection codes produced by PathNormalizer and PathGuard; each names the first failing check for a
     /// candidate path.
     /// </summary>
     public const string Empty = "empty";                                // the path value was blank/whitespace
