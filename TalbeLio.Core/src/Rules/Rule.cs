@@ -2,7 +2,7 @@ using TalbeLio.Core.Model;
 
 namespace TalbeLio.Core.Rules;
 
-/// <summary>규칙이 적용되는 플랫폼 (규칙 단위).</summary>
+/// <summary>Platforms a rule applies to (set per rule).</summary>
 public static class RulePlatforms
 {
     public const string Windows = "windows";
@@ -19,7 +19,7 @@ public static class RulePlatforms
     }
 }
 
-/// <summary>규칙 action vocabulary.</summary>
+/// <summary>Rule action vocabulary.</summary>
 public static class RuleActions
 {
     public const string Quarantine = "quarantine";
@@ -34,7 +34,7 @@ public static class RuleActions
 
     public const string DisableStartupEntry = "disable-startup-entry";
 
-    /// <summary>파일/디렉토리를 실제로 옮기거나 지우는 action인지 (report-only류는 아니다).</summary>
+    /// <summary>Whether the action actually moves or deletes files/directories (report-only and the like do not).</summary>
     public static bool IsFileDestructive(string action)
     {
         // Only these three actions touch files; report-only, opening settings and disabling a
@@ -43,10 +43,10 @@ public static class RuleActions
     }
 }
 
-/// <summary>플랫폼별 경로 템플릿 1건.</summary>
+/// <summary>One per-platform path template.</summary>
 public sealed record PathTemplate(string Platform, string Template);
 
-/// <summary>목표 식별 1건. root는 치환 변수까지 포함한다.</summary>
+/// <summary>One target. Root may contain substitution variables.</summary>
 public sealed record RuleTarget(
     string Root,
     IReadOnlyList<string> Include,
@@ -55,7 +55,7 @@ public sealed record RuleTarget(
     double? MinAgeHours,
     long? MinSizeBytes);
 
-/// <summary>컴파일된 규칙 1건.</summary>
+/// <summary>One compiled rule.</summary>
 public sealed record Rule(
     string Id,
     string Category,
@@ -70,6 +70,6 @@ public sealed record Rule(
     string I18nKey,
     string? Evidence)
 {
-    /// <summary>실행기로 넘길 수 있는 규칙인지: 파괴적 action + 액션 가능 risk.</summary>
+    /// <summary>Whether the rule may be handed to the executor: a destructive action plus an actionable risk.</summary>
     public bool IsActionable => Risk.IsActionable() && RuleActions.IsFileDestructive(Action);
 }

@@ -4,10 +4,10 @@ namespace TalbeLio.Core.Rules;
 
 public sealed record RuleMatch(Rule Rule, CompiledTarget Target, NormalizedPath Path, bool UserMedia = false);
 
-/// <summary>Pack의 규칙을 <c>PathGuard</c>로 대조해 안전한 경로만 매칭한다 (규칙 엔진).</summary>
+/// <summary>Checks the pack's rules against <c>PathGuard</c> and matches only safe paths (the rule engine).</summary>
 /// <remarks>
-/// 안전성: 차단 접미사·보호 경로는 규칙이 무엇을 말해도 PathGuard가 이긴다. 실행기는
-/// <see cref="MatchRuleId"/>를 입력으로 받지 않는다 — 항상 <see cref="MatchInTarget"/>.
+/// Safety: for blocked suffixes and protected paths PathGuard wins, whatever a rule says. The executor
+/// never takes <see cref="MatchRuleId"/> as input — always <see cref="MatchInTarget"/>.
 /// </remarks>
 public sealed class RuleMatcher
 {
@@ -15,7 +15,7 @@ public sealed class RuleMatcher
     private readonly List<CompiledTarget> _targets = new();
     private readonly List<string> _diagnostics = new();
 
-    /// <summary>revoked 형제 인스턴스 데이터 전용. Pack 데이터는 RevokedRuleIds만으로 충분하다.</summary>
+    /// <summary>The extra revoked ids are only for data from sibling instances; pack data needs only RevokedRuleIds.</summary>
     public RuleMatcher(RulePack pack, string platform, IReadOnlyDictionary<string, string> env, PathGuardOptions? guardOptions = null, PathPlatform? pathPlatform = null, IEnumerable<string>? extraRevokedRuleIds = null)
     {
         // Revoked ids from the pack and the extra list are merged with ordinal comparison, so an
@@ -81,7 +81,7 @@ public sealed class RuleMatcher
 
     public IReadOnlyList<string> Diagnostics => _diagnostics;
 
-    /// <summary>경로가 차단됐거나 어떤 규칙에도 해당하지 않으면 null.</summary>
+    /// <summary>Null when the path is blocked or matches no rule.</summary>
     public RuleMatch? Match(string path, double ageHours, long sizeBytes)
     {
         if (!PathNormalizer.TryNormalize(path, PathPlatform, out var normalized, out _)) return null;
@@ -102,16 +102,16 @@ public sealed class RuleMatcher
         return null;
     }
 
-    /// <summary>감사용: 매칭된 rule id 또는 null.</summary>
+    /// <summary>For auditing: the matched rule id, or null.</summary>
     public string? MatchRuleId(string path, double ageHours, long sizeBytes) => Match(path, ageHours, sizeBytes)?.Rule.Id;
 
-    /// <summary>사용자가 만든 미디어(스크린샷/녹화/소스)인지. 도달해도 후보가 되지 않는다.</summary>
+    /// <summary>Whether the path is user-created media (screenshots/recordings/sources); even when reached, it never becomes a candidate.</summary>
     public bool IsUserMedia(NormalizedPath path) => _userMedia.CheckProtected(path) == "protected";
 
-    /// <summary>절대 보호와 별도인 사용자 미디어 패턴 목록(정책 제외 항목 편집 UI용).</summary>
+    /// <summary>User-media patterns, kept apart from absolute protection (for the UI that edits policy exclusions).</summary>
     public IReadOnlyList<ProtectedPattern> UserMediaPatterns => _userMedia.ProtectedPatterns;
 
-    /// <summary>실행기가 쓰는 유일한 매칭 경로: 이 target의 규칙으로 확인된 경로만 받는다.</summary>
+    /// <summary>The only matching path the executor uses: it accepts only paths confirmed by this target's rule.</summary>
     public RuleMatch? MatchInTarget(CompiledTarget target, string path, double ageHours, long sizeBytes)
     {
         // The guard is checked against this target's own root first, so a path outside that root

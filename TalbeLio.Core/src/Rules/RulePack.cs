@@ -28,15 +28,15 @@ public sealed record RulePack(
 /// </summary>
 public sealed record PackRollout(int Percentage, string? Salt, string? Channel)
 {
-    /// <summary>Мягкая доставка: устройство в <see cref="Channel"/> получает pack только если
-    /// его стабильная корзина меньше <see cref="Percentage"/>%. Корзина = SHA-256(Salt:installId)
-    /// mod 100 — стабильно (одно устройство всегда в одной корзине), независимо по pack'у (разная
-    /// соль → независимые корзины), без координации устройств. Чем выше процент — тем шире.</summary>
+    /// <summary>Staged rollout: a device in <see cref="Channel"/> gets the pack only if
+    /// its stable bucket is below <see cref="Percentage"/>%. Bucket = SHA-256(Salt:installId)
+    /// mod 100 — stable (one device always lands in the same bucket), independent per pack (different
+    /// salt → independent buckets), with no coordination between devices. The higher the percentage, the wider.</summary>
     public static int Bucket(string? salt, string installId)
         => (int)(System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(
             System.Security.Cryptography.SHA256.HashData(
                 System.Text.Encoding.UTF8.GetBytes((salt ?? string.Empty) + ":" + installId))) % 100u);
 
-    /// <summary>Получает ли это устройство pack (его корзина ниже процента выкатки).</summary>
+    /// <summary>Whether this device gets the pack (its bucket is below the rollout percentage).</summary>
     public bool Applies(string installId) => Bucket(Salt, installId) < Percentage;
 }
