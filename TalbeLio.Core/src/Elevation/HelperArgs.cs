@@ -108,8 +108,8 @@ public static class HelperLocator
 
         // A bare drive such as "C:" gets a backslash, because "C:" followed by a file name would
         // be drive-relative.
-        char sep2 = dir.Contains('\\') || dir.Length == 2 ? '\\' : '/';
-        return dir + sep2 + HelperFileName;
+        char separator = dir.Contains('\\') || dir.Length == 2 ? '\\' : '/';
+        return dir + separator + HelperFileName;
     }
 
     private static int LastSeparator(string p) => Math.Max(p.LastIndexOf('\\'), p.LastIndexOf('/'));

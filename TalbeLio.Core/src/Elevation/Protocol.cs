@@ -51,11 +51,11 @@ public static class HelperCodec
 
     public static HelperResponse FitDirectories(HelperResponse response)
     {
-        var all0 = response.Directories;
-        if (all0 is null || all0.Count == 0) return response;
+        var directories = response.Directories;
+        if (directories is null || directories.Count == 0) return response;
         // Caps directories at the first 500 before measuring, so the shrink loop starts from a
         // bounded list.
-        var all = all0.Take(500).ToList();
+        var all = directories.Take(500).ToList();
         while (all.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { Directories = all }, HelperProtocol.Json).Length > 65536)
             all.RemoveRange(Math.Max(0, all.Count - Math.Max(1, all.Count / 8)), Math.Max(1, all.Count / 8));
         return response with { Directories = all };

@@ -203,10 +203,10 @@ public static class StorageForecaster
         if (!(fit.CiHigh < 0)) return Incon("low-confidence", slopeR, ciLo, ciHi);
 
         // 9. Declining: project time until free space falls to the threshold (floored at 0).
-        double tLastT = x[n - 1];
+        double tLast = x[n - 1];
         // The fitted line can go below zero, so it is clamped at 0 before the remaining room is
         // computed.
-        double fittedAtLast = Math.Max(0, fit.Intercept + fit.Slope * tLastT);
+        double fittedAtLast = Math.Max(0, fit.Intercept + fit.Slope * tLast);
         double roomBytes = Math.Max(0, fittedAtLast - fullThresholdBytes);
 
         // Division is by the negated slope, so a steeper decline gives fewer days. A slope of

@@ -187,9 +187,9 @@ public static class LinkHandshake
         var conn = new FramedConnection(stream);
         try
         {
-            var hb = await conn.RecvBodyAsync(opts.HandshakeTimeout, 4096, ct);
+            var helloBody = await conn.RecvBodyAsync(opts.HandshakeTimeout, 4096, ct);
             Hello h;
-            using (var m = LinkEncoding.Decode(hb)) h = ParseHello(m, "hello");
+            using (var m = LinkEncoding.Decode(helloBody)) h = ParseHello(m, "hello");
             var version = h.Versions[0];
             if (!SupportedVersions.Contains(version))
             {
@@ -202,10 +202,10 @@ public static class LinkHandshake
             }
             var ephPub = opts.Ephemeral?.PublicKey ?? offer.Ephemeral.PublicKey;
             var eph = opts.Ephemeral ?? offer.Ephemeral;
-            var hack = LinkEncoding.Encode(HelloMsg("hello-ack", version, ephPub,
+            var helloAckBody = LinkEncoding.Encode(HelloMsg("hello-ack", version, ephPub,
                 opts.Nonce ?? LinkCrypto.RandomBytes(16)));
-            await conn.SendBodyAsync(hack);
-            var th = LinkCrypto.TranscriptHash(hb, hack);
+            await conn.SendBodyAsync(helloAckBody);
+            var th = LinkCrypto.TranscriptHash(helloBody, helloAckBody);
             var keys = LinkCrypto.DeriveSessionKeys(LinkCrypto.X25519(eph.PrivateKey, h.E), offer.Payload.S, th);
             // Neither a fixed ephemeral nor the offer's is wiped here: both keep the QR retryable,
             // and PairingOffer.Revoke wipes the offer's.

@@ -21,10 +21,10 @@ public sealed class MemoryPinStore : IPinStore
     /// <summary>
     /// Keys compare ordinally, so peer names differing only in case are separate entries.
     /// </summary>
-    private readonly Dictionary<string, byte[]> _m = new(StringComparer.Ordinal);
-    public byte[]? Get(string peerName) => _m.GetValueOrDefault(peerName);
+    private readonly Dictionary<string, byte[]> _pins = new(StringComparer.Ordinal);
+    public byte[]? Get(string peerName) => _pins.GetValueOrDefault(peerName);
     /// <summary>
     /// The fingerprint is copied so later changes to the caller's array cannot alter the pin.
     /// </summary>
-    public void Set(string peerName, byte[] fingerprint) => _m[peerName] = fingerprint.ToArray();
+    public void Set(string peerName, byte[] fingerprint) => _pins[peerName] = fingerprint.ToArray();
 }

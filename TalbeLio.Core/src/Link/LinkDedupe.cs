@@ -185,12 +185,12 @@ public static class LinkDedupe {
             char me = session.Role == "initiator" ? 'I' : 'R', peer = me == 'I' ? 'R' : 'I';
             // Entries sharing a partial hash are grouped so each partial is tagged and sent once;
             // keyOrder keeps the groups in inventory order.
-            var groups = new Dictionary<string, (List<LinkInventoryEntry> Es, byte[] Own, string ExpectedPeer)>(StringComparer.Ordinal);
+            var groups = new Dictionary<string, (List<LinkInventoryEntry> Entries, byte[] Own, string ExpectedPeer)>(StringComparer.Ordinal);
             var keyOrder = new List<string>();
             foreach (var e in inv.Entries)
             {
                 string k = Hex(e.Partial);
-                if (groups.TryGetValue(k, out var g)) g.Es.Add(e);
+                if (groups.TryGetValue(k, out var g)) g.Entries.Add(e);
                 else { groups[k] = (new List<LinkInventoryEntry> { e }, LinkCrypto.PartialTag(kTag, me, e.Partial), Hex(LinkCrypto.PartialTag(kTag, peer, e.Partial))); keyOrder.Add(k); }
             }
             var all = keyOrder.Select(k => groups[k]).ToList();
@@ -231,7 +231,7 @@ public static class LinkDedupe {
             using (ch.StartKeepalive())
             {
                 foreach (var g in inter)
-                    foreach (var e in g.Es)
+                    foreach (var e in g.Entries)
                     {
                         // fullHashed counts entries with no full hash yet, even when no
                         // ComputeFull is set; an entry still without one is skipped.

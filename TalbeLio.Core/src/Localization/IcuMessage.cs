@@ -168,7 +168,7 @@ public static class IcuMessage
         var exact = args.TryGetValue(name, out var selectValue)
             ? Convert.ToString(selectValue, CultureInfo.InvariantCulture)
             : null;
-        var chosen = new Dictionary<string, string>(StringComparer.Ordinal);
+        var branches = new Dictionary<string, string>(StringComparer.Ordinal);
         while (i < p.Length)
         {
             SkipWhitespace(ref i);
@@ -209,7 +209,7 @@ public static class IcuMessage
                 i += 1;
             }
             // A repeated key replaces the earlier branch.
-            chosen[key] = p[valueStart..(i - 1)];
+            branches[key] = p[valueStart..(i - 1)];
         }
         var innerHash = hashValue;
         string? branch;
@@ -219,15 +219,15 @@ public static class IcuMessage
             innerHash = number;
             // The exact key uses invariant formatting, so 0 matches "=0" and 2.5 matches "=2.5".
             var exactKey = "=" + number.ToString(CultureInfo.InvariantCulture);
-            if (!chosen.TryGetValue(exactKey, out branch)
-                && !chosen.TryGetValue(PluralCategory(locale, number), out branch))
+            if (!branches.TryGetValue(exactKey, out branch)
+                && !branches.TryGetValue(PluralCategory(locale, number), out branch))
             {
-                chosen.TryGetValue("other", out branch);
+                branches.TryGetValue("other", out branch);
             }
         }
-        else if (exact == null || !chosen.TryGetValue(exact, out branch))
+        else if (exact == null || !branches.TryGetValue(exact, out branch))
         {
-            chosen.TryGetValue("other", out branch);
+            branches.TryGetValue("other", out branch);
         }
         if (branch == null)
         {

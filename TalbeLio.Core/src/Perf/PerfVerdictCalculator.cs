@@ -42,14 +42,14 @@ public static class PerfVerdictCalculator
 
         bool higherBetter = opt.HigherIsBetter || !MetricNames.LowerIsBetter(metric);
         // Determine whether the change is better given direction.
-        bool bIsBetterDir = higherBetter ? (rel.GetValueOrDefault() > 0) : (rel.GetValueOrDefault() < 0);
+        bool isBetterDirection = higherBetter ? (rel.GetValueOrDefault() > 0) : (rel.GetValueOrDefault() < 0);
 
         bool significant = p < opt.Alpha;
         bool big = Math.Abs(rel.GetValueOrDefault()) >= opt.MinRelativeChange;
 
         if (significant && big)
         {
-            string v = bIsBetterDir ? "improved" : "regressed";
+            string v = isBetterDirection ? "improved" : "regressed";
             return new PerfEvaluation(metric, v, mb, ma, n, "significant and above threshold", rel, p);
         }
 

@@ -90,7 +90,7 @@ internal static class ReceiptSchema
                     { Pat(y, "logId", "transparency", CleanupReceipts.IdentRe(), 128); Num(y, "leafIndex", "transparency"); Num(y, "treeSize", "transparency");
                       Pat(y, "rootHash", "transparency", CleanupReceipts.Hex64Re()); });
             });
-        if (o.TryGetProperty("totals", out var t2)) Obj(t2, "totals", new[] { "items", "bytes", "skipped" },
+        if (o.TryGetProperty("totals", out var totals)) Obj(totals, "totals", new[] { "items", "bytes", "skipped" },
             Array.Empty<string>(), x => { Num(x, "items", "totals"); Num(x, "bytes", "totals"); Num(x, "skipped", "totals"); });
         if (o.TryGetProperty("riskMix", out var rm)) Obj(rm, "riskMix", new[] { "safe", "review", "caution" },
             Array.Empty<string>(), x =>
@@ -98,9 +98,9 @@ internal static class ReceiptSchema
             foreach (var k in new[] { "safe", "review", "caution" })
                 if (x.TryGetProperty(k, out var kv)) Totals(kv, "riskMix." + k);
         });
-        if (o.TryGetProperty("rules", out var rs3))
-        { if (rs3.ValueKind != JsonValueKind.Array || rs3.GetArrayLength() > 1000) e.Add("rules must be an array (≤ 1000)");
-          else foreach (var r3 in rs3.EnumerateArray()) Obj(r3, "rules[]", new[] { "ruleId", "risk", "items", "bytes" }, Array.Empty<string>(), x =>
+        if (o.TryGetProperty("rules", out var rules))
+        { if (rules.ValueKind != JsonValueKind.Array || rules.GetArrayLength() > 1000) e.Add("rules must be an array (≤ 1000)");
+          else foreach (var rule in rules.EnumerateArray()) Obj(rule, "rules[]", new[] { "ruleId", "risk", "items", "bytes" }, Array.Empty<string>(), x =>
             { Pat(x, "ruleId", "rules[]", CleanupReceipts.IdentRe(), 128); Enum(x, "risk", "rules[]", "safe", "review", "caution"); Num(x, "items", "rules[]"); Num(x, "bytes", "rules[]"); });
         }
         // The shape depends on measurement. "measured" requires before, after and freeDeltaBytes.

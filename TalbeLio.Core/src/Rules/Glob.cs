@@ -47,8 +47,8 @@ public sealed class Glob
                 continue;
             }
 
-            string decomposed = s.Normalize(System.Text.NormalizationForm.FormC); // NFC so wildcards substitute per visible char
-            list.Add(ProtectedPattern.SegmentGlob(caseInsensitive ? PathNormalizer.FoldCase(decomposed) : decomposed));
+            string normalized = s.Normalize(System.Text.NormalizationForm.FormC); // NFC so wildcards substitute per visible char
+            list.Add(ProtectedPattern.SegmentGlob(caseInsensitive ? PathNormalizer.FoldCase(normalized) : normalized));
         }
 
         _parts = list.ToArray();

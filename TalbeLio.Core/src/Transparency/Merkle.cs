@@ -78,8 +78,8 @@ public static class Merkle
         // A size smaller than the list takes only the first n leaves, giving the root of that
         // earlier tree state.
         if (n < 0 || n > leafHashes.Count) throw new ArgumentOutOfRangeException(nameof(size));
-        var mth = leafHashes.Take(n).Select(FromHex).ToList();
-        return Convert.ToHexStringLower(Mth(mth, 0, n));
+        var leaves = leafHashes.Take(n).Select(FromHex).ToList();
+        return Convert.ToHexStringLower(Mth(leaves, 0, n));
     }
 
     private static List<byte[]>? SafeHashes(IReadOnlyList<string>? proof)

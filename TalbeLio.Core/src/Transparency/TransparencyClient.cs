@@ -167,11 +167,11 @@ public static partial class TransparencyClient
         string expectedLog = expectedLogId ?? prev?.LogId ?? DefaultLogId;
         if (!VerifySignedTreeHead(sth, trustedLogKeys))
             throw new TransparencyException("sth-signature-invalid", "signed tree head did not verify");
-        var at = sth.GetProperty("logId").GetString()!;
+        var logId = sth.GetProperty("logId").GetString()!;
         var size = sth.GetProperty("treeSize").GetInt64();
         var root = sth.GetProperty("rootHash").GetString()!;
         var sthTime = sth.GetProperty("timestamp").GetInt64();
-        if (at != expectedLog) throw new TransparencyException("log-id-mismatch", $"expected {expectedLog}, got {at}");
+        if (logId != expectedLog) throw new TransparencyException("log-id-mismatch", $"expected {expectedLog}, got {logId}");
         var currentTimeMs = (now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds();
         // Skew is added to now: with the 24-hour default, a head stamped 23 hours ahead passes and
         // one 25 hours ahead throws.
@@ -183,11 +183,11 @@ public static partial class TransparencyClient
         if (age != NoMaxAge && age >= TimeSpan.Zero && currentTimeMs - sthTime > (long)age.TotalMilliseconds)
             throw new TransparencyException("sth-stale",
                 $"STH is {(currentTimeMs - sthTime) / 86_400_000L} days old (max {(long)age.TotalDays}); the update source may be frozen");
-        var next = new TrustedHead(at, size, root, sthTime);
+        var next = new TrustedHead(logId, size, root, sthTime);
         // With no previous head there is nothing to compare against, so the signature, log id and
         // clock checks above are the only gates.
         if (prev is null) return next;
-        if (prev.LogId != at) throw new TransparencyException("log-id-mismatch", $"trusted head is for {prev.LogId}");
+        if (prev.LogId != logId) throw new TransparencyException("log-id-mismatch", $"trusted head is for {prev.LogId}");
         if (size < prev.TreeSize) throw new TransparencyException("tree-shrunk", $"tree size {size} < last seen {prev.TreeSize}");
         if (size == prev.TreeSize)
         {
@@ -289,9 +289,9 @@ public static partial class TransparencyClient
             throw new TransparencyException("pack-hash-mismatch", "rule pack bytes differ from the logged entry");
         // A missing or non-string field in the pack becomes null and never equals the entry's
         // string, so it fails as a mismatch.
-        if (entry.GetProperty("packId").GetString() != Str2(pack, "packId") ||
-            entry.GetProperty("version").GetString() != Str2(pack, "version") ||
-            entry.GetProperty("publishedAt").GetString() != Str2(pack, "publishedAt"))
+        if (entry.GetProperty("packId").GetString() != StringOrNull(pack, "packId") ||
+            entry.GetProperty("version").GetString() != StringOrNull(pack, "version") ||
+            entry.GetProperty("publishedAt").GetString() != StringOrNull(pack, "publishedAt"))
             throw new TransparencyException("entry-mismatch", "logged entry metadata does not match the pack");
 
         var leafIndex = bundle.GetProperty("leafIndex").GetInt64();
@@ -304,7 +304,7 @@ public static partial class TransparencyClient
         return new PackTransparencyResult(newHead, leafIndex, digest);
     }
 
-    private static string? Str2(JsonElement pack, string k) =>
+    private static string? StringOrNull(JsonElement pack, string k) =>
         pack.ValueKind == JsonValueKind.Object && pack.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>String-taking overload over <see cref="VerifyRulePack(JsonElement, JsonElement, TrustedHead?, IReadOnlyList{Ed25519PublicKey}, DateTimeOffset?, string?, TimeSpan?)"/>.</summary>
