@@ -31,7 +31,7 @@ public sealed class HelperClientSession
     {
         // The pre-increment happens before the write, so a failed send still consumes the number
         // and later requests would be rejected as out of order.
-        var request = template with { V = 1, Nonce = _nonce, Seq = ++_seq };
+        var request = template with { V = HelperProtocol.Version, Nonce = _nonce, Seq = ++_seq };
         await HelperCodec.WriteFrameAsync(_stream, HelperCodec.EncodeRequest(request), ct).ConfigureAwait(false);
         var frame = await HelperCodec.ReadFrameAsync(_stream, ct).ConfigureAwait(false)
                     ?? throw new HelperProtocolException("malformed", "helper closed the connection");
@@ -47,5 +47,5 @@ public sealed class HelperClientSession
     /// The request template for an operation. Callers fill in their own payload fields onto this value
     /// before handing it to <see cref="SendAsync"/>.
     /// </summary>
-    public static HelperRequest Op(string op) => new(1, string.Empty, 0, op);
+    public static HelperRequest Op(string op) => new(HelperProtocol.Version, string.Empty, 0, op);
 }

@@ -148,7 +148,7 @@ public sealed class HelperRequestValidator
 
         // Bound, and refuse anything that could be a path or carry a terminator. This is a
         // display-name lookup, not a filesystem path, so containment checks do not apply.
-        if (name.Length is > 260 or 0)
+        if (name.Length is > HelperProtocol.MaxStartupNameLength or 0)
         {
             return Bad("name length");
         }
@@ -202,7 +202,7 @@ public sealed class HelperRequestValidator
         }
 
         // Between 1 and 256 items are allowed in one request.
-        if (items.Count == 0 || items.Count > 256)
+        if (items.Count == 0 || items.Count > HelperProtocol.MaxItemsPerRequest)
         {
             return Bad("item count");
         }

@@ -165,7 +165,7 @@ public sealed class HelperServer
             return (HelperResponse.Fail(0, ex.Code), HelperExitReason.ProtocolViolation);
         }
 
-        if (request.V != 1)
+        if (request.V != HelperProtocol.Version)
             return (HelperResponse.Fail(request.Seq, HelperErrors.UnsupportedVersion), HelperExitReason.ProtocolViolation);
         // The nonce is checked before the sequence so an unauthenticated frame never advances the
         // sequence counter.

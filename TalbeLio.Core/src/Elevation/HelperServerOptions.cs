@@ -24,7 +24,7 @@ public sealed class HelperServerOptions
     /// <summary>
     /// By default at most 64 requests are served in one session.
     /// </summary>
-    public int MaxRequests { get; init; } = 64;
+    public int MaxRequests { get; init; } = HelperProtocol.MaxRequestsPerSession;
 
     public Action<string>? Log { get; init; }
 }

@@ -21,8 +21,8 @@ public sealed record HelperResponse(int V, long Seq, bool Ok)
     /// <summary>
     /// Replies always carry protocol version 1.
     /// </summary>
-    public static HelperResponse Success(long seq) => new(1, seq, true);
-    public static HelperResponse Fail(long seq, string error, string? detail = null) => new(1, seq, false) { Error = error, Detail = detail };
+    public static HelperResponse Success(long seq) => new(HelperProtocol.Version, seq, true);
+    public static HelperResponse Fail(long seq, string error, string? detail = null) => new(HelperProtocol.Version, seq, false) { Error = error, Detail = detail };
 }
 
 public sealed class HelperProtocolException : Exception
@@ -44,7 +44,7 @@ public static class HelperCodec
         var all = response.Operations.ToList();
         // Reserializes the whole response each pass, including every other field, so the cap is
         // checked against the real body size rather than the list alone.
-        while (all.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { Operations = all }, HelperProtocol.Json).Length > 65536)
+        while (all.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { Operations = all }, HelperProtocol.Json).Length > HelperProtocol.MaxFrameBytes)
             all.RemoveRange(Math.Max(0, all.Count - Math.Max(1, all.Count / 8)), Math.Max(1, all.Count / 8));
         return response with { Operations = all };
     }
@@ -55,8 +55,8 @@ public static class HelperCodec
         if (directories is null || directories.Count == 0) return response;
         // Caps directories at the first 500 before measuring, so the shrink loop starts from a
         // bounded list.
-        var all = directories.Take(500).ToList();
-        while (all.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { Directories = all }, HelperProtocol.Json).Length > 65536)
+        var all = directories.Take(HelperProtocol.MaxVolumeDirectories).ToList();
+        while (all.Count > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { Directories = all }, HelperProtocol.Json).Length > HelperProtocol.MaxFrameBytes)
             all.RemoveRange(Math.Max(0, all.Count - Math.Max(1, all.Count / 8)), Math.Max(1, all.Count / 8));
         return response with { Directories = all };
     }
@@ -68,7 +68,7 @@ public static class HelperCodec
     {
         // Decode applies the same 65536 cap as Frame and ReadFrameAsync, so a body accepted on
         // write is always accepted on read.
-        if (json.Length > 65536) throw new HelperProtocolException("oversized", "frame too large");
+        if (json.Length > HelperProtocol.MaxFrameBytes) throw new HelperProtocolException("oversized", "frame too large");
         // A JSON literal null deserializes without error, so it is reported as malformed here
         // instead of returning null.
         try { return JsonSerializer.Deserialize<T>(json, HelperProtocol.Json) ?? throw new HelperProtocolException("malformed", "null message"); }
@@ -78,7 +78,7 @@ public static class HelperCodec
     private static byte[] Frame(byte[] body)
     {
         // Checked on the unframed body; the framed array is up to 65540 bytes with the header.
-        if (body.Length > 65536) throw new HelperProtocolException("oversized", "frame too large");
+        if (body.Length > HelperProtocol.MaxFrameBytes) throw new HelperProtocolException("oversized", "frame too large");
         var bytes = new byte[4 + body.Length];
         BinaryPrimitives.WriteInt32LittleEndian(bytes, body.Length);
         body.CopyTo(bytes, 4);
@@ -105,7 +105,7 @@ public static class HelperCodec
         // Frames are 4-byte little-endian length then the JSON body; zero, negative and over-65536
         // lengths are all rejected as "oversized" before any body buffer is allocated.
         var length = BinaryPrimitives.ReadInt32LittleEndian(header);
-        if (length <= 0 || length > 65536) throw new HelperProtocolException("oversized", $"frame length {length}");
+        if (length <= 0 || length > HelperProtocol.MaxFrameBytes) throw new HelperProtocolException("oversized", $"frame length {length}");
         var body = new byte[length];
         // ReadExactlyAsync throws EndOfStreamException on a short body; it is mapped to a protocol
         // error so callers see one exception type.

@@ -137,7 +137,6 @@ public static class StorageForecaster
         // Negative or NaN horizons fall back to the default, and larger values are capped at 3650
         // days.
         maxHorizonDays = maxHorizonDays >= 0 ? Math.Min(maxHorizonDays, MaxHorizonDays) : MaxHorizonDays;
-        const double day = DayMs;
 
         // 1-3. Validate input: drop negative free space / non-finite / out-of-range timestamps, sort ascending.
         List<FreeSpaceSample> clean = samples
@@ -159,7 +158,7 @@ public static class StorageForecaster
         }
 
         int n = collapsed.Count;
-        double spanDays = n > 0 ? (collapsed[^1].t - collapsed[0].t) / day : 0;
+        double spanDays = n > 0 ? (collapsed[^1].t - collapsed[0].t) / DayMs : 0;
 
         StorageForecast Incon(string reason, double? slope = null, double? lo = null, double? hi = null) =>
             new()
@@ -179,7 +178,7 @@ public static class StorageForecaster
         // 5. Epoch-shift: t=0 at first sample (keeps x small and precise).
         long t0 = collapsed[0].t;
         // x is measured in days from the first sample, so slopes are bytes per day.
-        var x = collapsed.Select(s => (s.t - t0) / day).ToList();
+        var x = collapsed.Select(s => (s.t - t0) / DayMs).ToList();
         var y = collapsed.Select(s => s.free).ToList();
 
         TheilSenFit? fit = TheilSen(x, y, confidence);

@@ -22,14 +22,13 @@ public static class LinkHandshake
         // fingerprint goes into the QR code.
         var e = ephemeral ?? LinkCrypto.X25519KeyPair(null);
         var qr = new QrPayload(
-            1,
+            LinkQr.Version,
             identity.Name,
             addresses.ToList(),
             (secret ?? LinkCrypto.RandomBytes(16)).ToArray(),
             LinkCrypto.Fingerprint(e.PublicKey),
             LinkCrypto.Fingerprint(identity.Keys.PublicKey));
-        var text = LinkQr.Encode(qr);
-        return new PairingOffer(text, qr, e, identity, maxAttempts, now ?? DateTimeOffset.UtcNow) { Lifetime = lifetime };
+        return new PairingOffer(LinkQr.Encode(qr), qr, e, identity, maxAttempts, now ?? DateTimeOffset.UtcNow) { Lifetime = lifetime };
     }
 
     /// <summary>Hello payload E5.2: `{t, p:"scl", v:[ints], e, r}` — keys always present,
@@ -89,7 +88,7 @@ public static class LinkHandshake
             throw new LinkException("unexpected-message", "expected auth, got " + m.Type);
         m.OnlyKeys("t", "id", "n", "sig");
         var id = LinkEncoding.FromB64u(m.StrOrNull("id"), 32)!;
-        var name = LinkQr.CheckName(m.Str("n", 64), "malformed");
+        var name = LinkQr.CheckName(m.Str("n", LinkQr.MaxDeviceName), "malformed");
         var sig = LinkEncoding.FromB64u(m.StrOrNull("sig"), 64)!;
         if (!LinkCrypto.Ed25519Verify(id, LinkCrypto.AuthMessage(role, th), sig))
             throw new LinkException("bad-signature", $"peer {role} auth");
@@ -122,7 +121,7 @@ public static class LinkHandshake
 
             // Hello messages are capped at 4096 bytes and must arrive within the handshake
             // timeout.
-            var resp = await conn.RecvBodyAsync(opts.HandshakeTimeout, 4096, ct).ConfigureAwait(false);
+            var resp = await conn.RecvBodyAsync(opts.HandshakeTimeout, FramedConnection.MaxHandshakeBody, ct).ConfigureAwait(false);
             Hello h;
             using (var m = LinkEncoding.Decode(resp)) h = ParseHello(m, "hello-ack");
             // The first listed version is used. The responder's hello-ack carries exactly one
@@ -187,7 +186,7 @@ public static class LinkHandshake
         var conn = new FramedConnection(stream);
         try
         {
-            var helloBody = await conn.RecvBodyAsync(opts.HandshakeTimeout, 4096, ct);
+            var helloBody = await conn.RecvBodyAsync(opts.HandshakeTimeout, FramedConnection.MaxHandshakeBody, ct);
             Hello h;
             using (var m = LinkEncoding.Decode(helloBody)) h = ParseHello(m, "hello");
             var version = h.Versions[0];

@@ -87,7 +87,7 @@ public static class LinkCrypto
     /// <summary>
     /// The fingerprint is the first 16 bytes of SHA-256 over the raw public key.
     /// </summary>
-    public static byte[] Fingerprint(byte[] publicKey) => Sha256(publicKey)[..LinkCrypto.FingerprintLength];
+    public static byte[] Fingerprint(byte[] publicKey) => Sha256(publicKey)[..FingerprintLength];
 
     /// <summary>
     /// Lengths are compared first because FixedTimeEquals returns false on differing lengths
@@ -208,11 +208,11 @@ public static class LinkCrypto
     // --- partial hashes for discovery ---
 
     public static byte[] PartialTag(byte[] kTag, char role, byte[] partialRaw) =>
-        HMACSHA256.HashData(kTag, LinkEncoding.Concat(LinkEncoding.Ascii("SCL1 p"), RoleByte(role), partialRaw)).AsSpan(0, 16).ToArray();
+        HMACSHA256.HashData(kTag, LinkEncoding.Concat(LinkEncoding.Ascii("SCL1 p"), RoleByte(role), partialRaw)).AsSpan(0, TagLength).ToArray();
 
     /// <remarks>Binds the object size, so a prefix hash cannot be replayed as the full hash.</remarks>
     public static byte[] FullTag(byte[] kTag, char role, long size, byte[] fullRaw) =>
-        HMACSHA256.HashData(kTag, LinkEncoding.Concat(LinkEncoding.Ascii("SCL1 f"), RoleByte(role), LinkEncoding.U64Be((ulong)size), fullRaw)).AsSpan(0, 16).ToArray();
+        HMACSHA256.HashData(kTag, LinkEncoding.Concat(LinkEncoding.Ascii("SCL1 f"), RoleByte(role), LinkEncoding.U64Be((ulong)size), fullRaw)).AsSpan(0, TagLength).ToArray();
 
     /// <summary>
     /// Only 'I' or 'R' is accepted, so the two sides produce different tags for the same content.

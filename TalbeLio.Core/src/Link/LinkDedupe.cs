@@ -156,11 +156,11 @@ public static class LinkDedupe {
     /// <summary>Strict parse: length % 16 == 0, strictly ascending, else LinkException{"non-canonical"}.</summary>
     public static List<byte[]> ParseTagList(byte[] bytes)
     {
-        if (bytes.Length % 16 != 0) throw new LinkException("malformed", "tag list length");
+        if (bytes.Length % LinkCrypto.TagLength != 0) throw new LinkException("malformed", "tag list length");
         var outList = new List<byte[]>();
-        for (int i = 0; i < bytes.Length; i += 16)
+        for (int i = 0; i < bytes.Length; i += LinkCrypto.TagLength)
         {
-            byte[] t = bytes[i..(i + 16)];
+            byte[] t = bytes[i..(i + LinkCrypto.TagLength)];
             // Strict ascent rules out duplicates and gives each tag set one canonical encoding.
             if (outList.Count > 0 && CompareTags(outList[^1], t) >= 0)
                 throw new LinkException("non-canonical", "tag list not strictly ascending");
@@ -198,9 +198,8 @@ public static class LinkDedupe {
 
             // ① → outbound.
             var (mA, kA) = BloomParams(ownPartialTags.Count);
-            string ctxA = "inv-bloom";
             byte[] bitsA = BloomBuild(ownPartialTags, mA, kA);
-            foreach (var m in BlobMessages(ctxA, bitsA, new Dictionary<string, long> { ["m"] = mA, ["k"] = kA, ["n"] = ownPartialTags.Count }))
+            foreach (var m in BlobMessages("inv-bloom", bitsA, new Dictionary<string, long> { ["m"] = mA, ["k"] = kA, ["n"] = ownPartialTags.Count }))
                 await ch.SendAsync(m, ct).ConfigureAwait(false);
 
             // ② ← inbound.

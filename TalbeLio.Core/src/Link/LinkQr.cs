@@ -215,7 +215,7 @@ public static partial class LinkQr
             foreach (var a in addrs) ParseAddress(a);
             // The three keys are decoded in this fixed order, after every address has been
             // checked.
-            return new QrPayload(1, n, addrs, Bin("s"), Bin("e"), Bin("i"));
+            return new QrPayload(Version, n, addrs, Bin("s"), Bin("e"), Bin("i"));
         }
     }
 }
@@ -229,8 +229,7 @@ public static class LinkQrImage
         using var gen = new QRCoder.QRCodeGenerator();
         using var data = gen.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M);
         // The module matrix includes QRCoder's quiet zone.
-        var rows = data.ModuleMatrix.Select(row => row.Cast<bool>().ToArray()).ToArray();
-        return rows;
+        return data.ModuleMatrix.Select(row => row.Cast<bool>().ToArray()).ToArray();
     }
 
     /// <summary>A PNG the shell can both show and save unchanged.</summary>

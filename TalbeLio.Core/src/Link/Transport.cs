@@ -302,14 +302,13 @@ public sealed class SecureChannel : IDisposable
         // With the 30 s default this pings every 10 s; short idle timeouts are floored at 50 ms.
         var period = interval ?? TimeSpan.FromMilliseconds(
             Math.Max(50, IdleTimeout.TotalMilliseconds / 3));
-        var timer = new Timer(_ =>
+        return new Timer(_ =>
         {
             // Runs synchronously on a timer thread; send failures are swallowed and the timer
             // keeps firing until it is disposed.
             try { SendAsync(LinkEncoding.Msg("ping")).GetAwaiter().GetResult(); }
             catch (LinkException) { }
         }, null, period, period);
-        return timer;
     }
 
     public void Dispose() => Connection.Close();

@@ -95,7 +95,7 @@ public static class PerfVerdictCalculator
     public static double MannWhitney(IReadOnlyList<double> a, IReadOnlyList<double> b)
     {
         int na = a.Count, nb = b.Count;
-        var combined = a.Select(v => (v, g: 0)).Concat(b.Select(v => (v, g: 1))).OrderBy(x => x.Item1).ToArray();
+        var combined = a.Select(v => (v, g: 0)).Concat(b.Select(v => (v, g: 1))).OrderBy(x => x.v).ToArray();
         double[] ranks = new double[combined.Length];
         double tieTerm = 0; bool hasTies = false;
         for (int i = 0; i < combined.Length;)

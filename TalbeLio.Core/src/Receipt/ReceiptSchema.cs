@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using TalbeLio.Core.Transparency;
 
 namespace TalbeLio.Core.Receipt;
 
@@ -37,7 +38,7 @@ internal static class ReceiptSchema
             // integral values written as 5.0 or 1e3, which TryGetInt64 alone would accept. The
             // upper bound is 2^53-1.
             if (v.ValueKind != JsonValueKind.Number || !v.TryGetInt64(out var n) || n < min
-                || n > 9007199254740991 /*Number.MAX_SAFE_INTEGER*/
+                || n > Merkle.MaxSafeInteger
                 // schema "integer" also rejects 5.0 while GetInt64 accepts it — a
                 // cross-platform split the raw-text check closes from this side too
                 || v.GetRawText().Contains('.') || v.GetRawText().Contains('e') || v.GetRawText().Contains('E'))
@@ -109,7 +110,7 @@ internal static class ReceiptSchema
         if (o.TryGetProperty("storage", out var st)) { if (st.ValueKind == JsonValueKind.Object && st.TryGetProperty("measurement", out var m)
                 && m.ValueKind == JsonValueKind.String && m.GetString() == "measured")
                         Obj(st, "storage", new[] { "measurement", "before", "after", "freeDeltaBytes" }, Array.Empty<string>(), x =>
-                    { if (x.TryGetProperty("before", out var b)) Storage(b, "storage.before"); if (x.TryGetProperty("after", out var af)) Storage(af, "storage.after"); Num(x, "freeDeltaBytes", "storage", -9007199254740991); });
+                    { if (x.TryGetProperty("before", out var b)) Storage(b, "storage.before"); if (x.TryGetProperty("after", out var af)) Storage(af, "storage.after"); Num(x, "freeDeltaBytes", "storage", -Merkle.MaxSafeInteger); });
                     else Obj(st, "storage", new[] { "measurement" }, Array.Empty<string>(), x => Enum(x, "measurement", "storage", "not-measured"));
         }
         if (o.TryGetProperty("itemCommitment", out var ic)) Obj(ic, "itemCommitment", new[] { "scheme", "count", "root", "keyId" }, Array.Empty<string>(),

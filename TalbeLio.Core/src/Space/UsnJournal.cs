@@ -60,7 +60,7 @@ public static class UsnRecordParser
             // A length is rejected if it is shorter than a V2 header, runs past the buffer, or is
             // not a multiple of 8. This guarantees the loop always moves forward and stays inside
             // the buffer.
-            if (length < 60 || length > buffer.Length - offset || (length & 7) != 0)
+            if (length < V2NameStart || length > buffer.Length - offset || (length & 7) != 0)
                 throw new FormatException($"bad USN record length {length}");
 
             ReadOnlySpan<byte> rec = buffer.Slice(offset, length);

@@ -54,7 +54,7 @@ public static partial class TransparencyClient
     /// </summary>
     private static bool Size(JsonElement o, string k) =>
         o.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number &&
-        v.TryGetInt64(out var n) && n is >= 0 and <= 9007199254740991 &&
+        v.TryGetInt64(out var n) && n is >= 0 and <= Merkle.MaxSafeInteger &&
         v.GetRawText().All(char.IsAsciiDigit);
 
     private static bool Str(JsonElement o, string k, Func<string, bool> ok) =>
