@@ -31,7 +31,7 @@ public static class LinkHandshake
         return new PairingOffer(LinkQr.Encode(qr), qr, e, identity, maxAttempts, now ?? DateTimeOffset.UtcNow) { Lifetime = lifetime };
     }
 
-    /// <summary>Hello payload E5.2: `{t, p:"scl", v:[ints], e, r}` — keys always present,
+    /// <summary>Hello payload: `{t, p:"scl", v:[ints], e, r}` — keys always present,
     /// ints as JSON numbers.</summary>
     public static Dictionary<string, object?> HelloMsg(string type, object v, byte[] e, byte[] r)
         => LinkEncoding.Msg(type, ("p", "scl"), ("v", v),
@@ -105,7 +105,7 @@ public static class LinkHandshake
         return p == null || !LinkCrypto.CtEqual(p, fp);
     }
 
-    /// <summary>Client side (phone): handshake + auth. E2.4/E2.5/E9.2.</summary>
+    /// <summary>Client side (phone): handshake + auth.</summary>
     public static async Task<LinkSession> InitiateAsync(Stream stream, string qrText, DeviceIdentity identity,
         HandshakeOptions? opts = null, CancellationToken ct = default)
     {
@@ -142,7 +142,7 @@ public static class LinkHandshake
             // The QR secret is mixed into key derivation along with the X25519 result. Both sides
             // therefore need the scanned code, not just the key exchange, to reach the same keys.
             var keys = LinkCrypto.DeriveSessionKeys(LinkCrypto.X25519(eph.PrivateKey, h.E), qr.S, th);
-            if (opts.Ephemeral == null) eph.Wipe(); // E2.1/E9.6
+            if (opts.Ephemeral == null) eph.Wipe();
             // The initiator sends with KI2R and receives with KR2I. The responder passes the same
             // two keys in the opposite order, so each direction uses its own key.
             var ch = new SecureChannel(conn, keys.KI2R, keys.KR2I, opts.IdleTimeout)
@@ -222,7 +222,7 @@ public static class LinkHandshake
 
             if (opts.Rendezvous != null)
             {
-                // E9.3: the accepting side routes-and-waits. When a relay is
+                // The accepting side routes-and-waits. When a relay is
                 // configured it is the ONLY accept source (local loops too) so
                 // a TCP intruder cannot consume the attempt — §4.3 #3.
                 var ev = await opts.Rendezvous.Tracker.AcceptClaimAsync(fp, opts.WaitTimeout, ct);

@@ -13,7 +13,7 @@ public sealed class HandshakeOptions
     public RawKeyPair? Ephemeral { get; init; }
     /// <summary>Fresh nonce, generated once per pairing session.</summary>
     public byte[]? Nonce { get; init; }
-    /// <summary>Called <b>before</b> MSG3 confirmation with the PIN and transcript hash.</summary>
+    /// <summary>Plaintext tap handed to the session's <see cref="SecureChannel.OnPlaintext"/>; null in normal operation.</summary>
     public Action<char, byte[]>? OnPlaintext { get; init; }
     /// <summary>
     /// Bounds the whole handshake, separately from the idle limit used after it completes.
@@ -28,7 +28,7 @@ public sealed class HandshakeOptions
     /// Versions offered during negotiation; by default the handshake's own supported list.
     /// </summary>
     public IReadOnlyList<int> SupportedVersions { get; init; } = LinkHandshake.SupportedVersions;
-    /// <summary>When set, a relay's claim is the only way a pairing is accepted (E9.3).</summary>
+    /// <summary>When set, a relay's claim is the only way a pairing is accepted.</summary>
     public LinkRendezvous? Rendezvous { get; init; }
     /// <summary>How long the responder waits for the relay's claim.</summary>
     public TimeSpan WaitTimeout { get; init; } = LinkHandshake.DefaultHandshakeTimeout;

@@ -70,7 +70,7 @@ public static partial class LinkQr
     /// endpoint can be) is unwrapped once, at the capture point, so every capture path —
     /// inbound accept, desk-address derivation, session construction — agrees with the canonical
     /// IPv4 string hosts parse to; the same input cannot yield two LAN verdicts or two desk-link
-    /// fingerprints (Ironing M5, concern 7 follow-up).</summary>
+    /// fingerprints.</summary>
     public static bool IsLanAddress(IPAddress a)
     {
         if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
@@ -179,7 +179,7 @@ public static partial class LinkQr
         {
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) throw new LinkException("bad-qr", "not an object");
-            // Whole-payload canonical comparison before any field decoding (M5 defect).
+            // Whole-payload canonical comparison before any field decoding.
             string canonical;
             try { canonical = CanonicalJson.Canonicalize(root); }
             catch (CanonicalJsonException) { throw new LinkException("bad-qr", "non-canonical"); }

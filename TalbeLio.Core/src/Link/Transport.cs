@@ -62,10 +62,10 @@ public sealed class FramedConnection : IDisposable
         finally { _sendLock.Release(); }
     }
 
-    /// <summary>Builder form: the send-lock is taken first and the frame is built INSIDE it
-    /// (M5.5 defect 5). Reserving a sequence number and building BEFORE acquiring the lock let
+    /// <summary>Builder form: the send-lock is taken first and the frame is built INSIDE it.
+    /// Reserving a sequence number and building BEFORE acquiring the lock would let
     /// two concurrent senders reserve seq N and N+1 and write N+1 first — the peer's
-    /// SecureChannel then failed closed saying "reorder" on a perfectly healthy connection.
+    /// SecureChannel would then fail closed saying "reorder" on a perfectly healthy connection.
     /// Sequence == wire order is a property of the codec (like the desk's), not of its callers.</summary>
     internal async Task SendOrderedAsync(Func<byte[]> build, CancellationToken ct = default)
     {
@@ -194,7 +194,7 @@ public sealed class SecureChannel : IDisposable
     public FramedConnection Connection { get; }
     public TimeSpan IdleTimeout { get; }
 
-    /// <summary>M5.3: plaintext tap ('o' outer / 'i' inner) for the in-memory flight recorder
+    /// <summary>Plaintext tap ('o' outgoing / 'i' incoming) for the in-memory flight recorder
     /// and the transfer sender's per-generation on-wire ledger. Never persisted; null in normal
     /// operation.</summary>
     public Action<char, byte[]>? OnPlaintext { get; set; }
@@ -251,7 +251,7 @@ public sealed class SecureChannel : IDisposable
 
     /// <summary>Next message; a stray keepalive is re-armed transparently, an error message is
     /// surfaced (bridge-stub.js:509). <paramref name="firstFrameCode"/> names the "couldn't be
-    /// decrypted" error for the first frame — the bridge checks the pairing id (M5.9).</summary>
+    /// decrypted" error for the first frame — the bridge checks the pairing id.</summary>
     public async Task<LinkMessage> RecvAsync(string firstFrameCode = "decrypt-failed",
         CancellationToken ct = default)
     {
@@ -263,7 +263,7 @@ public sealed class SecureChannel : IDisposable
             catch (LinkException e)
             {
                 // Key mismatch on the first frame means the two ends are not in one pairing
-                // session (M5.9 "wrong-session"); afterwards it is an ordinary failure.
+                // session ("wrong-session"); afterwards it is an ordinary failure.
                 var reported = e.Code == "decrypt-failed" && _recvSeq == 0
                     ? new LinkException(firstFrameCode, e.Message) : e;
                 throw Connection.Fail(reported);

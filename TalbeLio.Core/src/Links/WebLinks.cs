@@ -4,8 +4,7 @@ namespace TalbeLio.Core.Links;
 
 /// <summary>
 /// Supporting links shown by the Windows shell (support page, public report viewer) —
-/// paths per website-locale-infrastructure-v1.md §J.2, locale-aware with an English fallback
-/// (Ironing M7, concern 11; UX plan CD-34 "English copy + translation path").
+/// paths per website-locale-infrastructure-v1.md §J.2, locale-aware with an English fallback.
 /// </summary>
 public static partial class WebLinks
 {

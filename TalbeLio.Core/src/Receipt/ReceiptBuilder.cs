@@ -46,7 +46,7 @@ public sealed class ReceiptBuildOptions
     /// <summary>32-byte Ed25519 device key seed.</summary>
     public byte[]? DeviceKeySeed { get; init; }
 
-    /// <summary>HMAC key for the per-device public-key fingerprint (SPEC §7.1).</summary>
+    /// <summary>Per-device HMAC key for the item commitment's leaves (SPEC §7.1).</summary>
     public byte[]? DeviceSecret { get; init; }
     public DateTimeOffset? Now { get; init; }
     public string? ReceiptId { get; init; }

@@ -23,7 +23,7 @@ MCowBQYDK2VwAyEA0ZFf19AAs0rW8GUj4G3uHMHeT5PHL4UJ/TuGIquRZmE=
     public static Ed25519PublicKey RulePackKey => Ed25519PublicKey.FromPem(RulePackPublicKeyPem, "prod");
 
     /// <summary>The TRANSPARENCY log's public key, DISTINCT from the release-signing key on purpose («transparency-and-
-    /// witness-protocol v0.8.0»): the log can attest without holding any release-signing material, and a climbed log key
+    /// witness-protocol v0.8.0»): the log can attest without holding any release-signing material, and a compromised log key
     /// can never mint a release. Public non-secret like <see cref="RulePackPublicKeyPem"/>; the private half is held by
     /// the log operator and exists NOWHERE in the repo or the client.</summary>
     public const string LogPublicKeyPem = """

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace TalbeLio.Core.Space;
 
-/// <summary>One scanned record joined with its measured allocated bytes (AF-13: usage = allocation, NEVER st_size).</summary>
+/// <summary>One scanned record joined with its measured allocated bytes (usage = allocation, NEVER st_size).</summary>
 public readonly record struct SizedEntry(UsnEntry Entry, long AllocatedBytes);
 
 public sealed class VolumeAggregationOptions
@@ -99,7 +99,7 @@ public static class VolumeSizeAggregator
 
             if (e.Entry.IsCloudPlaceholder)
             {
-                placeholders++; // present in the listing, never downloaded — not free space, not counted as bytes (AF-13)
+                placeholders++; // present in the listing, never downloaded — not free space, not counted as bytes
                 continue;
             }
 
@@ -191,8 +191,7 @@ public static class VolumeSizeAggregator
             return false; // deep child rows name no one ON THEIR PATH; the profile root is the only leak
         }
 
-        return !segs[1].Equals("Public", StringComparison.OrdinalIgnoreCase) // the shared drop-folder is benign (and exactly
-               // the tier-1 documents sweep subject — hiding it would defeat the advisory's own acceptance criterion)
+        return !segs[1].Equals("Public", StringComparison.OrdinalIgnoreCase) // the shared drop-folder is benign
                && (clientProfile is null || !path.Equals(clientProfile, StringComparison.OrdinalIgnoreCase));
     };
 
