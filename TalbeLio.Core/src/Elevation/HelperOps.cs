@@ -18,16 +18,16 @@ public static class HelperOps
     /// <summary>
     /// Ordinal comparison means operation names must match exactly, including case.
     /// </summary>
-    public static readonly System.Collections.Generic.IReadOnlySet<string> Allowed =
-        new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal)
+    public static readonly IReadOnlySet<string> Allowed =
+        new HashSet<string>(StringComparer.Ordinal)
         {
             Ping, CreateRestorePoint, SetMachineStartupApproved, QuarantineRulePaths,
             RollbackOperation, ListOperations, EnumerateVolumeSizes, Shutdown
         };
 
     /// Operations that change no system state.
-    public static readonly System.Collections.Generic.IReadOnlySet<string> ReadOnly =
-        new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal)
+    public static readonly IReadOnlySet<string> ReadOnly =
+        new HashSet<string>(StringComparer.Ordinal)
         {
             Ping, ListOperations, EnumerateVolumeSizes, Shutdown
         };

@@ -166,7 +166,7 @@ public sealed class HelperRequestValidator
         // Reject before the inventory lookup.
         if (location == MachineStartupLocation.StartupFolder
             && (name.Contains('\\') || name.Contains('/')
-                || PathNormalizer.CheckWindowsSegment(name, TalbeLio.Core.Paths.ParseOptions.Default) is not null))
+                || PathNormalizer.CheckWindowsSegment(name, ParseOptions.Default) is not null))
         {
             return Bad("startup-folder name must be a plain file name");
         }

@@ -40,7 +40,7 @@ public static class LinkEncoding
     /// <summary>
     /// Latin-1 maps each char to one byte, so for ASCII input this is the ASCII bytes.
     /// </summary>
-    public static byte[] Ascii(string s) => System.Text.Encoding.Latin1.GetBytes(s);
+    public static byte[] Ascii(string s) => Encoding.Latin1.GetBytes(s);
     public static byte[] Concat(params byte[][] parts)
     {
         byte[] o = new byte[parts.Sum(p => p.Length)];

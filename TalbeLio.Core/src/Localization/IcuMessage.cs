@@ -31,9 +31,9 @@ public static class IcuMessage
     {
         // Only the language subtag counts, so "pt-BR", "pt_PT" and "pt" share one rule.
         var language = locale.Split('-', '_')[0].ToLowerInvariant();
-        var integer = System.Math.Floor(n) == n;
+        var integer = Math.Floor(n) == n;
         // The fraction is dropped and the sign ignored, so -1.5 gives 1.
-        var absInt = (long)System.Math.Floor(System.Math.Abs(n));
+        var absInt = (long)Math.Floor(Math.Abs(n));
         switch (language)
         {
             case "ko" or "ja" or "zh" or "id" or "vi":

@@ -67,7 +67,7 @@ public sealed class ProtectedPattern
     {
         // Only components both sides have are compared, so a candidate above the pattern still
         // matches.
-        var common = System.Math.Min(foldedKey.Count, _matchers.Length);
+        var common = Math.Min(foldedKey.Count, _matchers.Length);
         for (int i = 0; i < common; i++)
             if (!_matchers[i].IsMatch(foldedKey[i])) { coversCandidate = false; return false; }
         // A shorter candidate matches but is not covered: something beneath it is protected, not

@@ -52,7 +52,7 @@ public sealed class CompiledTarget
 
         // Segments are split on "/" only. A relative directory given with backslashes would be
         // read as a single segment.
-        string[] segs = relativeDir.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
+        string[] segs = relativeDir.Split('/', StringSplitOptions.RemoveEmptyEntries);
         // Excludes are checked before includes. A subtree that is wholly excluded is pruned even
         // when an include could match inside it.
         if (Excludes.Any(e => e.MatchesEverythingBelow(segs)))

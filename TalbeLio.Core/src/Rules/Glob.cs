@@ -31,10 +31,10 @@ public sealed class Glob
         if (segs.Contains(".."))
         {
             // ".." is rejected so a pattern can never climb above the rule root.
-            throw new System.FormatException("glob may not contain '..': " + pattern);
+            throw new FormatException("glob may not contain '..': " + pattern);
         }
 
-        var list = new System.Collections.Generic.List<Regex?>();
+        var list = new List<Regex?>();
         foreach (string s in segs)
         {
             if (s == "**")
@@ -85,7 +85,7 @@ public sealed class Glob
     /// Only "/" splits here. A backslash stays inside a segment unless the caller already
     /// normalized it.
     /// </summary>
-    public bool IsMatch(string relativePath) => IsMatch(relativePath.Split('/', System.StringSplitOptions.RemoveEmptyEntries));
+    public bool IsMatch(string relativePath) => IsMatch(relativePath.Split('/', StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>EXACT is-there-a-match-at-or-below: some matching path extends <paramref name="dirSegments"/>
     /// (including it). The traversal-pruning question: false means the subtree is DARK to this glob and the walker may

@@ -336,28 +336,28 @@ public static partial class RulePackValidator
     /// continues with letters, digits, dots and hyphens. \z rejects a trailing newline, which $
     /// would allow.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^[a-z0-9][a-z0-9.-]{2,63}\\z")]
-    private static partial System.Text.RegularExpressions.Regex PackIdRegex();
+    [GeneratedRegex("^[a-z0-9][a-z0-9.-]{2,63}\\z")]
+    private static partial Regex PackIdRegex();
 
     /// <summary>
     /// Exactly three numeric parts, such as "1.4.0". Pre-release or build suffixes are rejected,
     /// and this keeps Version.Parse in Load from failing.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[0-9]+\.[0-9]+\.[0-9]+\z")]
-    private static partial System.Text.RegularExpressions.Regex SemverRegex();
+    [GeneratedRegex(@"^[0-9]+\.[0-9]+\.[0-9]+\z")]
+    private static partial Regex SemverRegex();
 
     /// <summary>
     /// A rule id needs at least one dot, for example "temp.user-cache". A single word fails.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[a-z0-9]+(\.[a-z0-9-]+)+\z")]
-    private static partial System.Text.RegularExpressions.Regex RuleIdRegex();
+    [GeneratedRegex(@"^[a-z0-9]+(\.[a-z0-9-]+)+\z")]
+    private static partial Regex RuleIdRegex();
 
     /// <summary>
     /// The pattern fixes the RFC 3339 layout. IsDateTime also parses the value, so a well-formed
     /// string with month 13 is still rejected.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[0-9]{4}-[0-9]{2}-[0-9]{2}[Tt][0-9]{2}:[0-9]{2}:[0-9]{2}(\.[0-9]+)?([Zz]|[+-][0-9]{2}:[0-9]{2})\z")]
-    private static partial System.Text.RegularExpressions.Regex DateTimeRegex();
+    [GeneratedRegex(@"^[0-9]{4}-[0-9]{2}-[0-9]{2}[Tt][0-9]{2}:[0-9]{2}:[0-9]{2}(\.[0-9]+)?([Zz]|[+-][0-9]{2}:[0-9]{2})\z")]
+    private static partial Regex DateTimeRegex();
 
     private static readonly string[] TopLevelProps =
         ["schemaVersion", "packId", "version", "publishedAt", "minEngineVersion", "rules",

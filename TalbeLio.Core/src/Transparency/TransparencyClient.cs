@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using TalbeLio.Core.Json;
-using Ed25519PublicKey = TalbeLio.Core.Json.Ed25519PublicKey;
 
 namespace TalbeLio.Core.Transparency;
 
