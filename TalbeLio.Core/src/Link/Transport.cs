@@ -180,7 +180,7 @@ public sealed class FramedConnection : IDisposable
 public sealed class SecureChannel : IDisposable
 {
     /// <summary>
-    /// Matches MaxBufferedBytes minus the 24-byte sequence and tag overhead the opener requires, so
+    /// Matches MaxFrameBody minus the 24-byte sequence and tag overhead the opener requires, so
     /// a sealed maximum message still fits in one frame.
     /// </summary>
     public const int MaxPlaintext = 1048552;
