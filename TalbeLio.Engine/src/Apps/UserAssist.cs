@@ -53,18 +53,18 @@ public static class UserAssist
     /// </summary>
     public static string DecodePath(string encodedName, Func<Environment.SpecialFolder, string> folder)
     {
-        string text = Rot13(encodedName);
+        string decoded = Rot13(encodedName);
         // A braced GUID is 38 characters; the remainder, such as "\App\a.exe", is appended after
         // the resolved folder.
-        if (text.Length > 38 && text[0] == '{' && text[37] == '}'
-            && KnownFolders.TryGetValue(text[..38], out var sf))
+        if (decoded.Length > 38 && decoded[0] == '{' && decoded[37] == '}'
+            && KnownFolders.TryGetValue(decoded[..38], out var sf))
         {
             string localized = folder(sf);
             // The folder's trailing backslash is trimmed because the remainder starts with one.
-            return string.IsNullOrEmpty(localized) ? null : localized.TrimEnd('\\') + text[38..];
+            return string.IsNullOrEmpty(localized) ? null : localized.TrimEnd('\\') + decoded[38..];
         }
-        return text.Length > 3 && char.IsAsciiLetter(text[0]) && text[1] == ':' && text[2] == '\\'
-            ? text : null;
+        return decoded.Length > 3 && char.IsAsciiLetter(decoded[0]) && decoded[1] == ':' && decoded[2] == '\\'
+            ? decoded : null;
     }
 
     public static string Rot13(string s)

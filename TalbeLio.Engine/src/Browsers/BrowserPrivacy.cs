@@ -73,18 +73,18 @@ public static class BrowserPrivacy
         IFileSystem fs, IReadOnlyDictionary<string, string> env)
     {
         List<BrowserProfile> found = [];
-        foreach (BrowserDefinition b in Browsers)
+        foreach (BrowserDefinition browser in Browsers)
         {
-            if (!env.TryGetValue(b.BaseToken, out string? baseDir)) continue;
+            if (!env.TryGetValue(browser.BaseToken, out string? baseDir)) continue;
             // RelativeRoot is written with backslashes; it is rewritten to the host separator so
             // the same table resolves on any IFileSystem.
-            string root = System.IO.Path.Combine(baseDir, b.RelativeRoot.Replace('\\', fs.DirectorySeparator));
+            string root = System.IO.Path.Combine(baseDir, browser.RelativeRoot.Replace('\\', fs.DirectorySeparator));
             FsEntry? rootEntry = fs.GetEntry(root);
             // A linked or non-directory root is skipped outright, so no profile is ever discovered
             // through a reparse point.
             if (rootEntry is null || rootEntry.IsLink || !rootEntry.IsDirectory) continue;
 
-            if (b.Engine == BrowserEngineKind.Chromium)
+            if (browser.Engine == BrowserEngineKind.Chromium)
             {
                 // Sorted case-insensitively so profiles come back in a stable order, e.g.
                 // "Default", "Profile 1", "Profile 10", "Profile 2".
@@ -98,11 +98,10 @@ public static class BrowserPrivacy
                     if (!IsChromiumProfileName(child.Name)) continue;
                     // A folder only counts as a profile when it has a Preferences file; a
                     // directory with that name does not qualify.
-                    if (fs.GetEntry(System.IO.Path.Combine(child.FullPath, "Preferences")) is not { IsDirectory: false } prefs) continue;
-                    _ = prefs;
+                    if (fs.GetEntry(System.IO.Path.Combine(child.FullPath, "Preferences")) is not { IsDirectory: false }) continue;
                     // For Chromium the cache lives inside the profile folder, so Path and
                     // CachePath are the same.
-                    found.Add(new BrowserProfile(b, child.Name, child.FullPath, child.FullPath));
+                    found.Add(new BrowserProfile(browser, child.Name, child.FullPath, child.FullPath));
                 }
             }
             else
@@ -110,9 +109,9 @@ public static class BrowserPrivacy
                 // Firefox keeps its cache under LOCALAPPDATA in a folder with the profile's own
                 // folder name; without that base the profile is still listed with no cache path.
                 foreach ((string profileName, string profileRoot) in FirefoxProfiles(fs, root))
-                    found.Add(new BrowserProfile(b, profileName, profileRoot,
-                        env.TryGetValue("LOCALAPPDATA", out string? l)
-                            ? System.IO.Path.Combine(l, "Mozilla", "Firefox", "Profiles", System.IO.Path.GetFileName(profileRoot))
+                    found.Add(new BrowserProfile(browser, profileName, profileRoot,
+                        env.TryGetValue("LOCALAPPDATA", out string? localAppData)
+                            ? System.IO.Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles", System.IO.Path.GetFileName(profileRoot))
                             : null));
             }
         }
@@ -156,8 +155,8 @@ public static class BrowserPrivacy
                 : path;
             // Only existing, non-linked directories are returned; entries naming a missing folder
             // are dropped silently.
-            ini = fs.GetEntry(resolved);
-            if (ini is null || !ini.IsDirectory || ini.IsLink) continue;
+            FsEntry? profileDir = fs.GetEntry(resolved);
+            if (profileDir is null || !profileDir.IsDirectory || profileDir.IsLink) continue;
             yield return (name, resolved);
         }
     }

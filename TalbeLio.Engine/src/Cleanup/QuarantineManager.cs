@@ -16,7 +16,7 @@ namespace TalbeLio.Engine.Cleanup;
 public sealed partial class QuarantineManager : IDisposable
 {
   private readonly IFileSystem _fs;
-  private readonly QuarantineOptions _o;
+  private readonly QuarantineOptions _options;
   private readonly Lock _gate = new();
   private readonly Journal _journal;
   private readonly string _qRoot;
@@ -30,7 +30,7 @@ public sealed partial class QuarantineManager : IDisposable
 
   public QuarantineManager(IFileSystem fs, QuarantineOptions options)
   {
-    _fs = fs; _o = options;
+    _fs = fs; _options = options;
     // normalise once: the containment check is separator-sensitive
     _qRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(options.QuarantineRoot));
     _fs.CreateDirectory(_qRoot);
@@ -39,7 +39,7 @@ public sealed partial class QuarantineManager : IDisposable
 
   public string JournalPath => _journal.Path;
 
-  private string Now() => Report.Timestamp(_o.Time.GetUtcNow());
+  private string Now() => Report.Timestamp(_options.Time.GetUtcNow());
 
   public Task<OperationResult> QuarantineAsync(IReadOnlyList<QuarantineRequest> requests, CancellationToken ct = default)
       => Task.Run(() => Quarantine(requests, ct));
@@ -55,7 +55,7 @@ public sealed partial class QuarantineManager : IDisposable
       // The clock is read once here so the operation id and StartedAt agree; the id is a UTC
       // second stamp plus 8 hex chars of randomness, e.g. 20240101T120000Z-a1b2c3d4, so two
       // batches in the same second still get distinct directories.
-      var started = _o.Time.GetUtcNow();
+      var started = _options.Time.GetUtcNow();
       var opId = started.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture)
                + "-" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
       var opDir = Path.Combine(_qRoot, opId);
@@ -67,12 +67,12 @@ public sealed partial class QuarantineManager : IDisposable
       // free space sampled before and after the operation, on the first request's root, never per file
       var driveSample = requests.Count > 0 ? requests[0].Root : _qRoot;
       // Null when measuring is off; MeasuredFreedBytes is then null too rather than zero.
-      var freeBefore = _o.MeasureFreeSpace ? _fs.GetFreeSpace(driveSample) : null;
+      var freeBefore = _options.MeasureFreeSpace ? _fs.GetFreeSpace(driveSample) : null;
 
       var items = new List<ItemResult>();
       // Shared across the batch so the process probe runs once per distinct process-name list, not
       // once per file.
-      var seenOnVolume = new Dictionary<string, bool>(StringComparer.Ordinal);
+      var runningCache = new Dictionary<string, bool>(StringComparer.Ordinal);
       long bytesMoved = 0; int seq = 0;
       var cancelled = false;
       foreach (var req in requests)
@@ -96,14 +96,14 @@ public sealed partial class QuarantineManager : IDisposable
         });
         // A fault here leaves an intent with neither file moved; recovery then records it as
         // skipped since the destination is absent.
-        _o.FaultInjector?.Invoke("after-intent", seq);
+        _options.FaultInjector?.Invoke("after-intent", seq);
 
-        var (outcome, reason, wasCopied) = Process(req, dst, seenOnVolume);
+        var (outcome, reason, wasCopied) = Process(req, dst, runningCache);
         if (outcome is ItemOutcome.Quarantined)
         {
           // A fault here leaves the payload moved but unrecorded; recovery sees destination
           // present and source gone and writes the missing moved record.
-          _o.FaultInjector?.Invoke("after-move", seq);
+          _options.FaultInjector?.Invoke("after-move", seq);
           _journal.Append(new JournalRecord { Type = "moved", OperationId = opId, Timestamp = Now(), Seq = seq,
             Copied = wasCopied ? true : null });
           // Counts the size recorded at scan time, which the guards above have already matched
@@ -130,14 +130,14 @@ public sealed partial class QuarantineManager : IDisposable
 
       // Sampled on the same path as freeBefore, so the difference is for one volume; e.g. 10 GB
       // before and 12 GB after gives MeasuredFreedBytes of 2 GB.
-      var freeAfter = _o.MeasureFreeSpace ? _fs.GetFreeSpace(driveSample) : null;
+      var freeAfter = _options.MeasureFreeSpace ? _fs.GetFreeSpace(driveSample) : null;
       return new OperationResult(opId, status, items, bytesMoved)
       {
         MeasuredFreedBytes = freeBefore is { } b && freeAfter is { } a ? a - b : null,
         FreeBytesBefore = freeBefore,
         FreeBytesAfter = freeAfter,
         StartedAt = started,
-        FinishedAt = _o.Time.GetUtcNow(),
+        FinishedAt = _options.Time.GetUtcNow(),
       };
     }
   }
@@ -162,11 +162,11 @@ public sealed partial class QuarantineManager : IDisposable
     // to Safe findings and reports a requirement instead.
     if (f.Requires.Contains("explicit-confirm") && !req.UserConfirmed)
       return (ItemOutcome.SkippedRequirement, "explicit-confirm", false);
-    if (f.Requires.Contains("admin") && !_o.IsElevated)
+    if (f.Requires.Contains("admin") && !_options.IsElevated)
       return (ItemOutcome.SkippedRequirement, "admin", false);
 
     // path containment, both inputs, before anything is read or opened
-    var check = _o.Guard.Check(req.Root, src);
+    var check = _options.Guard.Check(req.Root, src);
     // Every later step uses check.Normalized, so nothing past here touches a path the guard did
     // not approve.
     if (!check.Allowed) return (ItemOutcome.SkippedGuard, check.Reason, false);
@@ -199,12 +199,12 @@ public sealed partial class QuarantineManager : IDisposable
       // cache entry.
       var key = string.Join('|', f.ProcessNames);
       if (!runningCache.TryGetValue(key, out var running))
-        runningCache[key] = running = _o.ProcessProbe.AnyRunning(f.ProcessNames);
+        runningCache[key] = running = _options.ProcessProbe.AnyRunning(f.ProcessNames);
       if (running) return (ItemOutcome.SkippedRequirement, "process-running", false);
     }
 
     // A null probe is skipped; the move below can still report Locked.
-    if (_o.LockProbe?.IsLocked(src, out var probeReason) == true)
+    if (_options.LockProbe?.IsLocked(src, out var probeReason) == true)
       return (ItemOutcome.SkippedLocked, probeReason, false);
 
     // The scan-time identity is preferred so the move refuses a file swapped in since the scan;
@@ -272,7 +272,7 @@ public sealed partial class QuarantineManager : IDisposable
         TryDelete(dst);
         return (ItemOutcome.Failed, "copy-verify", false);
       }
-      _o.FaultInjector?.Invoke("cross-volume-before-delete", 0);
+      _options.FaultInjector?.Invoke("cross-volume-before-delete", 0);
 
       // re-check after the copy and just before touching the source
       var post = lease.Snapshot();
@@ -349,7 +349,7 @@ public sealed partial class QuarantineManager : IDisposable
   private bool AncestorsAreReal(string root, NormalizedPath file, out string? linkAt)
   {
     linkAt = null;
-    var rootPath = PathNormalizer.Normalize(root, _o.Guard.Platform);
+    var rootPath = PathNormalizer.Normalize(root, _options.Guard.Platform);
     var entry = _fs.GetEntry(root);
     if (entry is null || !entry.IsDirectory || entry.IsLink) { linkAt = "root"; return false; }
 
@@ -361,9 +361,9 @@ public sealed partial class QuarantineManager : IDisposable
     for (var i = 0; i < parts.Length - 1; i++)
     {
       current = current + _fs.DirectorySeparator + parts[i];
-      var link = _fs.GetEntry(current);
-      if (link is null) { linkAt = "missing"; return false; }
-      if (link.IsLink || !link.IsDirectory) { linkAt = parts[i]; return false; }
+      var ancestor = _fs.GetEntry(current);
+      if (ancestor is null) { linkAt = "missing"; return false; }
+      if (ancestor.IsLink || !ancestor.IsDirectory) { linkAt = parts[i]; return false; }
     }
     return true;
   }
@@ -460,7 +460,7 @@ public sealed partial class QuarantineManager : IDisposable
   private RollbackResult RollbackCore(OperationState op, bool recovered)
   {
     var results = new List<RestoreItemResult>();
-    bool? flag = recovered ? true : null;
+    bool? recoveredMark = recovered ? true : null;
     foreach (var (seq, info) in op.Items)
     {
       var src = info.Intent.Source ?? string.Empty;
@@ -471,10 +471,10 @@ public sealed partial class QuarantineManager : IDisposable
       }
       if (info.State is not (ItemState.Moved or ItemState.RestoreIntended)) continue;
 
-      var (outcome, to, reason) = RestoreItem(op.OperationId, seq, info, flag);
+      var (outcome, to, reason) = RestoreItem(op.OperationId, seq, info, recoveredMark);
       var type = IsBack(outcome) ? JournalTypes.Restored : JournalTypes.RestoreSkipped;
       _journal.Append(new JournalRecord { Type = type, OperationId = op.OperationId, Timestamp = Now(), Seq = seq,
-        RestoredTo = to, Reason = reason, Recovered = flag });
+        RestoredTo = to, Reason = reason, Recovered = recoveredMark });
       info.State = type == JournalTypes.Restored ? ItemState.Restored : ItemState.RestoreSkipped;
       results.Add(new RestoreItemResult(seq, src, to, outcome, reason));
     }
@@ -515,7 +515,7 @@ public sealed partial class QuarantineManager : IDisposable
     if (payload.IsLink || payload.IsDirectory) return (RestoreOutcome.SkippedChanged, null, "type");
     if (info.Intent.Size is { } size && payload.Length != size) return (RestoreOutcome.SkippedChanged, null, "size");
 
-    var check = _o.Guard.Check(root, src);
+    var check = _options.Guard.Check(root, src);
     if (!check.Allowed) return (RestoreOutcome.SkippedGuard, null, check.Reason);
     if (!EnsureParent(root, check.Normalized!, out var why)) return (RestoreOutcome.SkippedGuard, null, "link:" + why);
 
@@ -579,7 +579,7 @@ public sealed partial class QuarantineManager : IDisposable
   private bool EnsureParent(string root, NormalizedPath file, out string? why)
   {
     why = null;
-    var rootPath = PathNormalizer.Normalize(root, _o.Guard.Platform);
+    var rootPath = PathNormalizer.Normalize(root, _options.Guard.Platform);
     var entry = _fs.GetEntry(root);
     if (entry is null || !entry.IsDirectory || entry.IsLink) { why = "root"; return false; }
     var current = root.TrimEnd('/', '\\');
@@ -659,7 +659,7 @@ public sealed partial class QuarantineManager : IDisposable
     lock (_gate)
     {
       var purged = 0;
-      var cutoff = _o.Time.GetUtcNow() - retention;
+      var cutoff = _options.Time.GetUtcNow() - retention;
       var ops = JournalState.Build(_journal.ReadAll());
       foreach (var op in ops.Values)
       {

@@ -25,12 +25,12 @@ public sealed class DuplicateFinderOptions
 public sealed class DuplicateFinder
 {
     private readonly IFileSystem _fs;
-    private readonly DuplicateFinderOptions _o;
+    private readonly DuplicateFinderOptions _options;
 
     public DuplicateFinder(IFileSystem fs, DuplicateFinderOptions? options = null)
     {
         _fs = fs;
-        _o = options ?? new DuplicateFinderOptions();
+        _options = options ?? new DuplicateFinderOptions();
         Statistics = new WalkStatistics();
     }
 
@@ -45,11 +45,11 @@ public sealed class DuplicateFinder
         foreach (var root in roots)
         {
             await foreach (var w in FileWalker.WalkAsync(_fs, root, (_, _) => true,
-                               _o.MaxDegreeOfParallelism, Statistics, ct).ConfigureAwait(false))
+                               _options.MaxDegreeOfParallelism, Statistics, ct).ConfigureAwait(false))
             {
                 // Sizes below 1 are never accepted even if MinSizeBytes is 0 or negative, so empty
                 // files never group as duplicates.
-                if (w.Entry.Length < Math.Max(1L, _o.MinSizeBytes)) continue;
+                if (w.Entry.Length < Math.Max(1L, _options.MinSizeBytes)) continue;
                 if (!seenPaths.Add(w.Entry.FullPath)) continue;                  // overlapping roots
                 // Identity is left null here and is resolved lazily, only for files whose size
                 // collides with another file.
@@ -116,7 +116,7 @@ public sealed class DuplicateFinder
 
     private async Task<string> PartialHashAsync(FileSnapshot f, CancellationToken ct)
     {
-        var n = _o.PartialHashBytes;
+        var n = _options.PartialHashBytes;
         // Rent may return a buffer larger than asked, so only the filled prefix, head + tail, is
         // hashed.
         var buf = ArrayPool<byte>.Shared.Rent(n * 2);

@@ -542,19 +542,19 @@ public sealed class PhysicalFileSystem : IFileSystem
         catch (DirectoryNotFoundException) { failure = MoveOutcome.NotFound; return null; }
         catch (UnauthorizedAccessException) { failure = MoveOutcome.AccessDenied; return null; }
         catch (IOException) { failure = MoveOutcome.Locked; return null; }
-        var lease2 = new HandleSourceLease(path, stream, byHandle: false, this);
+        var streamLease = new HandleSourceLease(path, stream, byHandle: false, this);
 
-        var metadata = lease2.Snapshot();
+        var metadata = streamLease.Snapshot();
         // The identity is compared through the open stream against the one seen before opening. A
         // path swapped in that gap yields SourceChanged.
         if (!metadata.IsRegularFile || (validated is { } before && metadata.Identity is { } now && before != now))
         {
-            lease2.Dispose();
+            streamLease.Dispose();
             failure = MoveOutcome.SourceChanged;
             return null;
         }
 
-        return lease2;
+        return streamLease;
     }
 
     private sealed class HandleSourceLease : ISourceLease

@@ -31,7 +31,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
     private readonly DeviceIdentity _identity;
     private readonly IPinStore _pins;
     private readonly Func<CancellationToken, Task<LinkInventory>> _inventory;
-    private readonly LinkHostOptions _o;
+    private readonly LinkHostOptions _options;
     private readonly List<TcpListener> _listeners = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly SemaphoreSlim _slots;
@@ -48,10 +48,10 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
         Func<CancellationToken, Task<LinkInventory>> inventory, LinkHostOptions? options = null)
     {
         _identity = identity; _pins = pins; _inventory = inventory;
-        _o = options ?? new LinkHostOptions();
+        _options = options ?? new LinkHostOptions();
         // Initial and maximum count are equal, so every slot starts free and releases beyond the
         // limit throw.
-        _slots = new SemaphoreSlim(_o.MaxConcurrentConnections, _o.MaxConcurrentConnections);
+        _slots = new SemaphoreSlim(_options.MaxConcurrentConnections, _options.MaxConcurrentConnections);
     }
 
     /// <summary>May be raised on a worker thread; marshal before touching UI.</summary>
@@ -119,7 +119,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
 
         // The configured port on every address; if that fails, one ephemeral port shared by all,
         // which the QR carries explicitly.
-        if (!TryBindAll(addrs, _o.Port)) { if (!TryBindAll(addrs, 0)) throw new InvalidOperationException("bind-failed"); }
+        if (!TryBindAll(addrs, _options.Port)) { if (!TryBindAll(addrs, 0)) throw new InvalidOperationException("bind-failed"); }
 
         // Formatted after binding so the QR carries the port actually in use, including an
         // ephemeral one.
@@ -173,14 +173,14 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
             _offer?.Revoke();
             // The offer is built under the lock so QrText, the timer callback and StopAsync never
             // see a revoked offer as current.
-            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, 3, _o.Time.GetUtcNow(), _o.OfferLifetime);
+            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, 3, _options.Time.GetUtcNow(), _options.OfferLifetime);
             qr = _offer.Qr;
             _expiry?.Dispose();
             // Pin this closure to ITS offer, not to `_offer`: the timer fires off-thread
             // and the offer can be rotated between the timer being armed and its callback.
             // Without the check, a stale timer rotates away the successor offer.
             var current = _offer;
-            _expiry = _o.Time.CreateTimer(_ =>
+            _expiry = _options.Time.CreateTimer(_ =>
             {
                 bool stale;
                 // The offer check and the cancellation check share the lock with RotateOffer and
@@ -189,7 +189,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
                 lock (_gate) { stale = !ReferenceEquals(_offer, current) || _cts.IsCancellationRequested; }
                 if (stale) return;
                 RotateOffer();
-            }, null, _o.OfferLifetime, Timeout.InfiniteTimeSpan);
+            }, null, _options.OfferLifetime, Timeout.InfiniteTimeSpan);
         }
         // Raised outside the lock so a handler that reads QrText or rotates again cannot deadlock
         // on _gate.
@@ -258,7 +258,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
                     peer, Convert.ToHexString(session.Peer.Fingerprint), session.Peer.FirstPairing,
                     inv.Entries.Sum(e => e.LocalIds.Count), r.Stats.Candidates, r.Stats.PartialMatches,
                     r.Stats.VerifiedMatches, r.Matches.Sum(m => m.Size), r.Stats.BytesSent, r.Stats.BytesReceived,
-                    _o.Time.GetUtcNow())));
+                    _options.Time.GetUtcNow())));
             }
         }
         catch (LinkException e) { SetStatus(new LinkHostStatus(LinkHostState.Failed, peer, e.Code)); }
@@ -278,7 +278,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
     }
 
     /// <summary>The host's pin store with the rest taken from <see cref="LinkHostOptions.Handshake"/>.</summary>
-    private HandshakeOptions PairingOptions() => _o.Handshake is not { } h
+    private HandshakeOptions PairingOptions() => _options.Handshake is not { } h
         ? new HandshakeOptions { Pins = _pins }
         : new HandshakeOptions
         {

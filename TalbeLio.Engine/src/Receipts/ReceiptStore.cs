@@ -142,10 +142,10 @@ public sealed class ReceiptStore
             return null;
         }
 
-        (ReceiptVolume, ReceiptVolume)? before = result.FreeBytesBefore is { } f0
-            && result.FreeBytesAfter is { } f1
-            && volumeTotalBytes is { } total && total >= Math.Max(f0, f1)
-                ? (new ReceiptVolume(f0, total), new ReceiptVolume(f1, total))
+        (ReceiptVolume, ReceiptVolume)? storage = result.FreeBytesBefore is { } freeBefore
+            && result.FreeBytesAfter is { } freeAfter
+            && volumeTotalBytes is { } total && total >= Math.Max(freeBefore, freeAfter)
+                ? (new ReceiptVolume(freeBefore, total), new ReceiptVolume(freeAfter, total))
                 : null;
 
         return new ReceiptInput
@@ -166,7 +166,7 @@ public sealed class ReceiptStore
                     transparency.TrustedHead.RootHash)),
             Items = items,
             Skipped = result.Items.Count - items.Count,
-            Storage = before,
+            Storage = storage,
         };
     }
 }

@@ -46,16 +46,16 @@ public sealed class Scanner
         // however long the walk takes.
         var now = _options.Time.GetUtcNow();
 
-        foreach (var ct2 in _matcher.Targets)
+        foreach (var target in _matcher.Targets)
         {
             ct.ThrowIfCancellationRequested();
-            progress?.Report(new ScanProgress(ct2.Rule.Id, Statistics.Files, findingCount, reclaimedBytes));
+            progress?.Report(new ScanProgress(target.Rule.Id, Statistics.Files, findingCount, reclaimedBytes));
 
-            var root = ct2.Root.Value;
+            var root = target.Root.Value;
             var enumerable = FileWalker.WalkAsync(
                 _fs,
                 root,
-                ct2.ShouldDescend,
+                target.ShouldDescend,
                 _options.MaxDegreeOfParallelism,
                 Statistics,
                 ct).ConfigureAwait(false);
@@ -67,7 +67,7 @@ public sealed class Scanner
                 var entry = walk.Entry;
                 // Age is clamped at zero so that a file with a write time later than the scan
                 // start reads as 0 hours old, never negative.
-                var match = _matcher.MatchInTarget(ct2, entry.FullPath, Math.Max(0, (now - entry.LastWriteUtc).TotalHours), entry.Length);
+                var match = _matcher.MatchInTarget(target, entry.FullPath, Math.Max(0, (now - entry.LastWriteUtc).TotalHours), entry.Length);
                 if (match is null) continue;
                 // Dedup by the matched path runs before the identity lookup, so a path seen under
                 // an earlier target costs no identity call and is never reported twice, even when

@@ -40,12 +40,12 @@ public sealed record SpaceFile(string Path, long Bytes, long LogicalBytes, DateT
 public sealed class SpaceAnalyzer
 {
     private readonly ISpaceDirectoryReader _reader;
-    private readonly SpaceAnalyzerOptions _o;
+    private readonly SpaceAnalyzerOptions _options;
 
     public SpaceAnalyzer(ISpaceDirectoryReader reader, SpaceAnalyzerOptions? options = null)
     {
         _reader = reader;
-        _o = options ?? new SpaceAnalyzerOptions();
+        _options = options ?? new SpaceAnalyzerOptions();
     }
 
     public async Task<SpaceReport> AnalyzeAsync(string path, IProgress<SpaceProgress>? progress = null, CancellationToken ct = default)
@@ -60,7 +60,7 @@ public sealed class SpaceAnalyzer
         int pending = 1;
         queue.Writer.TryWrite((root, path));
 
-        var workers = Enumerable.Range(0, Math.Max(1, _o.MaxDegreeOfParallelism)).Select(_ => Task.Run(async () =>
+        var workers = Enumerable.Range(0, Math.Max(1, _options.MaxDegreeOfParallelism)).Select(_ => Task.Run(async () =>
         {
             await foreach (var (node, dir) in queue.Reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
@@ -184,7 +184,7 @@ public sealed class SpaceAnalyzer
 
             // The biggest files stay single nodes; the rest of the level folds into one OtherFiles node.
             files.Sort(static (a, b) => b.Bytes.CompareTo(a.Bytes));
-            var keep = Math.Max(0, owner._o.FilesPerDirectory);
+            var keep = Math.Max(0, owner._options.FilesPerDirectory);
             foreach (var f in files.Take(keep)) node.AddChild(f);
             if (files.Count > keep)
             {
@@ -211,7 +211,7 @@ public sealed class SpaceAnalyzer
 
         private void Offer(SpaceFile file)
         {
-            var max = owner._o.LargestFiles;
+            var max = owner._options.LargestFiles;
             if (max <= 0) return;
             lock (_gate)
             {
@@ -226,7 +226,7 @@ public sealed class SpaceAnalyzer
             if (progress is null) return;
             var now = _clock.Elapsed.Ticks;
             var last = Interlocked.Read(ref _lastReport);
-            if (last != long.MinValue && now - last < owner._o.ProgressInterval.Ticks) return;
+            if (last != long.MinValue && now - last < owner._options.ProgressInterval.Ticks) return;
             if (Interlocked.CompareExchange(ref _lastReport, now, last) != last) return;
             progress.Report(new SpaceProgress(Interlocked.Read(ref _files), Interlocked.Read(ref _dirs), Interlocked.Read(ref _bytes), dir));
         }

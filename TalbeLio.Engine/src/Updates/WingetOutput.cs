@@ -153,15 +153,14 @@ public static partial class WingetOutputParser
         var column = 0;
         var i = 0;
         var runes = line.EnumerateRunes().ToList();
-        var byteIndex = 0;
+        var charIndex = 0;
 
         // Columns (not runes) are the unit winget aligns by - advance to the id column's start.
         while (i < runes.Count && column < idCell)
         {
             column += Width(runes[i]);
-            // Although named byteIndex, this counts UTF-16 code units, which is the unit that
-            // string slicing needs.
-            byteIndex += runes[i].Utf16SequenceLength;
+            // Counts UTF-16 code units, which is the unit that string slicing needs.
+            charIndex += runes[i].Utf16SequenceLength;
             i++;
         }
 
@@ -173,10 +172,10 @@ public static partial class WingetOutputParser
         // unreliable.
         if (i > 0 && !Rune.IsWhiteSpace(runes[i - 1])) return null;
 
-        var name = line[..byteIndex].Trim();
+        var name = line[..charIndex].Trim();
         if (name.Length == 0) return null;
 
-        var tokens = line[byteIndex..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tokens = line[charIndex..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // The id plus at least one further cell is needed; ParseUpgrades then requires two version
         // cells.
         if (tokens.Length < 2) return null;
