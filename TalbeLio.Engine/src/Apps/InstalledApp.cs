@@ -2,11 +2,9 @@ namespace TalbeLio.Engine.Apps;
 
 /// <summary>
 /// CONTRACT: parser + dedup are PURE functions over already-read uninstall-key value
-/// bags, so their contract is testable from crafted dictionaries without the registry
-/// (story 3.1 AC 1). The Microsoft.Win32 enumeration behind the adapter and the
-/// generic-UI/MSI suppression it performs are NOT executable until the Windows
-/// validation matrix; this story can be implemented and verified fully on Windows
-/// regardless, so the seam stays thin and data-only.
+/// bags, so their contract is testable from crafted dictionaries without the registry.
+/// The Microsoft.Win32 enumeration behind the adapter and the generic-UI/MSI suppression
+/// it performs run only on Windows, so the seam stays thin and data-only.
 /// </summary>
 public sealed record InstalledApp(
     string Id, string Name, string? Publisher, string? Version,

@@ -8,7 +8,7 @@ public static class InstalledAppParser
 
     /// <summary>Parses one uninstall-key value bag. Null = not a listable application
     /// (system components, parented updates, hidden release types, no DisplayName, no
-    /// uninstaller). DisplayIcon paths are retained and displayed as plain data (rule 6).</summary>
+    /// uninstaller). DisplayIcon paths are retained and displayed as plain data.</summary>
     public static InstalledApp? FromUninstallKey(
         string keyName, IReadOnlyDictionary<string, object> values, InstalledAppSource source)
     {

@@ -7,10 +7,10 @@ using TalbeLio.Engine.IO;
 
 /// <summary>
 /// CONTRACT: every target is a fixed, enumerated path from the audited matrix; no
-/// user-chosen path ever reaches a delete (rule 1). Profile ROOTS come from the scanner's
+/// user-chosen path ever reaches a delete. Profile ROOTS come from the scanner's
 /// plan; the item SETS below are fixed within each root.
 ///
-/// Booking (rule 9): Cache lists the files under the cache-content folders that actually
+/// Booking: Cache lists the files under the cache-content folders that actually
 /// exist; those snapshots are the safety-guard baseline. Cookies and History list only the
 /// exact well-known files that exist.
 /// </summary>
@@ -56,7 +56,7 @@ public static class BrowserPrivacy
 
     /// <summary>Candidate files that must NEVER reach a privacy delete: the adapter's
     /// fixture sweep asserts none of these basenames is ever passed to the adapter
-    /// through a privacy task (rule 1 / survivor obligation).</summary>
+    /// through a privacy task.</summary>
     public static readonly IReadOnlyList<string> NeverTouched =
     [
         "Login Data", "Login Data-journal", "Login Data For Account",
@@ -248,7 +248,7 @@ public static class BrowserPrivacy
             output.Add(new PrivacyItem(profile, kind, snaps)
             {
                 // Firefox history (moz_places) and bookmarks (also moz_places) share
-                // SQLite DBs; ticking History can drag bookmark rows with it (CR annotation).
+                // SQLite DBs; ticking History can drag bookmark rows with it.
                 SharedWithBookmarks = kind == PrivacyItemKind.History
                     && profile.Browser.Engine == BrowserEngineKind.Firefox
             });

@@ -7,7 +7,7 @@ using TalbeLio.Engine.IO;
 namespace TalbeLio.Engine.Elevated;
 
 /// <summary>The elevated side: revalidate each item (still exists, same size and mtime, not a
-/// link/cloud placeholder — "cannot delete anything new", MR B) then hand the lot to
+/// link/cloud placeholder — "cannot delete anything new") then hand the lot to
 /// <see cref="QuarantineManager"/>. Everything else questionable comes back as a SkippedX code for the
 /// same-user app to explain in the current language.</summary>
 public sealed class ElevatedCleanupExecutor
@@ -54,11 +54,11 @@ public sealed class ElevatedCleanupExecutor
                 continue;
             }
             if (entry.IsCloudPlaceholder)
-            {   // MR C
+            {
                 results.Add(new HelperItemResult(item.Path, "SkippedCloud", null));
                 continue;
             }
-            // MR B: "still matches the elevated snapshot." Size and mtime — the facts already on the wire in
+            // "Still matches the elevated snapshot": size and mtime — the facts already on the wire in
             // the snapshot — are what the preview compared and what must still hold here.
             if (entry.Length != item.Size || entry.LastWriteUtc.UtcTicks != item.MtimeTicks)
             {

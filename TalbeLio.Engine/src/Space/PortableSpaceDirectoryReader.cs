@@ -9,7 +9,7 @@ namespace TalbeLio.Engine.Space;
 // with the file's identity and link count.
 public readonly record struct SpaceEntry(
     string Name, bool IsDirectory, long Length, long? AllocatedBytes, FileAttributes Attributes,
-    // Optional so existing constructions compile.
+    // Optional: no identity and one link until the reader enriches the entry.
     FileIdentity? Identity = null, int LinkCount = 1)
 {
     // Windows attribute bits that FileAttributes does not name.
