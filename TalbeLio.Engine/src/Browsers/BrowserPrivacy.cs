@@ -78,7 +78,7 @@ public static class BrowserPrivacy
             if (!env.TryGetValue(browser.BaseToken, out string? baseDir)) continue;
             // RelativeRoot is written with backslashes; it is rewritten to the host separator so
             // the same table resolves on any IFileSystem.
-            string root = System.IO.Path.Combine(baseDir, browser.RelativeRoot.Replace('\\', fs.DirectorySeparator));
+            string root = Path.Combine(baseDir, browser.RelativeRoot.Replace('\\', fs.DirectorySeparator));
             FsEntry? rootEntry = fs.GetEntry(root);
             // A linked or non-directory root is skipped outright, so no profile is ever discovered
             // through a reparse point.
@@ -98,7 +98,7 @@ public static class BrowserPrivacy
                     if (!IsChromiumProfileName(child.Name)) continue;
                     // A folder only counts as a profile when it has a Preferences file; a
                     // directory with that name does not qualify.
-                    if (fs.GetEntry(System.IO.Path.Combine(child.FullPath, "Preferences")) is not { IsDirectory: false }) continue;
+                    if (fs.GetEntry(Path.Combine(child.FullPath, "Preferences")) is not { IsDirectory: false }) continue;
                     // For Chromium the cache lives inside the profile folder, so Path and
                     // CachePath are the same.
                     found.Add(new BrowserProfile(browser, child.Name, child.FullPath, child.FullPath));
@@ -111,7 +111,7 @@ public static class BrowserPrivacy
                 foreach ((string profileName, string profileRoot) in FirefoxProfiles(fs, root))
                     found.Add(new BrowserProfile(browser, profileName, profileRoot,
                         env.TryGetValue("LOCALAPPDATA", out string? localAppData)
-                            ? System.IO.Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles", System.IO.Path.GetFileName(profileRoot))
+                            ? Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles", Path.GetFileName(profileRoot))
                             : null));
             }
         }
@@ -132,7 +132,7 @@ public static class BrowserPrivacy
     public static IEnumerable<(string Name, string Root)> FirefoxProfiles(
         IFileSystem fs, string firefoxRoot)
     {
-        string iniPath = System.IO.Path.Combine(firefoxRoot, "profiles.ini");
+        string iniPath = Path.Combine(firefoxRoot, "profiles.ini");
         FsEntry? ini = fs.GetEntry(iniPath);
         // Empty and 1,000,000-byte-or-larger files yield nothing, which keeps the whole-file read
         // bounded.
@@ -150,7 +150,7 @@ public static class BrowserPrivacy
             if (path.Contains("..", StringComparison.Ordinal)) continue;
             // profiles.ini may use either slash; both are normalized to the host separator.
             string resolved = relative
-                ? System.IO.Path.Combine(firefoxRoot, path.Replace('/', fs.DirectorySeparator)
+                ? Path.Combine(firefoxRoot, path.Replace('/', fs.DirectorySeparator)
                     .Replace('\\', fs.DirectorySeparator))
                 : path;
             // Only existing, non-linked directories are returned; entries naming a missing folder
@@ -216,8 +216,8 @@ public static class BrowserPrivacy
         if (profile.CachePath is { } cacheRoot)
         {
             IEnumerable<string> cacheDirs = profile.Browser.Engine == BrowserEngineKind.Chromium
-                ? ChromiumCacheDirs.Select(d => System.IO.Path.Combine(cacheRoot, d))
-                : [System.IO.Path.Combine(cacheRoot, "cache2"), System.IO.Path.Combine(cacheRoot, "startupCache")];
+                ? ChromiumCacheDirs.Select(d => Path.Combine(cacheRoot, d))
+                : [Path.Combine(cacheRoot, "cache2"), Path.Combine(cacheRoot, "startupCache")];
             foreach (string dir in cacheDirs)
                 Collect(fs, dir, cacheSnaps, ct);
         }
@@ -236,9 +236,9 @@ public static class BrowserPrivacy
             {
                 // A second guard on top of the fixed lists: a basename in NeverTouched is skipped
                 // even if someone adds it to a file set.
-                if (NeverTouched.Contains(System.IO.Path.GetFileName(rel), StringComparer.OrdinalIgnoreCase))
+                if (NeverTouched.Contains(Path.GetFileName(rel), StringComparer.OrdinalIgnoreCase))
                     continue; // saved logins can NEVER ride along into a browsing-data task.
-                string full = System.IO.Path.Combine(profile.Path, rel.Replace('\\', fs.DirectorySeparator));
+                string full = Path.Combine(profile.Path, rel.Replace('\\', fs.DirectorySeparator));
                 FsEntry? e = fs.GetEntry(full);
                 // Missing files are normal (e.g. journals, legacy Cookies), so absence just means
                 // nothing is booked.
@@ -292,7 +292,7 @@ public static class BrowserPrivacy
             {
                 // Links are skipped before the directory test, so a linked subfolder is never
                 // pushed or descended into.
-                if (e.IsLink || e.IsCloudPlaceholder || (e.Attributes & System.IO.FileAttributes.Device) != 0)
+                if (e.IsLink || e.IsCloudPlaceholder || (e.Attributes & FileAttributes.Device) != 0)
                     continue; // never descend through reparse points / device nodes
                 if (e.IsDirectory) pending.Push(e.FullPath); else into.Add(Snapshot(fs, e));
             }

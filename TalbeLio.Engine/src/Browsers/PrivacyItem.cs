@@ -9,7 +9,7 @@ public sealed record PrivacyItem(BrowserProfile Profile, PrivacyItemKind Kind, I
     /// Only the default kind (Cache) counts as Safe; every other kind is Caution, and an empty list sums
     /// to zero bytes.
     /// </summary>
-    public Risk Risk => Kind != default(PrivacyItemKind)
+    public Risk Risk => Kind != PrivacyItemKind.Cache
         ? Risk.Caution
         : Risk.Safe;
     public bool SharedWithBookmarks { get; init; }

@@ -181,7 +181,7 @@ public sealed partial class QuarantineManager : IDisposable
     // not the one the rule judged.
     if (entry is null) return (ItemOutcome.SkippedMissing, null, false);
     if (entry.IsLink) return (ItemOutcome.SkippedLink, "file", false);
-    if (entry.IsDirectory || (entry.Attributes & System.IO.FileAttributes.Device) != 0)
+    if (entry.IsDirectory || (entry.Attributes & FileAttributes.Device) != 0)
       return (ItemOutcome.SkippedChanged, "type", false);
     if (entry.IsCloudPlaceholder) return (ItemOutcome.SkippedCloud, null, false);
     if (entry.Length != f.File.SizeBytes) return (ItemOutcome.SkippedChanged, "size", false);

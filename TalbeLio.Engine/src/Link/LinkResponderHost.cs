@@ -19,7 +19,7 @@ public sealed record LinkHostStatus(
 
 public sealed class LinkHostOptions
 {
-    public int Port { get; init; } = 47610;
+    public int Port { get; init; } = LinkQr.DefaultPort;
     public TimeSpan OfferLifetime { get; init; } = TimeSpan.FromMinutes(5);
     public int MaxConcurrentConnections { get; init; } = 2;
     public HandshakeOptions? Handshake { get; init; }
@@ -102,8 +102,8 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
                     all.Add(a);
             }
         }
-        // Capped at 8, matching the cap in StartAsync, so the QR's address list stays bounded.
-        return all.OrderBy(Rank).Take(8).ToList();
+        // Capped at LinkQr.MaxAddresses, as in StartAsync, so the QR's address list stays bounded.
+        return all.OrderBy(Rank).Take(LinkQr.MaxAddresses).ToList();
     }
 
     // ---- lifecycle -----------------------------------------------------------
@@ -112,7 +112,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
     public Task<string> StartAsync(IReadOnlyList<IPAddress>? bindAddresses = null)
     {
         var addrs = (bindAddresses ?? LanAddresses())
-            .Where(LinkQr.IsLanAddress).Take(8).ToList();
+            .Where(LinkQr.IsLanAddress).Take(LinkQr.MaxAddresses).ToList();
         // Callers get a fixed code string as the message, matching the ErrorCode style of
         // LinkHostStatus.
         if (addrs.Count == 0) throw new InvalidOperationException("no-lan-address");
@@ -173,7 +173,7 @@ public sealed partial class LinkResponderHost : IAsyncDisposable
             _offer?.Revoke();
             // The offer is built under the lock so QrText, the timer callback and StopAsync never
             // see a revoked offer as current.
-            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, 3, _options.Time.GetUtcNow(), _options.OfferLifetime);
+            _offer = LinkHandshake.CreateOffer(_identity, _addresses, null, null, LinkHandshake.DefaultMaxPairingAttempts, _options.Time.GetUtcNow(), _options.OfferLifetime);
             qr = _offer.Qr;
             _expiry?.Dispose();
             // Pin this closure to ITS offer, not to `_offer`: the timer fires off-thread

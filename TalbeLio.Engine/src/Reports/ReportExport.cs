@@ -61,8 +61,6 @@ public static class ReportExport
             Findings = ReportBuilder.Aggregate(input.Findings, input.IncludePaths),
         };
 
-        Report built = report;
-
         // Open operations are dropped; the newest finished ones are kept first, and any status
         // outside the allowed set is exported as "failed".
         var operations = input.Operations
@@ -86,11 +84,11 @@ public static class ReportExport
         // Operations stays unset rather than empty when nothing qualifies.
         if (operations.Count > 0)
         {
-            built = built with { Operations = operations };
+            report = report with { Operations = operations };
         }
 
         // Redaction runs last so operations added above are covered too.
-        return input.IncludePaths ? built : Redactor.RedactReport(built);
+        return input.IncludePaths ? report : Redactor.RedactReport(report);
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public static class FileWalker
                         {
                             stats.Cloud();
                         }
-                        else if ((e.Attributes & System.IO.FileAttributes.Device) != 0)
+                        else if ((e.Attributes & FileAttributes.Device) != 0)
                         {
                             stats.Special();
                         }

@@ -124,7 +124,7 @@ public sealed class FreeSpaceHistory
         // The result is ignored: a suppressed or failed record still forecasts over the existing
         // samples.
         Record(volume, freeBytes, totalBytes);
-        return StorageForecaster.Forecast(Samples(volume), 0, 0.95, 7, 3, 3650);
+        return StorageForecaster.Forecast(Samples(volume), 0, 0.95, StorageForecaster.MinSamples, StorageForecaster.MinSpanDays, StorageForecaster.MaxHorizonDays);
     }
 
     public void Clear()
