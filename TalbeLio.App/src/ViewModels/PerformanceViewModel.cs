@@ -83,7 +83,7 @@ public sealed partial class PerformanceViewModel : ObservableObject
 
             var samples = new Dictionary<string, List<double>>
             {
-                ["cpu-idle-pct"] = fresh.Select(x => x.CpuPct).ToList(),
+                ["cpu-idle-pct"] = fresh.Select(x => x.CpuIdlePct).ToList(),
                 ["ram-used-bytes"] = fresh.Select(x => x.RamUsedBytes).ToList(),
                 ["disk-latency-ms"] = fresh.Select(x => x.DiskLatencyMs).ToList(),
                 ["startup-app-count"] =

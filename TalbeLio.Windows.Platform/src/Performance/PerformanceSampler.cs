@@ -12,13 +12,13 @@ namespace TalbeLio.Windows.Platform.Performance;
 public sealed class PerformanceSampler : IDisposable
 {
     private readonly SafePdhQueryHandle _query;
-    private readonly nint _cpu;
+    private readonly nint _cpuIdle;
     private readonly nint _disk;
 
     public PerformanceSampler()
     {
         Check(NativeMethods.PdhOpenQuery(null, nint.Zero, out _query), "PdhOpenQuery");
-        Check(NativeMethods.PdhAddEnglishCounter(_query, @"\Processor(_Total)\% Idle Time", nint.Zero, out _cpu), "cpu counter");
+        Check(NativeMethods.PdhAddEnglishCounter(_query, @"\Processor(_Total)\% Idle Time", nint.Zero, out _cpuIdle), "cpu counter");
         Check(NativeMethods.PdhAddEnglishCounter(_query, @"\PhysicalDisk(_Total)\Avg. Disk sec/Transfer", nint.Zero, out _disk), "disk counter");
         // rate counters need a first collect before values are valid
         NativeMethods.PdhCollectQueryData(_query);
@@ -36,10 +36,10 @@ public sealed class PerformanceSampler : IDisposable
             {
                 continue; // skip a bad window rather than inventing a value
             }
-            var cpu = Read(_cpu);
+            var cpuIdle = Read(_cpuIdle);
             // PhysicalDisk reports seconds per transfer → convert to milliseconds
             var disk = Read(_disk) * 1000.0;
-            samples.Add(new PerfSample(DateTimeOffset.UtcNow, cpu, RamUsedBytes(), disk));
+            samples.Add(new PerfSample(DateTimeOffset.UtcNow, cpuIdle, RamUsedBytes(), disk));
         }
         return samples;
     }

@@ -12,7 +12,7 @@ namespace TalbeLio.Windows.Platform.Space;
 [SupportedOSPlatform("windows")]
 public sealed class WindowsSpaceDirectoryReader : ISpaceDirectoryReader
 {
-    private readonly PortableSpaceDirectoryReader _entries = new();
+    private readonly PortableSpaceDirectoryReader _portableReader = new();
     private readonly PhysicalFileSystem _fs = new();
 
     public char Separator => '\\';
@@ -20,7 +20,7 @@ public sealed class WindowsSpaceDirectoryReader : ISpaceDirectoryReader
     public bool TryRead(string directory, List<SpaceEntry> into)
     {
         var first = into.Count;
-        if (!_entries.TryRead(directory, into))
+        if (!_portableReader.TryRead(directory, into))
         {
             return false;
         }
