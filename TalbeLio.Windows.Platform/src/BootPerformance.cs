@@ -44,8 +44,8 @@ public static class BootPerformance
             }
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException
-            or System.Diagnostics.Eventing.Reader.EventLogNotFoundException
-            or System.Diagnostics.Eventing.Reader.EventLogException)
+            or EventLogNotFoundException
+            or EventLogException)
         {
             // If the log is missing or cannot be read, the result is an empty list instead of an
             // exception.

@@ -14,7 +14,7 @@ public static class Elevation
 
     /// <summary>Find the helper next to the running app.</summary>
     public static string? LocateHelper()
-        => TalbeLio.Core.Elevation.HelperLocator.Resolve(Environment.ProcessPath, AppContext.BaseDirectory);
+        => HelperLocator.Resolve(Environment.ProcessPath, AppContext.BaseDirectory);
 
     public static bool IsHelperAvailable
         => LocateHelper() is { } p && File.Exists(p);

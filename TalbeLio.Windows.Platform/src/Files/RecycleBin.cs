@@ -18,7 +18,7 @@ public static class RecycleBin
     public static (long Bytes, long Items)? Query(string? rootPath = null)
     {
         var info = new NativeMethods.SHQUERYRBINFO();
-        info.cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.SHQUERYRBINFO>();
+        info.cbSize = (uint)Marshal.SizeOf<NativeMethods.SHQUERYRBINFO>();
 
         if (NativeMethods.SHQueryRecycleBin(rootPath, ref info) != 0)
         {
@@ -110,11 +110,11 @@ public static class RecycleBin
 
     private static RecycleOutcome RunOnSta(string shellPath, nint ownerWindow)
     {
-        Native.IFileOperation? fileOp = null;
-        Native.IShellItem? item = null;
+        IFileOperation? fileOp = null;
+        IShellItem? item = null;
         try
         {
-            fileOp = (Native.IFileOperation)Activator.CreateInstance(
+            fileOp = (IFileOperation)Activator.CreateInstance(
                 Type.GetTypeFromCLSID(ShellFileOperation.CLSID_FileOperation, throwOnError: true)!)!;
 
             fileOp.SetOperationFlags(
@@ -129,7 +129,7 @@ public static class RecycleBin
                 fileOp.SetOwnerWindow(ownerWindow);
             }
 
-            var iid = typeof(Native.IShellItem).GUID;
+            var iid = typeof(IShellItem).GUID;
             if (ShellFileOperation.SHCreateItemFromParsingName(shellPath, nint.Zero, in iid, out item) < 0 || item is null)
             {
                 return RecycleOutcome.Refused;
@@ -166,8 +166,8 @@ public static class RecycleBin
         }
         finally
         {
-            if (item is not null) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
-            if (fileOp is not null) System.Runtime.InteropServices.Marshal.ReleaseComObject(fileOp);
+            if (item is not null) Marshal.ReleaseComObject(item);
+            if (fileOp is not null) Marshal.ReleaseComObject(fileOp);
         }
     }
 }

@@ -36,9 +36,9 @@ public static class ResourceSampler
             ProcessesUnreadable: Math.Max(unreadable0, unreadable1),
             NetworkBytesPerSecond: Core.Perf.ResourceUsage.RatePerSecond(net0, net1, elapsed),
             RamUsedBytes: memOk ? (double)mem.ullTotalPhys - mem.ullAvailPhys : double.NaN,
-            RamTotalBytes: memOk ? (double)mem.ullTotalPhys : double.NaN,
+            RamTotalBytes: memOk ? mem.ullTotalPhys : double.NaN,
             CommitUsedBytes: memOk ? (double)mem.ullTotalPageFile - mem.ullAvailPageFile : double.NaN,
-            CommitLimitBytes: memOk ? (double)mem.ullTotalPageFile : double.NaN);
+            CommitLimitBytes: memOk ? mem.ullTotalPageFile : double.NaN);
     }
 
     /// <summary>Processes exit while we read them, so every per-process access is guarded.</summary>

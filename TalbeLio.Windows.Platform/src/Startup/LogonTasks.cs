@@ -9,7 +9,7 @@ internal static class LogonTasks
     private const int TASK_TRIGGER_LOGON = 9;
     private const int TASK_ENUM_HIDDEN = 1;
 
-    public static System.Collections.Generic.IEnumerable<StartupEntry> Enumerate()
+    public static IEnumerable<StartupEntry> Enumerate()
     {
         Type? type = Type.GetTypeFromProgID("Schedule.Service");
         // Without the Task Scheduler COM class the sequence is empty rather than an error.
@@ -17,7 +17,7 @@ internal static class LogonTasks
 
         dynamic service = Activator.CreateInstance(type)!;
         service.Connect();
-        var folders = new System.Collections.Generic.Stack<dynamic>();
+        var folders = new Stack<dynamic>();
         folders.Push(service.GetFolder("\\"));
         while (folders.Count > 0)
         {
