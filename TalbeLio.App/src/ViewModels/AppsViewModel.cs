@@ -10,8 +10,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml.Controls;
 
-// 应用页的视图模型:列出已安装应用,启动卸载,之后查找残留。
-// 卸载后只标记不删除:残留只在用户**明确**添加时才进审查。
+// View model of the Apps page: lists installed apps, starts the uninstall, then looks for leftovers.
+// After an uninstall leftovers are only marked, never deleted: they enter review only when the user **explicitly** adds them.
 namespace TalbeLio.App.ViewModels;
 
 public sealed partial class AppsViewModel : ObservableObject
@@ -106,7 +106,7 @@ public sealed partial class AppsViewModel : ObservableObject
         CountText = L.Format("winapp.apps.count", ("count", Apps.Count));
     }
 
-    // 启动卸载程序:记下待扫的应用,等用户回来再算残留。
+    // Starts the uninstaller: remembers the app to scan and works out the leftovers once the user comes back.
     public async Task UninstallAsync(AppItem item)
     {
         // Drop results from any earlier uninstall so the old leftovers are not shown against the
@@ -114,7 +114,7 @@ public sealed partial class AppsViewModel : ObservableObject
         Leftovers.Clear();
         HasLeftovers = false;
         var (outcome, handle) = await AppUninstaller.StartAsync(item.App);
-        handle?.Dispose(); // 我们只需要「它已经启动」;进程自行退出。
+        handle?.Dispose(); // We only need "it has started"; the process exits on its own.
         switch (outcome)
         {
             case AppUninstaller.Outcome.Started:
@@ -157,7 +157,7 @@ public sealed partial class AppsViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            // 安装还在就别声称已卸载。
+            // While the install is still there, do not claim it was uninstalled.
             var installed = await Task.Run<IReadOnlyList<InstalledApp>>(() => InstalledAppsInventory.Enumerate(true));
             // Return while Pending is still set, so the check command stays enabled and the user
             // can retry once the uninstaller has really finished.
@@ -216,7 +216,7 @@ public sealed partial class AppsViewModel : ObservableObject
 
     private bool CanAddLeftovers() => !IsBusy;
 
-    // 只把选中且可审查的残留加入审查。
+    // Adds only the selected, reviewable leftovers to review.
     [RelayCommand(CanExecute = nameof(CanAddLeftovers))]
     private void AddLeftovers()
     {

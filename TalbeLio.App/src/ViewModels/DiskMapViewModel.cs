@@ -96,7 +96,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
 
     public bool HelperAvailable { get; } = AppServices.HelperAvailable;
 
-    /// <summary>Полный скан — только локальный фиксированный NTFS-том.</summary>
+    /// <summary>Full scan — only a local fixed NTFS volume.</summary>
     public bool CanFullScan
     {
         get
@@ -144,7 +144,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         SelectedLocation = Locations.FirstOrDefault();
     }
 
-    /// <summary>Входит из обзора после Развернуть — диск там мог быть не из списка.</summary>
+    /// <summary>Comes in from Browse after Expand — the drive there may not be one from the list.</summary>
     public void UseFolder(string path)
     {
         // Paths are matched without regard to case, as Windows paths are. A folder that is not
@@ -202,7 +202,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // Не процесс целиком — диск вынули/отказано между выбором и стартом.
+            // Not the whole process: the drive was removed or access was denied between choosing and starting.
             SetMessage(L.Get("app.errors.permission"), warning: true);
         }
         finally
@@ -213,7 +213,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
 
     private bool CanFullScanNow() => CanFullScan;
 
-    /// <summary>Полный скан через скобку: вторая, запущенная через UAC копия процесса.</summary>
+    /// <summary>Full scan through the helper: a second process, started through UAC.</summary>
     [RelayCommand(CanExecute = nameof(CanFullScanNow))]
     private async Task FullScanAsync()
     {
@@ -290,7 +290,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         RebuildCrumbs();
     }
 
-    /// <summary>Готовит строки списков; узлы остаются для "Перейти".</summary>
+    /// <summary>Prepares the list rows; the nodes are kept for "Go to".</summary>
     private void FillLists(SpaceReport report)
     {
         FillFolders(report.Root);
@@ -332,9 +332,9 @@ public sealed partial class DiskMapViewModel : ObservableObject
         // 0%.
         long rootBytes = Math.Max(1, root.Bytes);
 
-        // Самая большая ПАПКА для чистки: тот же принцип, что у файлов, только
-        // из дерева размера — от корня вглубь. Обёртки (узел, почти весь объём которого
-        // у одного ребёнка) не идут, чтобы не дублировать Users/вашу папку/AppData.
+        // The largest FOLDER to clean: the same idea as for files, only taken
+        // from the size tree, from the root downward. Wrappers (a node whose size sits almost
+        // entirely in one child) are left out, so Users/your folder/AppData is not repeated.
         var all = new List<SpaceNode>();
         // The walk starts from the root's children, so the scanned root itself never appears among
         // the largest folders. An explicit stack is used so that deep trees cannot overflow the
@@ -408,7 +408,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         RebuildCrumbs();
     }
 
-    /// <summary>Из строки списка открыть эту папку в карте.</summary>
+    /// <summary>Opens this folder in the map from a list row.</summary>
     public void Reveal(SpaceRow row)
     {
         if (row.Node is not { } node)
@@ -469,7 +469,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         ? n.FullPath('\\')
         : null;
 
-    /// <summary>Можно ли это отправить на разбор — та же защита, что у чистки.</summary>
+    /// <summary>Whether this may be sent to review — the same protection as for cleaning.</summary>
     private bool IsReviewable(SpaceNode n, string path)
     {
         PathGuard? guard = _services.Guard;
@@ -484,7 +484,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
             return ManualReview.FolderIsReviewable(guard, path);
         }
 
-        // Папка, где лежит файл: она прошла бы ту же проверку и в обзоре.
+        // The folder the file is in: it would pass the same check in the review as well.
         string? folder = Path.GetDirectoryName(path);
         return folder is not null && ManualReview.DenyReason(guard, folder, path) is null;
     }
@@ -500,7 +500,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
         }
     }
 
-    /// <summary>Открыть одну строку списка (крупные папки, самые большие файлы, типы).</summary>
+    /// <summary>Opens one list row (large folders, largest files, types).</summary>
     public static void ShowInExplorer(SpaceRow row)
     {
         if (row.Path is { } path)
@@ -520,8 +520,8 @@ public sealed partial class DiskMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Передаёт выбранное в обычный Обзор: там — снимок, доказательство и та
-    /// же проверка защиты, что у обычного обзора.
+    /// Hands the selection to the regular Review: there it gets a snapshot, evidence and the
+    /// same protection check as in the regular review.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanAddSelected))]
     private async Task AddToReviewAsync()
@@ -541,8 +541,8 @@ public sealed partial class DiskMapViewModel : ObservableObject
             string root;
             IReadOnlyList<Core.Model.FileSnapshot> snapshots;
 
-            // 20 000 — потолок: если файлов больше, СРАЗУ уведомляем, что показано
-            // не всё место, иначе пользователь решает по неполной картине.
+            // 20,000 is the cap: if there are more files, we say AT ONCE that not all
+            // the space is shown, otherwise the user decides on an incomplete picture.
             if (n.IsDirectory)
             {
                 root = path;

@@ -6,8 +6,8 @@ using Microsoft.UI.Xaml.Controls;
 namespace TalbeLio.App.Views;
 
 /// <summary>
-/// Registro/historial de acciones de limpieza archivadas (restaurables) y estado del modo
-/// administrador.
+/// Log/history of archived (restorable) cleanup actions and the status of administrator
+/// mode.
 /// </summary>
 public sealed partial class HistoryPage : Page
 {

@@ -5,8 +5,8 @@ using Microsoft.UI.Xaml.Navigation;
 
 namespace TalbeLio.App.Views;
 
-/// <summary>Página Vincular celular. Pinta el estado del ViewModel, arranca y
-/// detiene su ciclo de vida al navegar y cablea los eventos de sus botones.</summary>
+/// <summary>Link-phone page. Shows the ViewModel's state, starts and
+/// stops its lifecycle on navigation and wires up its buttons' events.</summary>
 public sealed partial class LinkPage : Page
 {
     public LinkViewModel ViewModel { get; } = new();
@@ -27,7 +27,7 @@ public sealed partial class LinkPage : Page
         await ViewModel.StopAsync();
     }
 
-    /// <summary>Carpeta propia con FolderPicker (ventana con su HWND).</summary>
+    /// <summary>Own folder through FolderPicker (window with its HWND).</summary>
     private async void OnAddFolderClick(object sender, RoutedEventArgs e)
     {
         var picker = new global::Windows.Storage.Pickers.FolderPicker();
@@ -44,21 +44,21 @@ public sealed partial class LinkPage : Page
             ViewModel.AddFolder(folder.Path);
     }
 
-    /// <summary>Quita de la lista la carpeta del botón pulsado.</summary>
+    /// <summary>Removes the clicked button's folder from the list.</summary>
     private void OnRemoveFolderClick(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement fe && fe.Tag is string path)
             ViewModel.RemoveFolder(path);
     }
 
-    /// <summary>Olvidar un dispositivo vinculado antes.</summary>
+    /// <summary>Forgets a previously linked device.</summary>
     private void OnForgetClick(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement fe && fe.Tag is string fingerprint)
             ViewModel.Forget(fingerprint);
     }
 
-    /// <summary>Pide confirmación antes de recrear la identidad.</summary>
+    /// <summary>Asks for confirmation before re-creating the identity.</summary>
     private async void OnResetIdentityClick(object sender, RoutedEventArgs e)
     {
         // WinUI 3 needs XamlRoot to host a ContentDialog. Copying ActualTheme keeps the dialog in

@@ -35,6 +35,6 @@ public sealed partial class SettingsPage : Page
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { }
     }
 
-    // "Privatumas" nuoroda -> pereiti į Apie puslapį.
+    // "Privacy" link -> go to the About page.
     private void OnPrivacyClick(object sender, RoutedEventArgs e) => MainWindow.Instance?.Navigate("about");
 }
