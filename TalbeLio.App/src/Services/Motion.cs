@@ -18,13 +18,13 @@ namespace TalbeLio.App.Services;
 /// </summary>
 public static class Motion
 {
-    private static readonly global::Windows.UI.ViewManagement.UISettings Ui =
+    private static readonly UISettings UiSettings =
         new();
 
     /// <summary>
     /// Any failure reading the setting is treated as animations off.
     /// </summary>
-    public static bool Enabled { get { try { return Ui.AnimationsEnabled; } catch (Exception) { return false; } } }
+    public static bool Enabled { get { try { return UiSettings.AnimationsEnabled; } catch (Exception) { return false; } } }
 
     /// <summary>Milliseconds from the app resource CsDur{name}Ms, or the fallback.</summary>
     public static double DurationMs(string name, double fallback)

@@ -87,9 +87,9 @@ public sealed partial class ResultsViewModel : ObservableObject
     {
         var selected = SelectedRuleFindings().Concat(ConfirmedMedia()).ToList();
         _selectedCount = selected.Count;
-        var bytes = L.Bytes(selected.Sum(f => f.File.ReclaimableBytes));
-        SelectedSizeText = bytes;
-        Summary = L.Format("winapp.review.summary", ("count", selected.Count), ("size", bytes));
+        var sizeText = L.Bytes(selected.Sum(f => f.File.ReclaimableBytes));
+        SelectedSizeText = sizeText;
+        Summary = L.Format("winapp.review.summary", ("count", selected.Count), ("size", sizeText));
         SelectionNeedsAdmin = Rules.Any(r => r.IsSelected && r.NeedsAdmin);
         OnPropertyChanged(nameof(CanCleanNow));
         CleanCommand.NotifyCanExecuteChanged();

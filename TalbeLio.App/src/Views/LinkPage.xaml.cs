@@ -54,8 +54,8 @@ public sealed partial class LinkPage : Page
     /// <summary>Forgets a previously linked device.</summary>
     private void OnForgetClick(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement fe && fe.Tag is string fingerprint)
-            ViewModel.Forget(fingerprint);
+        if (sender is FrameworkElement fe && fe.Tag is string name)
+            ViewModel.Forget(name);
     }
 
     /// <summary>Asks for confirmation before re-creating the identity.</summary>
