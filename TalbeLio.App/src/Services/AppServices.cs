@@ -218,7 +218,7 @@ public sealed class AppServices
         {
             // Each request carries at most 256 items. A rule with 600 admin findings, for example,
             // becomes three requests of 256, 256 and 88 items.
-            foreach (var chunk in group.Chunk(256))
+            foreach (var chunk in group.Chunk(HelperProtocol.MaxItemsPerRequest))
             {
                 requests.Add(HelperClientSession.Op("quarantine-rule-paths") with
                 {

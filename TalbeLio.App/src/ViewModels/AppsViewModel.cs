@@ -185,7 +185,7 @@ public sealed partial class AppsViewModel : ObservableObject
                     {
                         // File collection is capped at 20000 entries per folder. The truncation
                         // flag is discarded, so a large folder simply lists fewer files.
-                        var files = ManualReview.CollectFiles(fs, c.Path, CancellationToken.None, out _, 20000);
+                        var files = ManualReview.CollectFiles(fs, c.Path, CancellationToken.None, out _, ManualReview.MaxFilesPerFolder);
                         // Without a guard, no leftover is reviewable, so AddLeftovers will skip
                         // every one of them.
                         return new LeftoverItem(c, files, guard is not null && ManualReview.FolderIsReviewable(guard, c.Path));

@@ -19,7 +19,7 @@ namespace TalbeLio.App.ViewModels;
 
 public sealed partial class DiskMapViewModel : ObservableObject
 {
-    private const int ManualReviewFileCap = 20_000;
+    private const int ManualReviewFileCap = ManualReview.MaxFilesPerFolder;
     private const string OriginId = "user.diskmap";
 
     private CancellationTokenSource? _cts;
@@ -429,7 +429,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
 
         foreach (SpaceNode node in Current.Ancestry())
         {
-            Crumbs.Add(new Crumb(node.Parent is null ? node.Name : node.Name, node));
+            Crumbs.Add(new Crumb(node.Name, node));
         }
 
         // CanUp depends on Current, which does not notify UpCommand by itself. Every navigation

@@ -62,8 +62,7 @@ public sealed partial class HomeViewModel : ObservableObject
             // past the used bar, even when the stored scan total exceeds what is now used on the
             // drive.
             ReclaimFraction = Math.Clamp((double)reclaimable / total, 0.0, usedFrac);
-            var freeText = L.Bytes(free);
-            FreeText = freeText;
+            FreeText = L.Bytes(free);
             FreeOfTotalText = L.Format("winapp.home.freeOfTotal",
                 ("free", L.Bytes(free)), ("total", L.Bytes(total)));
             RingAutomationName = L.Format("winapp.home.storageRing",
@@ -98,7 +97,7 @@ public sealed partial class HomeViewModel : ObservableObject
         static string Days(double? v) => ((long)(v ?? 0)).ToString(System.Globalization.CultureInfo.CurrentUICulture);
         Core.Forecast.StorageForecast result;
         try { result = _services.ForecastSystemDrive(); }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { result = Core.Forecast.StorageForecaster.Forecast([], 0, 0.95, 7, 3, 3650); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { result = Core.Forecast.StorageForecaster.Forecast([], 0, 0.95, Core.Forecast.StorageForecaster.MinSamples, Core.Forecast.StorageForecaster.MinSpanDays, Core.Forecast.StorageForecaster.MaxHorizonDays); }
         var basis = L.Format("winapp.forecast.basis", ("samples", result.Samples), ("days", Days(result.SpanDays)));
         switch (result.Status)
         {
@@ -113,7 +112,7 @@ public sealed partial class HomeViewModel : ObservableObject
                 // The minimums 7 and 3 shown to the user must match the arguments passed to
                 // Forecast in the fallback above, or the message states limits the forecaster does
                 // not apply.
-                ForecastText = result.Reason is "too-few-samples" or "span-too-short" ? L.Format("winapp.forecast.tooFew", ("samples", result.Samples), ("min", 7), ("days", Days(result.SpanDays)), ("minDays", 3)) : result.Reason == "low-confidence" ? L.Get("winapp.forecast.lowConfidence") : result.Reason == "beyond-horizon" ? L.Get("winapp.forecast.beyondHorizon") : L.Get("winapp.forecast.invalid");
+                ForecastText = result.Reason is "too-few-samples" or "span-too-short" ? L.Format("winapp.forecast.tooFew", ("samples", result.Samples), ("min", Core.Forecast.StorageForecaster.MinSamples), ("days", Days(result.SpanDays)), ("minDays", 3)) : result.Reason == "low-confidence" ? L.Get("winapp.forecast.lowConfidence") : result.Reason == "beyond-horizon" ? L.Get("winapp.forecast.beyondHorizon") : L.Get("winapp.forecast.invalid");
                 ForecastDetail = L.Get("winapp.forecast.privacy"); break;
         }
     }

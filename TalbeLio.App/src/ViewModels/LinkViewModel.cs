@@ -48,7 +48,7 @@ public sealed partial class LinkViewModel : ObservableObject
         // 47610 is the default port shown before binding; the command is left empty when the
         // process path is unknown or relative.
         FirewallCommand = exe is not null && Path.IsPathFullyQualified(exe)
-            ? LinkFirewall.ManualCommand(exe, 47610) : string.Empty;
+            ? LinkFirewall.ManualCommand(exe, LinkQr.DefaultPort) : string.Empty;
     }
 
     private void LoadFolders()
@@ -141,7 +141,7 @@ public sealed partial class LinkViewModel : ObservableObject
             string qr = await _host.StartAsync();
             // The firewall rule and command use the first endpoint's port, which falls back to
             // 47610 when there are no endpoints.
-            int port = _host.Endpoints.FirstOrDefault()?.Port ?? 47610;
+            int port = _host.Endpoints.FirstOrDefault()?.Port ?? LinkQr.DefaultPort;
             AddressesText = L.Format("winapp.link.addresses",
                 ("addresses", string.Join(", ", _host.Endpoints.Select(e => LinkQr.FormatAddress(e.Address, e.Port)))));
 
@@ -343,7 +343,7 @@ public sealed partial class LinkViewModel : ObservableObject
         }
 
         // Without a running host the default port is used.
-        int port = _host?.Endpoints.FirstOrDefault()?.Port ?? 47610;
+        int port = _host?.Endpoints.FirstOrDefault()?.Port ?? LinkQr.DefaultPort;
         bool ok = await LinkPlatform.RequestPrivateFirewallRuleAsync(exe, port);
         FirewallStatus = ok ? L.Get("winapp.link.firewallDone") : L.Get("winapp.link.firewallDeclined");
     }

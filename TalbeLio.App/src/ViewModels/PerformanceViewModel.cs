@@ -125,10 +125,9 @@ public sealed partial class PerformanceViewModel : ObservableObject
         Rows.Clear();
         var settings = AppServices.Current.Settings.Current;
         var baseline = settings.PerfBaseline;
-        var baselineAt = settings.PerfBaselineAt is { } at
+        BaselineText = settings.PerfBaselineAt is { } at
             ? L.Format("winapp.perf.baselineAt", ("time", at.ToLocalTime().ToString("g")))
             : L.Get("winapp.perf.noBaseline");
-        BaselineText = baselineAt;
 
         foreach (var metric in MetricNames.All)
         {
