@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         {
             // A page that throws while being built is logged and the window stays on the previous
             // page instead of crashing.
-            try { ContentFrame.Navigate(page, null, Services.Motion.PageTransition()); }
+            try { ContentFrame.Navigate(page, null, Motion.PageTransition()); }
             catch (Exception ex) { LogPageFailure(tag, ex); }
         }
     }

@@ -110,7 +110,7 @@ public sealed partial class StorageRing : UserControl
         fig.Segments.Add(new ArcSegment
         {
             Point = new Point(c.X + r * Math.Cos(a1), c.Y + r * Math.Sin(a1)),
-            Size = new global::Windows.Foundation.Size(r, r),
+            Size = new Size(r, r),
             IsLargeArc = span > 0.5,
             SweepDirection = SweepDirection.Clockwise,
         });

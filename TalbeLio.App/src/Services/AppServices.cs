@@ -472,7 +472,7 @@ public sealed class AppServices
 
     // ── Reports ─────────────────────────────────────────────
 
-    public Core.Model.Report BuildReport()
+    public Report BuildReport()
     {
         var (total, free) = SystemDrive();
         return ReportExport.Build(new ReportExport.Input

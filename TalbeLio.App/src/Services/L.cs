@@ -30,10 +30,10 @@ public static class L
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(
                 Path.Combine(AppPaths.AppDir, "shared", "locales.json")));
-            return Enumerable.ToList(Enumerable.Select(doc.RootElement.GetProperty("locales")
-                .EnumerateArray(), l => new LocaleInfo(l.GetProperty("code").GetString()!,
+            return doc.RootElement.GetProperty("locales").EnumerateArray()
+                .Select(l => new LocaleInfo(l.GetProperty("code").GetString()!,
                 l.GetProperty("name").GetString()!, l.GetProperty("englishName").GetString()!,
-                l.GetProperty("bcp47").GetString()!, l.GetProperty("dir").GetString()!)));
+                l.GetProperty("bcp47").GetString()!, l.GetProperty("dir").GetString()!)).ToList();
         }
         catch (Exception e) when (e is IOException or JsonException
                                      or KeyNotFoundException)
@@ -104,7 +104,7 @@ public static class L
 
     /// <summary>Locale-formatted ICU message.</summary>
     public static string Format(string key, params (string, object)[] args) =>
-        IcuMessage.Format(Get(key), _locale, Enumerable.ToDictionary(args, a => a.Item1, a => a.Item2));
+        IcuMessage.Format(Get(key), _locale, args.ToDictionary(a => a.Item1, a => a.Item2));
 
     public static string Bytes(long bytes)
     {

@@ -1,4 +1,3 @@
-using TalbeLio.App.Services;
 using TalbeLio.Engine.Cleanup;
 using System.Diagnostics;
 

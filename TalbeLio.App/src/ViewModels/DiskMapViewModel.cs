@@ -13,7 +13,6 @@ using TalbeLio.Windows.Platform.Space;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml.Controls;
-using Option = TalbeLio.App.ViewModels.Option;
 
 namespace TalbeLio.App.ViewModels;
 
@@ -252,7 +251,7 @@ public sealed partial class DiskMapViewModel : ObservableObject
             SetMessage(L.Get("winapp.elevation.helperMissing"), warning: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-            or Core.Elevation.HelperProtocolException or OperationCanceledException
+            or HelperProtocolException or OperationCanceledException
             or System.ComponentModel.Win32Exception)
         {
             SetMessage(L.Get("winapp.elevation.failed"), warning: true);

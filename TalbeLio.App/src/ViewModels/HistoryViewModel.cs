@@ -201,7 +201,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or HelperProtocolException or OperationCanceledException or ArgumentException
-            or System.ComponentModel.Win32Exception)
+            or Win32Exception)
         {
             SetMessage(L.Get("winapp.elevation.failed"), true);
         }
@@ -232,7 +232,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or HelperProtocolException or OperationCanceledException
-            or System.ComponentModel.Win32Exception)
+            or Win32Exception)
         {
             SetMessage(L.Get("winapp.elevation.failed"), true);
         }

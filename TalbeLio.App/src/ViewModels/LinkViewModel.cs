@@ -9,9 +9,9 @@ using TalbeLio.Windows.Platform.Link;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
- using Microsoft.UI.Dispatching;
- using Microsoft.UI.Xaml.Media;
- using Windows.Storage.Streams;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml.Media;
+using Windows.Storage.Streams;
 
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

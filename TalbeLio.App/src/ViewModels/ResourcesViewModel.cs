@@ -60,7 +60,7 @@ public sealed partial class ResourcesViewModel : ObservableObject
             UnreadableText = snapshot.ProcessesUnreadable > 0 ? L.Format("winapp.resources.unreadable", ("count", snapshot.ProcessesUnreadable)) : string.Empty;
             HasSnapshot = true;
         }
-        catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
+        catch (Exception error) when (error is InvalidOperationException or Win32Exception or UnauthorizedAccessException)
         {
             // The previous rows and texts are left as they were, so an earlier snapshot stays
             // visible after a failed sample.
@@ -75,6 +75,6 @@ public sealed partial class ResourcesViewModel : ObservableObject
         // Shell execution lets the system resolve the executable; if it cannot be started, the
         // failure is swallowed and nothing is shown.
         try { Process.Start(new ProcessStartInfo("taskmgr.exe") { UseShellExecute = true })?.Dispose(); }
-        catch (System.ComponentModel.Win32Exception) { }
+        catch (Win32Exception) { }
     }
 }

@@ -193,7 +193,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
             // The package manager went away between the page opening and this.
             SetMessage(L.Get("winapp.updates.missing"), warning: true);
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             SetMessage(L.Get("winapp.updates.checkFailed"), warning: true);
         }
@@ -271,7 +271,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
                         failed++;
                     }
                 }
-                catch (Exception ex) when (ex is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
+                catch (Exception ex) when (ex is IOException or InvalidOperationException or Win32Exception)
                 {
                     item.Status = L.Format("winapp.updates.result.failed", ("code", ex.GetType().Name));
                     failed++;

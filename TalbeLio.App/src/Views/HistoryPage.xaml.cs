@@ -29,7 +29,7 @@ public sealed partial class HistoryPage : Page
             {
                 var dialog = new ContentDialog
                 {
-                    XamlRoot = XamlRoot, Style = TalbeLio.App.Services.Ui.DialogStyle(),
+                    XamlRoot = XamlRoot, Style = Ui.DialogStyle(),
                     Title = L.Get("app.undo.title"),
                     Content = new TextBlock { Text = L.Get("winapp.history.adminDescription"), TextWrapping = TextWrapping.Wrap },
                     PrimaryButtonText = L.Get("winapp.history.restore"),

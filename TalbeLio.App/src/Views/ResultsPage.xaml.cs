@@ -21,7 +21,7 @@ public sealed partial class ResultsPage : Page
         base.OnNavigatedTo(e);
         // Runs on every navigation, not on load, so the reclaimable-size transition targets the
         // footer text each time the page is entered.
-        Services.Motion.TryStart("cs.reclaimable", FooterSizeText);
+        Motion.TryStart("cs.reclaimable", FooterSizeText);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
