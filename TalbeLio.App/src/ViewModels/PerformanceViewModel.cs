@@ -99,11 +99,11 @@ public sealed partial class PerformanceViewModel : ObservableObject
             var boot = BootPerformance.ReadRecent(20);
             samples["boot-ms"] = boot
                 .Where(b => baselineAt is null || b.When >= baselineAt)
-                .Select(b => (double)b.BootMs)
+                .Select(b => b.BootMs)
                 .ToList();
             samples["login-settle-ms"] = boot
                 .Where(b => baselineAt is null || b.When >= baselineAt)
-                .Select(b => (double)b.PostBootMs)
+                .Select(b => b.PostBootMs)
                 .ToList();
 
             Status = L.Get("app.performance.sameConditions");
